@@ -1,0 +1,15 @@
+using System;
+using Evviria.WebReader.Common.Dao.Impl;
+
+namespace Evviria.WebReader.Common.Dao.IBatis.Mssql
+{
+    public class GenericDaoiBatis<T, PK> : BaseGenericDaoiBatis<T, PK>
+    {
+        public GenericDaoiBatis()
+            : base()
+        {
+            string dbname = typeof(GenericDaoiBatis<T, PK>).FullName.Split('`')[0];
+            SqlmapNamespace = dbname + "." + typeof(T).Name;//设置默认
+        }
+    }
+}
