@@ -16,6 +16,7 @@ namespace IISHost
         class App { public string VPath, Dir; public AppHost Host; }
 
         static readonly List<App> apps = new List<App>();
+        static readonly List<System.ServiceModel.ServiceHostBase> services = new List<System.ServiceModel.ServiceHostBase>();
 
         static void Main(string[] args)
         {
@@ -47,7 +48,9 @@ namespace IISHost
                 Start(app);
             }
             apps.Sort((a, b) => b.VPath.Length - a.VPath.Length);
-            var services = svcs.Select(svc => SvcHost.Open(svc[1], new Uri("http://localhost:" + port + svc[0]))).ToList();
+            foreach (string[] svc in svcs)
+                try { services.Add(SvcHost.Open(svc[1], new Uri("http://localhost:" + port + svc[0]))); }
+                catch (Exception e) { Console.WriteLine("IISHost can't serve " + svc[1] + ": " + e); }
             var listener = new HttpListener();
             listener.Prefixes.Add("http://localhost:" + port + "/");
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
@@ -79,13 +82,19 @@ namespace IISHost
                 q.InputStream.CopyTo(body);
                 var req = new Req
                 {
-                    Verb = q.HttpMethod, RawUrl = q.RawUrl, Body = body.ToArray(),
+                    // URLs are case-insensitive, as under IIS: the application's part takes the case ASP.NET knows.
+                    Verb = q.HttpMethod, RawUrl = app.VPath.TrimEnd('/') + q.RawUrl.Substring(app.VPath.TrimEnd('/').Length), Body = body.ToArray(),
                     Headers = q.Headers.AllKeys.Select(k => new[] { k, q.Headers[k] }).ToArray(),
                     RemoteAddress = q.RemoteEndPoint.Address.ToString(), RemotePort = q.RemoteEndPoint.Port, LocalPort = q.LocalEndPoint.Port,
                 };
                 Resp resp;
-                try { resp = app.Host.Process(req); }
-                catch (AppDomainUnloadedException) { lock (app) Start(app); resp = app.Host.Process(req); }
+                var host = app.Host;
+                try { resp = host.Process(req); }
+                catch (AppDomainUnloadedException) // ASP.NET ended the domain (web.config or bin changed): start anew.
+                {
+                    lock (app) if (app.Host == host) Start(app);
+                    resp = app.Host.Process(req);
+                }
                 res.StatusCode = resp.Status;
                 res.StatusDescription = resp.Description;
                 foreach (string[] h in resp.Headers)
