@@ -6,7 +6,6 @@ using System.Security.Principal;
 using Evviria.WebReader.Common;
 using System.Diagnostics;
 using Evviria.WebReader.Intergration.Sharepoint.TimerJob;
-using Evviria.WebReader.Intergration.ISharepoint;
 
 namespace WebAppCacheTimerJob
 {

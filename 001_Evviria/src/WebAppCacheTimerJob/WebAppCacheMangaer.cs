@@ -231,7 +231,7 @@ namespace WebAppCacheTimerJob
                 cacheExpirationSchedule.EndHour = 5;
                 jobCacheExpiration.Schedule = cacheExpirationSchedule;
                 jobCacheExpiration.Update();
-                TimerJobContext.Logger.Info("Unexpected exception while registering cache expiration timer job to web application:" + webApp.Name + " .");
+                TimerJobContext.Logger.Info("Cache expiration timer job has been registered to web application:" + webApp.Name + " .");
             }
         }
         /// <summary>

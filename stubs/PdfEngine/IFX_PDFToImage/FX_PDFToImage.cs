@@ -66,6 +66,7 @@ namespace IFX_PDFTOIMAGELib
     {
         const int DefaultDpi = 96, DefaultMaxSize = 4096, ThumbSize = 200, PngFormat = 1;
         PdfDocument _doc;
+        List<Widget> _widgets;
         int _dpiH = DefaultDpi, _dpiV = DefaultDpi, _maxW = DefaultMaxSize, _maxH = DefaultMaxSize;
         string _rootPath, _imagePath, _textPath;
         int _wmOn, _wmType;
@@ -83,6 +84,7 @@ namespace IFX_PDFTOIMAGELib
         {
             _doc?.Dispose();
             _doc = null;
+            _widgets = null;
         }
 
         public int ParsePDFStream(ref object docData, long dataLength, string password)
@@ -232,7 +234,7 @@ namespace IFX_PDFTOIMAGELib
             double sx = zoom > 0 ? zoom * _dpiH / 72.0 : ThumbSize / Math.Max(page.Width, page.Height);
             double sy = zoom > 0 ? zoom * _dpiV / 72.0 : sx;
             double fit = Math.Min(1, Math.Min(_maxW / (page.Width * sx), _maxH / (page.Height * sy)));
-            var widgets = drawWidget ? Engine.GetWidgets(_doc, null).Where(w => w.Page == index) : null;
+            var widgets = drawWidget ? (_widgets = _widgets ?? Engine.GetWidgets(_doc, null)).Where(w => w.Page == index) : null;
             return Engine.Render(page, sx * fit, sy * fit, true, widgets, DrawWatermark);
         }
 

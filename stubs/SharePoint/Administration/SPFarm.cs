@@ -144,23 +144,33 @@ namespace Microsoft.SharePoint.Administration
             m_role = role;
         }
 
-        /// <summary>This machine, when it belongs to the farm.</summary>
+        /// <summary>This machine; a machine the farm does not know yet joins it as a single server.</summary>
         public static SPServer Local
         {
             get
             {
-                return SPFarm.Local.Servers.FirstOrDefault(s => string.Equals(s.Name, Environment.MachineName, StringComparison.OrdinalIgnoreCase));
+                SPFarm farm = SPFarm.Local;
+                Func<SPServer, bool> isThis = s => string.Equals(s.Name, Environment.MachineName, StringComparison.OrdinalIgnoreCase);
+                SPServer server = farm.Servers.FirstOrDefault(isThis);
+                if ((object)server == null)
+                {
+                    using (FileLock.Acquire(Path.Combine(FarmStore.Root, "farm.lock")))
+                    {
+                        server = farm.Servers.FirstOrDefault(isThis);
+                        if ((object)server == null)
+                        {
+                            server = new SPServer(Environment.MachineName, farm, SPServerRole.SingleServer);
+                            server.Update();
+                        }
+                    }
+                }
+                return server;
             }
         }
 
         public SPServerRole Role
         {
             get { return m_role; }
-        }
-
-        public string Address
-        {
-            get { return Name; }
         }
 
         public SPServiceInstanceCollection ServiceInstances

@@ -1,5 +1,6 @@
 // Stands in for SharePoint 2010's timer job definitions and schedules. Jobs are persisted like any
-// farm object; Start-SPTimerJob (Microsoft.SharePoint.PowerShell) runs one now, in-process.
+// farm object; Start-SPTimerJob (Microsoft.SharePoint.PowerShell) runs one now, in-process. The farm
+// has one server, so a job's server and lock type are not kept.
 using System;
 using System.Globalization;
 
@@ -54,10 +55,6 @@ namespace Microsoft.SharePoint.Administration
         [Persisted]
         internal string m_title;
         [Persisted]
-        internal Guid m_serverId;
-        [Persisted]
-        internal SPJobLockType m_lockType;
-        [Persisted]
         internal SPSchedule m_schedule;
 
         public SPJobDefinition()
@@ -67,19 +64,11 @@ namespace Microsoft.SharePoint.Administration
         public SPJobDefinition(string name, SPService service, SPServer server, SPJobLockType lockType)
             : base(name, service)
         {
-            Init(server, lockType);
         }
 
         public SPJobDefinition(string name, SPWebApplication webApplication, SPServer server, SPJobLockType lockType)
             : base(name, webApplication)
         {
-            Init(server, lockType);
-        }
-
-        private void Init(SPServer server, SPJobLockType lockType)
-        {
-            m_serverId = (object)server == null ? Guid.Empty : server.Id;
-            m_lockType = lockType;
         }
 
         public string Title
@@ -104,44 +93,12 @@ namespace Microsoft.SharePoint.Administration
             set { m_schedule = value; }
         }
 
-        public SPServer Server
-        {
-            get { return FarmStore.Get(m_serverId) as SPServer; }
-        }
-
-        public SPJobLockType LockType
-        {
-            get { return m_lockType; }
-        }
-
-        public SPWebApplication WebApplication
-        {
-            get { return Parent as SPWebApplication; }
-        }
-
-        public SPService Service
-        {
-            get { return Parent as SPService; }
-        }
-
         public virtual void Execute(Guid targetInstanceId)
         {
         }
     }
 
-    public class SPServiceJobDefinition : SPJobDefinition
-    {
-        public SPServiceJobDefinition()
-        {
-        }
-
-        public SPServiceJobDefinition(string name, SPService service, SPServer server, SPJobLockType lockType)
-            : base(name, service, server, lockType)
-        {
-        }
-    }
-
-    public class SPAdministrationServiceJobDefinition : SPServiceJobDefinition
+    public class SPAdministrationServiceJobDefinition : SPJobDefinition
     {
         public SPAdministrationServiceJobDefinition()
         {

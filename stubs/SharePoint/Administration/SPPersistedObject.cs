@@ -340,7 +340,7 @@ namespace Microsoft.SharePoint.Administration
         /// <summary>Writes through a temporary file so readers in other processes never see half a file.</summary>
         public static void WriteAtomic(string path, string text)
         {
-            string tmp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+            string tmp = path + "." + Guid.NewGuid().ToString("N") + ".sp-tmp";
             File.WriteAllText(tmp, text);
             if (File.Exists(path))
             {
@@ -387,7 +387,7 @@ namespace Microsoft.SharePoint.Administration
             }
             if (text != null)
             {
-                e.SetAttributeValue("Type", t.IsEnum ? t.FullName + ", " + t.Assembly.GetName().Name : t.FullName);
+                e.SetAttributeValue("Type", t.Assembly == typeof(object).Assembly ? t.FullName : t.FullName + ", " + t.Assembly.GetName().Name);
                 e.Value = text;
                 return;
             }

@@ -103,11 +103,6 @@ namespace Microsoft.SharePoint.Administration
             m_status = SPObjectStatus.Disabled;
         }
 
-        public virtual string TypeName
-        {
-            get { return GetType().Name; }
-        }
-
         public SPServiceApplicationCollection Applications
         {
             get { return new SPServiceApplicationCollection(Id); }
@@ -126,6 +121,16 @@ namespace Microsoft.SharePoint.Administration
         public virtual SPAdministrationLink GetCreateApplicationLink(Type serviceApplicationType)
         {
             return null;
+        }
+
+        /// <summary>Deletes the service with its applications, jobs and its instances on every server.</summary>
+        public override void Delete()
+        {
+            foreach (SPServiceInstance instance in Instances)
+            {
+                instance.Delete();
+            }
+            base.Delete();
         }
     }
 
@@ -470,11 +475,6 @@ namespace Microsoft.SharePoint.Administration
             m_status = SPObjectStatus.Disabled;
         }
 
-        public SPServiceProxy ServiceProxy
-        {
-            get { return Parent as SPServiceProxy; }
-        }
-
         public virtual string TypeName
         {
             get { return GetType().Name; }
@@ -513,11 +513,6 @@ namespace Microsoft.SharePoint.Administration
             : base(name, serviceProxy)
         {
             m_serviceEndpointUri = serviceEndpointUri;
-        }
-
-        public Uri ServiceEndpointUri
-        {
-            get { return m_serviceEndpointUri; }
         }
     }
 

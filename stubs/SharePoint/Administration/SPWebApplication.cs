@@ -38,15 +38,6 @@ namespace Microsoft.SharePoint.Administration
             _app = app;
         }
 
-        public SPPrefix Add(string strPrefix, SPPrefixType type)
-        {
-            SPPrefix prefix = new SPPrefix(strPrefix.Trim('/'), type);
-            _app.m_prefixes.RemoveAll(p => string.Equals(p.Name, prefix.Name, StringComparison.OrdinalIgnoreCase));
-            _app.m_prefixes.Add(prefix);
-            _app.Update();
-            return prefix;
-        }
-
         public IEnumerator<SPPrefix> GetEnumerator()
         {
             return _app.m_prefixes.GetEnumerator();
@@ -82,11 +73,6 @@ namespace Microsoft.SharePoint.Administration
         public static SPWebService ContentService
         {
             get { return SPFarm.Local.Services.OfType<SPWebService>().FirstOrDefault(s => s.Name.Length == 0); }
-        }
-
-        public static SPWebService AdministrationService
-        {
-            get { return SPFarm.Local.Services.OfType<SPWebService>().FirstOrDefault(s => s.Name == AdministrationServiceName); }
         }
 
         public SPWebApplicationCollection WebApplications

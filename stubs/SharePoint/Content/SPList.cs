@@ -70,11 +70,6 @@ namespace Microsoft.SharePoint
             get { return Wrap(SiteData.Load(_web.Site.ID).FindList(strListName), strListName); }
         }
 
-        public int Count
-        {
-            get { return SiteData.Load(_web.Site.ID).Lists.Count; }
-        }
-
         private SPList Wrap(ListData list, string name)
         {
             if (list == null)
@@ -118,17 +113,6 @@ namespace Microsoft.SharePoint
         public string Title
         {
             get { return m_def.Title; }
-            set { m_def.Title = value; }
-        }
-
-        public SPListTemplateType BaseTemplate
-        {
-            get { return m_def.Template; }
-        }
-
-        public SPWeb ParentWeb
-        {
-            get { return m_web; }
         }
 
         public SPFolder RootFolder
@@ -167,7 +151,7 @@ namespace Microsoft.SharePoint
         }
     }
 
-    public sealed class SPFieldCollection : IEnumerable<SPField>
+    public sealed class SPFieldCollection
     {
         private readonly SPList _list;
 
@@ -200,21 +184,6 @@ namespace Microsoft.SharePoint
                 return new SPField(_list, field);
             }
         }
-
-        public bool ContainsField(string strDisplayName)
-        {
-            return _list.m_def.Fields.Any(f => string.Equals(f.Name, strDisplayName, StringComparison.OrdinalIgnoreCase));
-        }
-
-        public IEnumerator<SPField> GetEnumerator()
-        {
-            return _list.m_def.Fields.Select(f => new SPField(_list, f)).ToList().GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
-        }
     }
 
     public class SPField
@@ -231,21 +200,6 @@ namespace Microsoft.SharePoint
         public string InternalName
         {
             get { return _def.Name; }
-        }
-
-        public string Title
-        {
-            get { return _def.Name; }
-        }
-
-        public SPFieldType Type
-        {
-            get { return _def.Type; }
-        }
-
-        public bool Required
-        {
-            get { return _def.Required; }
         }
 
         public bool Indexed
@@ -361,7 +315,7 @@ namespace Microsoft.SharePoint
             }
             foreach (string file in Directory.GetFiles(dir).OrderBy(f => f, StringComparer.Ordinal))
             {
-                if (!file.EndsWith(".tmp", StringComparison.Ordinal))
+                if (!file.EndsWith(".sp-tmp", StringComparison.Ordinal))
                 {
                     yield return new SPFile(this, ContentNames.Unescape(Path.GetFileName(file)));
                 }
@@ -391,11 +345,6 @@ namespace Microsoft.SharePoint
         internal SPFolderCollection(SPFolder folder)
         {
             _folder = folder;
-        }
-
-        public int Count
-        {
-            get { return this.Count(); }
         }
 
         /// <summary>The subfolder with this name; throws when there is none.</summary>
@@ -474,11 +423,6 @@ namespace Microsoft.SharePoint
             }
         }
 
-        public SPFile Add(string urlOfFile, byte[] file)
-        {
-            return Add(urlOfFile, file, null, false);
-        }
-
         public SPFile Add(string urlOfFile, byte[] file, bool overwrite)
         {
             return Add(urlOfFile, file, null, overwrite);
@@ -517,7 +461,7 @@ namespace Microsoft.SharePoint
                     meta.Properties[p.Key] = p.Value;
                 }
             }
-            string tmp = target.Path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+            string tmp = target.Path + "." + Guid.NewGuid().ToString("N") + ".sp-tmp";
             File.WriteAllBytes(tmp, file);
             if (exists)
             {
@@ -623,11 +567,6 @@ namespace Microsoft.SharePoint
             get { return Meta == null ? File.GetCreationTimeUtc(Path) : Meta.Created; }
         }
 
-        public DateTime TimeLastModified
-        {
-            get { return Meta == null ? File.GetLastWriteTimeUtc(Path) : Meta.Modified; }
-        }
-
         public int UIVersion
         {
             get { return Meta == null ? 1 : Meta.Version; }
@@ -680,12 +619,6 @@ namespace Microsoft.SharePoint
             return new MemoryStream(OpenBinary(), false);
         }
 
-        public void Delete()
-        {
-            File.Delete(Path);
-            File.Delete(MetaPath);
-        }
-
         internal void SaveMeta()
         {
             Meta.Save(MetaPath);
@@ -716,12 +649,7 @@ namespace Microsoft.SharePoint
             get { return _file.Name; }
         }
 
-        public Guid UniqueId
-        {
-            get { return _file.UniqueId; }
-        }
-
-        /// <summary>A field value (also FileLeafRef, Created, Modified); set values are saved by Update.</summary>
+        /// <summary>A field value (also FileLeafRef and Created); set values are saved by Update.</summary>
         public object this[string fieldName]
         {
             get
@@ -732,8 +660,6 @@ namespace Microsoft.SharePoint
                         return _file.Name;
                     case "Created":
                         return _file.TimeCreated;
-                    case "Modified":
-                        return _file.TimeLastModified;
                 }
                 return _file.Meta == null ? null : _file.Meta.Properties[fieldName];
             }

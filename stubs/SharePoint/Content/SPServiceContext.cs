@@ -93,16 +93,6 @@ namespace Microsoft.SharePoint
             m_applicationAddress = applicationAddress;
         }
 
-        public Uri ApplicationAddress
-        {
-            get { return m_applicationAddress; }
-        }
-
-        public bool IsProvisioned
-        {
-            get { return m_provisioned; }
-        }
-
         public virtual void Provision()
         {
             m_provisioned = true;
@@ -117,10 +107,14 @@ namespace Microsoft.SharePoint
 
         /// <summary>
         /// The endpoint addresses of the application: one per server where its service has an online
-        /// instance. An address that is no farm application's is used as it is.
+        /// instance. An address that is no farm application's is used as it is. Refused until provisioned.
         /// </summary>
         protected IList<Uri> GetEndpointAddresses()
         {
+            if (!m_provisioned)
+            {
+                throw new InvalidOperationException("The load balancer for " + m_applicationAddress + " is not provisioned.");
+            }
             SPIisWebServiceApplication app = SPFarm.Local.Services.SelectMany(s => s.Applications).OfType<SPIisWebServiceApplication>()
                 .FirstOrDefault(a => a.m_endpoints.Any(e => a.EndpointUri(e) == m_applicationAddress));
             if ((object)app == null)

@@ -104,11 +104,6 @@ namespace Microsoft.SharePoint
             get { return new SPUser(SPUserToken.SystemLogin, "System Account"); }
         }
 
-        public SPUser Owner
-        {
-            get { return new SPUser(m_data.OwnerLogin, m_data.OwnerName); }
-        }
-
         public SPWebApplication WebApplication
         {
             get { return FarmStore.Get(m_data.WebAppId) as SPWebApplication; }
@@ -201,6 +196,7 @@ namespace Microsoft.SharePoint
     {
         private readonly SPSite m_site;
         private readonly Hashtable m_allProperties;
+        private readonly Hashtable m_loadedProperties;
         private readonly SPPropertyBag m_properties;
         private bool m_noCrawl;
 
@@ -209,6 +205,7 @@ namespace Microsoft.SharePoint
             m_site = site;
             SiteData data = SiteData.Load(site.ID);
             m_allProperties = new Hashtable(data.AllProperties);
+            m_loadedProperties = new Hashtable(data.AllProperties);
             m_properties = new SPPropertyBag(this);
             foreach (KeyValuePair<string, string> p in data.WebProperties)
             {
@@ -230,11 +227,6 @@ namespace Microsoft.SharePoint
         public string ServerRelativeUrl
         {
             get { return m_site.ServerRelativeUrl; }
-        }
-
-        public string Title
-        {
-            get { return m_site.m_data.Title; }
         }
 
         public SPSite Site
@@ -324,14 +316,32 @@ namespace Microsoft.SharePoint
             return path.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
         }
 
-        /// <summary>Saves the web's properties and settings.</summary>
+        /// <summary>Saves the web's settings and the properties changed since it was opened.</summary>
         public void Update()
         {
             SiteData.Modify(m_site.ID, s =>
             {
-                s.AllProperties = new Hashtable(m_allProperties);
+                foreach (DictionaryEntry p in m_loadedProperties)
+                {
+                    if (!m_allProperties.ContainsKey(p.Key))
+                    {
+                        s.AllProperties.Remove(p.Key);
+                    }
+                }
+                foreach (DictionaryEntry p in m_allProperties)
+                {
+                    if (!Equals(m_loadedProperties[p.Key], p.Value))
+                    {
+                        s.AllProperties[p.Key] = p.Value;
+                    }
+                }
                 s.NoCrawl = m_noCrawl;
             });
+            m_loadedProperties.Clear();
+            foreach (DictionaryEntry p in m_allProperties)
+            {
+                m_loadedProperties[p.Key] = p.Value;
+            }
         }
 
         internal void SavePropertyBag()

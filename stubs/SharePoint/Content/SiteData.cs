@@ -352,7 +352,7 @@ namespace Microsoft.SharePoint
         {
             DateTime time = File.GetLastWriteTimeUtc(filePath);
             FileData f = new FileData { Id = Guid.NewGuid(), Created = time, Modified = time, Version = 1, Author = string.Empty };
-            string tmp = metaPath + "." + Guid.NewGuid().ToString("N") + ".tmp";
+            string tmp = metaPath + "." + Guid.NewGuid().ToString("N") + ".sp-tmp";
             Directory.CreateDirectory(Path.GetDirectoryName(metaPath));
             File.WriteAllText(tmp, f.ToText());
             try

@@ -15,16 +15,6 @@ namespace Microsoft.SharePoint.WebControls
             get { return null; }
         }
 
-        protected SPWeb Web
-        {
-            get { return SPContext.Current.Web; }
-        }
-
-        protected SPSite Site
-        {
-            get { return SPContext.Current.Site; }
-        }
-
         /// <summary>Answers a page shown in a dialog: closes the dialog and ends the response.</summary>
         protected void SendResponseForPopUI()
         {
@@ -67,11 +57,6 @@ namespace Microsoft.SharePoint.WebControls
             return spContext == null ? null : spContext.Web;
         }
 
-        public static SPSite GetContextSite(HttpContext context)
-        {
-            SPContext spContext = SPContext.GetContext(context);
-            return spContext == null ? null : spContext.Site;
-        }
     }
 
     /// <summary>A list of the farm's managed accounts (the service application pools' accounts), filled on Init.</summary>

@@ -10,8 +10,9 @@ using Evviria.WebReader.Intergration.Sharepoint.Helper;
 namespace LorreMex.Admin
 {
     /// <summary>
-    /// Admin page for farm-wide conversion settings. It fills the text boxes from the farm's stored
-    /// settings on the first request and writes them back when OK is clicked.
+    /// Admin page for the conversion service application's settings. It fills the text boxes from
+    /// the application's stored settings on the first request and writes them back when OK is
+    /// clicked.
     /// </summary>
     public class Manage : LayoutsPageBase
     {
@@ -53,13 +54,14 @@ namespace LorreMex.Admin
         }
 
         /// <summary>
-        /// Returns true only for a key registered in SettingsDictionary with SPFarm storage. It
-        /// tries the farm's stored value first, then the registered default if that is of type T.
+        /// Returns true only for a key registered in SettingsDictionary with service storage. It
+        /// tries the application's stored value first, then the registered default if that is of
+        /// type T.
         /// Otherwise it returns false.
         /// </summary>
         protected bool GetSettingValue<T>(string settingKey, out T value)
         {
-            // Makes an unknown key, or a key with non-SPFarm storage, come back as default(T): 0
+            // Makes an unknown key, or a key with non-service storage, come back as default(T): 0
             // for int, null for string.
             value = default(T);
 
@@ -67,9 +69,9 @@ namespace LorreMex.Admin
             {
                 SettingItem item = SharepointConfig.SettingsDictionary[settingKey];
 
-                if (item.StorageLocationType == ESettingStorageLocationType.SPFarm)
+                if (item.StorageLocationType == SettingStorageLocationType.SLT_SERVICE)
                 {
-                    bool bGetValue = SharepointHelper.GetSettingValue<T>(SPFarm.Local, settingKey, out value);
+                    bool bGetValue = ServiceApplication.GetSettingValue<T>(settingKey, out value);
                     if (bGetValue)
                     {
                         return true;
@@ -90,7 +92,7 @@ namespace LorreMex.Admin
 
         protected void SetSettingValue(string settingKey, object value)
         {
-            SharepointHelper.SetSettingValue(SPFarm.Local, settingKey, value);
+            ServiceApplication.SetSettingValue(settingKey, value, true);
         }
 
         protected void Page_Load(object sender, EventArgs e)
@@ -214,7 +216,7 @@ namespace LorreMex.Admin
                     {
                         SetSettingValue("Evviria_MAX_IMAGE_HEIGHT", iTmp);
                     }
-                    // Runs after all farm settings are written, so it sees the new values.
+                    // Runs after all settings are written, so it sees the new values.
                     ServiceApplication.Update();
                 }
                 catch (System.Exception exception)

@@ -13,7 +13,7 @@ namespace Evviria.WebReader.Web
     {
         public IAsyncResult BeginProcessRequest(HttpContext context, AsyncCallback callback, Object extraData)
         {
-            int features = Common.Config.GetValue<int>("Evviria_Features", 0);
+            int features = Config.GetValue<int>("Evviria_Features", 0);
             if ((features & EReaderPlugin.Annot) == 0)
             {
                 Logger.Info("Annotation feature has been disabled via configuration.");

@@ -3,7 +3,6 @@ using System.Text;
 using System.Web;
 using Evviria.WebReader.Web.ConversionClient;
 using Evviria.WebReader.Conversion.Framework;
-using Evviria.WebReader.Web.ConversionClient.ReaderApp;
 using Evviria.WebReader.Web.Common;
 using Evviria.WebReader.Common;
 using Evviria.WebReader.Common.Utils;
@@ -41,7 +40,6 @@ namespace Evviria.WebReader.Web
             if (!PreProcess())
             {
                 Logger.Info("Pre-process failed while requesting annotation information.");
-                SetCompletion(404, false);
                 return this;
             }
 
@@ -54,7 +52,7 @@ namespace Evviria.WebReader.Web
             }
             var req = new DocAnnotsRequest(_currentDoc, _pdfPassword, true);
             // Answered immediately but not cached.
-            ViewHandler.BeginGetData(_currentDoc, req, true, false, _createdTickCount, OnDataReceived, null);
+            ReaderApp.ViewHandler.BeginGetData(_currentDoc, req, true, false, _createdTickCount, OnDataReceived, null);
             return this;
         }
 
@@ -88,10 +86,10 @@ namespace Evviria.WebReader.Web
 
         protected virtual void OnDataReceived(IAsyncResult ar)
         {
-            DataRetrievalResult result = ViewHandler.EndGetData(ar);
+            DataRetrievalResult result = ReaderApp.ViewHandler.EndGetData(ar);
             try
             {
-                if (result.Status == DataRetrievalStatus.Succeeded)
+                if (result.Status == DataRetrievalStatus.Success)
                 {
                     if (result.IsRetrievedFromCache())
                     {
@@ -99,7 +97,7 @@ namespace Evviria.WebReader.Web
                     }
                     else
                     {
-                        if (result.ConversionResponse.ErrorCode == FXReplyType.NO_ERROR)
+                        if (result.ConversionResponse.ErrorCode == FXPDFError.ERROR_SUCCESS)
                         {
                             _context.Response.Write(ComposeResponseStream(result.ConversionResponse.Data));
                         }

@@ -31,7 +31,6 @@ namespace Evviria.WebReader.Web
             if (!PreProcess())
             {
                 Logger.Info("Pre-process failed while requesting bookmark information.");
-                SetCompletion(404, false);
                 return this;
             }
 
@@ -93,7 +92,7 @@ namespace Evviria.WebReader.Web
 
             try
             {
-                if (drr.Status == ViewHandler.DataState.Success)
+                if (drr.Status == DataRetrievalStatus.Success)
                 {
                     if (drr.IsRetrievedFromCache())
                     {
@@ -107,7 +106,7 @@ namespace Evviria.WebReader.Web
                         }
                         else
                         {
-                            SetErrorResponse((int)ViewHandler.DataState.Success, (int)drr.ConversionResponse.ErrorCode);
+                            SetErrorResponse((int)DataRetrievalStatus.Success, (int)drr.ConversionResponse.ErrorCode);
                             return;
                         }
                     }

@@ -4,7 +4,6 @@ using System.Text;
 using System.Web;
 using Evviria.WebReader.Common;
 using Evviria.WebReader.Conversion.Framework;
-using Evviria.WebReader.Conversion.Service;
 using Evviria.WebReader.Web.Common;
 using Evviria.WebReader.Web.ConversionClient;
 using LitJson;
@@ -138,7 +137,7 @@ namespace Evviria.WebReader.Web
 
             try
             {
-                if (result.Status == DataRetrievalStatus.OK)
+                if (result.Status == DataRetrievalStatus.Success)
                 {
                     //request hit cache
                     if (result.IsRetrievedFromCache())
@@ -158,7 +157,7 @@ namespace Evviria.WebReader.Web
                         return;
                         #endregion
                     }
-                    else if (result.ConversionResponse.ErrorCode == ErrorCode.Success)//request not hit cache, and verify ok.
+                    else if (result.ConversionResponse.ErrorCode == FXPDFError.ERROR_SUCCESS)//request not hit cache, and verify ok.
                     {
                         #region Verify PDF Password
                         ReaderAppWebContext.GetWebReaderStoreProvider().SetFilePassword(
@@ -205,8 +204,8 @@ namespace Evviria.WebReader.Web
                 DataRetrievalResult originResult = ar.AsyncState as DataRetrievalResult;
                 DataRetrievalResult result = ReaderApp.ViewHandler.EndGetData(ar);
 
-                if (result.Status == DataRetrievalStatus.OK 
-                    && result.ConversionResponse.ErrorCode == ErrorCode.Success)
+                if (result.Status == DataRetrievalStatus.Success 
+                    && result.ConversionResponse.ErrorCode == FXPDFError.ERROR_SUCCESS)
                 {
                     _context.Response.Write(
                             ComposeResponseStream(originResult.DataFromCache, null));

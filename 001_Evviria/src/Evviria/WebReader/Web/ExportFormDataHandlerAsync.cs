@@ -4,7 +4,6 @@ using System.Text;
 using System.Web;
 using Evviria.WebReader.Web.ConversionClient;
 using Evviria.WebReader.Conversion.Framework;
-using Evviria.WebReader.Web.ConversionClient.ReaderApp;
 using Evviria.WebReader.Web.Common;
 using Evviria.WebReader.Common;
 using Evviria.WebReader.Common.Utils;
@@ -65,7 +64,6 @@ namespace Evviria.WebReader.Web
             if (!PreProcess())
             {
                 Logger.Info("Pre-process failed while requesting form information.");
-                SetCompletion(404, false);
                 return this;
             }
             _pdfPassword = ReaderAppWebContext.GetWebReaderStoreProvider().GetFilePassword(_currentDoc.DocumentID);
@@ -78,16 +76,16 @@ namespace Evviria.WebReader.Web
             var req = new FormDataExportRequest(_currentDoc, _fileType, _formData, _pdfPassword);
             // Export results are never cached and never answered immediately, since they depend on
             // the submitted data.
-            ViewHandler.BeginGetData(_currentDoc, req, false, false, _createdTickCount, OnDataReceived, null);
+            ReaderApp.ViewHandler.BeginGetData(_currentDoc, req, false, false, _createdTickCount, OnDataReceived, null);
             return this;
         }
 
         protected virtual void OnDataReceived(IAsyncResult ar)
         {
-            DataRetrievalResult result = ViewHandler.EndGetData(ar);
+            DataRetrievalResult result = ReaderApp.ViewHandler.EndGetData(ar);
             try
             {
-                if (result.Status == DataRetrievalStatus.Succeeded)
+                if (result.Status == DataRetrievalStatus.Success)
                 {
                     byte[] responseData = null;
 
@@ -97,7 +95,7 @@ namespace Evviria.WebReader.Web
                     }
                     else
                     {
-                        if (result.ConversionResponse.ErrorCode == FXReplyType.NO_ERROR)
+                        if (result.ConversionResponse.ErrorCode == FXPDFError.ERROR_SUCCESS)
                         {
                             responseData = result.ConversionResponse.Data;
                         }

@@ -2,7 +2,6 @@ using System;
 using System.Web;
 using Evviria.WebReader.Common;
 using Evviria.WebReader.Conversion.Framework;
-using Evviria.WebReader.Conversion.Service;
 using Evviria.WebReader.Web.Common;
 using Evviria.WebReader.Web.ConversionClient;
 using System.Web.SessionState;

@@ -84,7 +84,6 @@ namespace Evviria.WebReader.Web
             {
                 // PreProcess has already answered 404 on the paths where it returns false.
                 Logger.Info("Pre-process failed while requesting form xml information.");
-                this.SetCompletion(404, false);
                 return this;
             }
 
@@ -150,7 +149,7 @@ namespace Evviria.WebReader.Web
                         // neither is usable, strContent stays empty and the page is skipped.
                         strContent = System.Text.Encoding.UTF8.GetString(result.DataFromCache);
                     }
-                    else if (result.ConversionResponse.ErrorCode == Conversion.Framework.ConversionErrorCode.NoError)
+                    else if (result.ConversionResponse.ErrorCode == Conversion.Framework.FXPDFError.ERROR_SUCCESS)
                     {
                         strContent = System.Text.Encoding.UTF8.GetString(result.ConversionResponse.Data);
                     }
@@ -217,8 +216,9 @@ namespace Evviria.WebReader.Web
                 else
                 {
                     // When no page recorded a server state, the status of the last result to
-                    // arrive is reported instead.
-                    SetErrorResponse(_serverState == 0 ? (int)result.Status : _serverState, (int)result.ConversionResponse.ErrorCode);
+                    // arrive is reported instead; a result without a conversion response reports
+                    // error -1, as the JSON handlers do.
+                    SetErrorResponse(_serverState == 0 ? (int)result.Status : _serverState, result.ConversionResponse == null ? -1 : (int)result.ConversionResponse.ErrorCode);
                 }
             }
         }

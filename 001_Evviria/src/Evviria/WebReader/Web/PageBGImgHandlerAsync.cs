@@ -2,7 +2,6 @@ using System;
 using System.Web;
 using Evviria.WebReader.Web.ConversionClient;
 using Evviria.WebReader.Conversion.Framework;
-using Evviria.WebReader.Web.ConversionClient.ReaderApp;
 using Evviria.WebReader.Web.Common;
 using Evviria.WebReader.Common;
 using Evviria.WebReader.Web;
@@ -97,7 +96,6 @@ namespace Evviria.WebReader.Web
             if (!PreProcess())
             {
                 Logger.Info("Pre-process failed while requesting page image.");
-                SetCompletion(404, false);
                 return this;
             }
             // A null password means the store refused the document for this user, so it is
@@ -143,7 +141,7 @@ namespace Evviria.WebReader.Web
                 cacheEnabled = false;
                 immediateResponse = false;
             }
-            ViewHandler.BeginGetData(_currentDoc, req, immediateResponse, cacheEnabled, _createdTickCount, OnDataReceived, null);
+            ReaderApp.ViewHandler.BeginGetData(_currentDoc, req, immediateResponse, cacheEnabled, _createdTickCount, OnDataReceived, null);
 
             return this;            
         }
@@ -200,10 +198,10 @@ namespace Evviria.WebReader.Web
         /// </summary>
         protected virtual void OnDataReceived(IAsyncResult ar)
         {
-            DataRetrievalResult result = ViewHandler.EndGetData(ar);
+            DataRetrievalResult result = ReaderApp.ViewHandler.EndGetData(ar);
             try
             {
-                if (result.Status != DataRetrievalStatus.Succeeded)
+                if (result.Status != DataRetrievalStatus.Success)
                 {
                     if (result.Status == DataRetrievalStatus.InProgress ||
                         result.Status == DataRetrievalStatus.ServiceBusy ||
@@ -239,7 +237,7 @@ namespace Evviria.WebReader.Web
                     }
                     else
                     {
-                        if (result.ConversionResponse.ErrorCode == FXReplyType.NO_ERROR)
+                        if (result.ConversionResponse.ErrorCode == FXPDFError.ERROR_SUCCESS)
                         {
                             WriteImgStreamToClient(result.ConversionResponse.Data);
                         }

@@ -140,8 +140,12 @@ namespace Evviria.WebReader.Web
 
            SearchTextResult renderResult = new SearchTextResult();
            CFX_FindTool text = new CFX_FindTool(_currentDoc, _createdTickCount);
-           // The search range always starts at page 0 and uses the page count the client posted.
-           text.SetSearchPageRange(0, _searchInfo.m_nPageCount);
+           // The search range always starts at page 0 and ends at the last page of the count the
+           // client posted; the range is inclusive.
+           text.SetSearchPageRange(0, _searchInfo.m_nPageCount - 1);
+           SCH_INFO schInfo = new SCH_INFO();
+           schInfo._dwFlags = (ulong)((_searchInfo.m_bCaseSensitive ? SCH_FLAG.FLAG_MATCH_CASE : 0) | (_searchInfo.m_bMarchWholeWord ? SCH_FLAG.FLAG_MATCH_WHOLEWORD : 0));
+           text.SetSearchInfo(schInfo);
 
            // Both outcomes complete the result the same way; a search with no match leaves
            // SearchResult as it is, and EndProcessRequest writes an empty body when it is null.

@@ -66,7 +66,7 @@ namespace Evviria.WebReader.Web
             
             try
             {
-                if (result.Status == ConversionClient.ServerEvent.EJobStatus.Ok)
+                if (result.Status == ConversionClient.DataRetrievalStatus.Success)
                 {
                     this._context.Response.ContentEncoding = Encoding.UTF8;
                     this._context.Response.ContentType = "application/octet-stream";
@@ -89,7 +89,7 @@ namespace Evviria.WebReader.Web
                     {
                         this._context.Response.BinaryWrite(result.DataFromCache); 
                     }
-                    else if (result.ConversionResponse.ErrorCode == ConversionClient.ServerEvent.EJobError.NoError)
+                    else if (result.ConversionResponse.ErrorCode == Conversion.Framework.FXPDFError.ERROR_SUCCESS)
                     {
                         this._context.Response.BinaryWrite(result.ConversionResponse.Data);
                     }
@@ -97,7 +97,7 @@ namespace Evviria.WebReader.Web
                     {
                         // The job status was Ok but the conversion failed, so status Ok is sent
                         // with the conversion error code.
-                        SetErrorResponse((int)ConversionClient.ServerEvent.EJobStatus.Ok, (int)result.ConversionResponse.ErrorCode);
+                        SetErrorResponse((int)ConversionClient.DataRetrievalStatus.Success, (int)result.ConversionResponse.ErrorCode);
                         return;
                     }
                 }

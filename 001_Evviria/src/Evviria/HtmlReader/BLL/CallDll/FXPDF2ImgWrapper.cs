@@ -42,7 +42,7 @@ namespace Evviria.HtmlReader.BLL.CallDll
                 if (m_pPDF2ImgCom != null)
                 {
                     //解除托管对象
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(m_pPDF2ImgCom);
+                    ((IDisposable)m_pPDF2ImgCom).Dispose();
                     m_pPDF2ImgCom = null;
                 }
 
@@ -56,13 +56,7 @@ namespace Evviria.HtmlReader.BLL.CallDll
         #region 构造函数，创建com对象
         public FXPDF2ImgWrapper()
         {
-            // GetTypeFromCLSID returns a type even when the class is not registered on the
-            // machine. A missing registration only surfaces as a COMException from CreateInstance
-            // on the next line.
-            Type objComType = Type.GetTypeFromCLSID(new Guid("D017DC69-1B40-4FE1-AF68-361F627B0140"));
-            // The cast throws InvalidCastException if the created object does not implement
-            // FX_PDFToImage.
-            m_pPDF2ImgCom = (FX_PDFToImage)Activator.CreateInstance(objComType);
+            m_pPDF2ImgCom = new FX_PDFToImageClass();
         }
         #endregion
 
@@ -104,12 +98,11 @@ namespace Evviria.HtmlReader.BLL.CallDll
 
         public int PDFPage2Img(int nPageIndex, float fZoom, int bDrawWidget, int bIngoreNoneFomrPDF, ref object pImgData, ref Int64 nDataSize)
         {
-                // This starts at 0, so 0 is returned if the component never sets the format. The
-                // image bytes and their length come back through pImgData and nDataSize.
+                // The component's result is the error code. The image bytes and their length come
+                // back through pImgData and nDataSize.
                 int nImgFormat = 0;
-                m_pPDF2ImgCom.PDFPageToImg(nPageIndex, fZoom, bDrawWidget, bIngoreNoneFomrPDF, ref pImgData, ref nDataSize, ref nImgFormat);
+                return m_pPDF2ImgCom.PDFPageToImg(nPageIndex, fZoom, bDrawWidget, bIngoreNoneFomrPDF, ref pImgData, ref nDataSize, ref nImgFormat);
         
-                return nImgFormat;
            
         }
 

@@ -31,10 +31,9 @@ namespace Evviria.HtmlReader.BLL.CallDll
             {
                 if (m_pFormParseCom != null)
                 {
-                    // ReleaseComObject decrements the runtime callable wrapper's reference count
-                    // for the native object. Clearing the field afterwards keeps a second Dispose
-                    // call from releasing the same wrapper again.
-                    Marshal.ReleaseComObject(m_pFormParseCom);
+                    // Dispose frees the engine object's open document. Clearing the field afterwards
+                    // keeps a second Dispose call from releasing the same object again.
+                    ((IDisposable)m_pFormParseCom).Dispose();
                     m_pFormParseCom = null;
                 }
             }
@@ -59,7 +58,7 @@ namespace Evviria.HtmlReader.BLL.CallDll
             // finalization. If the field is already null, nothing happens.
             if (m_pFormParseCom != null)
             {
-                Marshal.ReleaseComObject(m_pFormParseCom);
+                ((IDisposable)m_pFormParseCom).Dispose();
                 m_pFormParseCom = null;
             }
         }

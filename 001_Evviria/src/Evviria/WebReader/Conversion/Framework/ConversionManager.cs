@@ -315,7 +315,7 @@ namespace Evviria.WebReader.Conversion.Framework
                         try
                         {
                             bool bGetWriteLock = true;
-                            token = ReaderAppContext.CacheStoreProvider.BeginBatchInsert(baseDoc, false, ref bGetWriteLock);
+                            token = ReaderAppContext.CacheStoreProvider.BeginBatchInsert(baseDoc, true, ref bGetWriteLock);
                             // A null token with bGetWriteLock still true leaves the folder and
                             // task in place for a later run; a null token with the lock flag
                             // cleared discards the local cache.
@@ -532,7 +532,7 @@ namespace Evviria.WebReader.Conversion.Framework
                 if (!TryAddRequest(request, out response))
                 {
                     String message = String.Format("Enqueue conversion request failed. Query string:{0}, conversion state:{1}.",
-                                                    request.GetQueryString(), (int)preState);
+                                                    request.GetQueryString(), (int)response.State);
                     Logger.Warn(message);
                     return asyncResult.SetCompleted(response);
                 }
@@ -610,9 +610,9 @@ namespace Evviria.WebReader.Conversion.Framework
                 string baseDocHash = "";
                 
                 bool bAddToStore = false;
-                string processServer = _serverUri.AbsoluteUri;
+                string processServer = _serverUri.ToString();
                 string LocalCachePath = "";
-                if (request.Type == ConversionTaskType.DocMainfest)
+                if (request.Type == ConversionType.GetDocMainfest)
                 {
                     DocMainfestRequest docRequest = request as DocMainfestRequest;
                     if (docRequest.IsBatchCreateEnable)

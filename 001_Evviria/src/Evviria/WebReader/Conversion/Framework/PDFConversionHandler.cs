@@ -224,10 +224,10 @@ namespace Evviria.WebReader.Conversion.Framework
                 int maxWidth = (int)ImageDPI.DEFAULT_MAX_IMAGE_WIDTH;
                 int maxHeight = (int)ImageDPI.DEFAULT_MAX_IMAGE_HEIGHT;
 
-                Config.TryGetValue<int>(ConfigEntry.DEFAULT_IMAGE_VERTICAL_DPI, out vertDPI);
-                Config.TryGetValue<int>(ConfigEntry.DEFAULT_IMAGE_HONRIZONTAL_DPI, out horzDPI);
-                Config.TryGetValue<int>(ConfigEntry.MAX_IMAGE_WIDTH, out maxWidth);
-                Config.TryGetValue<int>(ConfigEntry.MAX_IMAGE_HEIGHT, out maxHeight);
+                vertDPI = Config.GetValue<int>(ConfigEntry.DEFAULT_IMAGE_VERTICAL_DPI, vertDPI);
+                horzDPI = Config.GetValue<int>(ConfigEntry.DEFAULT_IMAGE_HONRIZONTAL_DPI, horzDPI);
+                maxWidth = Config.GetValue<int>(ConfigEntry.MAX_IMAGE_WIDTH, maxWidth);
+                maxHeight = Config.GetValue<int>(ConfigEntry.MAX_IMAGE_HEIGHT, maxHeight);
                 // The save path, DPI and size limit must all be set before ConvertAllPage, which
                 // writes the pages under the task's local cache path.
                 request.Pdf2imgCom.SetRootSavePath(request.CurrentTaskContext.Task.LocalCachePath);
@@ -259,9 +259,9 @@ namespace Evviria.WebReader.Conversion.Framework
                         return null;
                     }
                 }
-                // Success is recorded only after the page images and, for forms, the form output
-                // have both been converted.
-                request.CurrentTaskContext.Task.TaskState = (int)ConversionState.Success;
+                // CacheFinished is recorded only after the page images and, for forms, the form
+                // output have both been converted; the sync job then uploads them.
+                request.CurrentTaskContext.Task.TaskState = (int)ConversionState.CacheFinished;
                 request.CurrentTaskContext.Manager.UpdateTask(request.CurrentTaskContext.Task);
                 return null;
             }
@@ -318,7 +318,7 @@ namespace Evviria.WebReader.Conversion.Framework
                 {
                     outResponse = new ConversionResponse(ConversionState.Success, FXPDFError.ERROR_SUCCESS);
                     //Get mainfest information 
-                    bool isFormDocument = ((PDFDocType)pdf2img.GetDocType()) == PDFDocType.DocType_FORM;
+                    bool isFormDocument = pdf2img.GetDocType() == PDFDocType.DocType_FORM;
                     string mainfestInfo = "";
                     pdf2img.GetPagesInfoList(ref mainfestInfo);
 
@@ -692,10 +692,10 @@ namespace Evviria.WebReader.Conversion.Framework
                         int maxWidth = (int)ImageDPI.DEFAULT_MAX_IMAGE_WIDTH;
                         int maxHeight = (int)ImageDPI.DEFAULT_MAX_IMAGE_HEIGHT;
 
-                        Config.TryGetValue<int>(ConfigEntry.DEFAULT_IMAGE_VERTICAL_DPI, out vertDPI);
-                        Config.TryGetValue<int>(ConfigEntry.DEFAULT_IMAGE_HONRIZONTAL_DPI, out horzDPI);
-                        Config.TryGetValue<int>(ConfigEntry.MAX_IMAGE_WIDTH, out maxWidth);
-                        Config.TryGetValue<int>(ConfigEntry.MAX_IMAGE_HEIGHT, out maxHeight);
+                        vertDPI = Config.GetValue<int>(ConfigEntry.DEFAULT_IMAGE_VERTICAL_DPI, vertDPI);
+                        horzDPI = Config.GetValue<int>(ConfigEntry.DEFAULT_IMAGE_HONRIZONTAL_DPI, horzDPI);
+                        maxWidth = Config.GetValue<int>(ConfigEntry.MAX_IMAGE_WIDTH, maxWidth);
+                        maxHeight = Config.GetValue<int>(ConfigEntry.MAX_IMAGE_HEIGHT, maxHeight);
                         // The request's own settings are applied on a fresh wrapper each time, so
                         // single-page images match the batch images in DPI and size.
                         pdf2img.SetImageDPI(horzDPI, vertDPI);

@@ -9,6 +9,11 @@ using Evviria.WebReader.Common.Intergration;
 namespace Evviria.WebReader.Intergration.Sharepoint
 {
     /// <summary>
+    /// for insert item
+    /// </summary>
+    public delegate AddCacheItemResult AddCacheItemDelegate(BaseDocument baseDoc, string description, byte[] inputData);
+
+    /// <summary>
     /// for batch insert item
     /// </summary>
     public delegate AddCacheItemResult BatchAddCacheItemDelegate(BaseDocument baseDoc, string description, byte[] inputData, object batchContext);

@@ -23,6 +23,7 @@ namespace Evviria.WebReader.Intergration.Sharepoint
         private readonly AddCacheItemDelegate _addCacheItemDelegate;
         private readonly BatchAddCacheItemDelegate _batchAddCacheItemDelegate;
         private object _addToCacheSync;
+        private readonly Func<BaseCacheItem, Stream, long, int, AsyncReadResult> _readRangeDelegate;
 
         /// <summary>
         /// Constructor
@@ -32,6 +33,7 @@ namespace Evviria.WebReader.Intergration.Sharepoint
             _addCacheItemDelegate = AddItemToCache;
             _batchAddCacheItemDelegate = AddItemToCache;
             _addToCacheSync = new object();
+            _readRangeDelegate = ReadRange;
         }
 
         /// <summary>
@@ -232,7 +234,7 @@ namespace Evviria.WebReader.Intergration.Sharepoint
                                 }
                                 catch (Exception exp)
                                 {
-                                    string warnMessage = string.Format("Create cache folder(date) failed (list url:{0}, folder name:{1}).", dateFolder.Url, spDoc.DocumentID);
+                                    string warnMessage = string.Format("Create cache folder(date) failed (list url:{0}, folder name:{1}).", dateFolder.Url, versionString);
                                     Logger.Error(warnMessage, exp);
                                     return null;
                                 }
@@ -320,8 +322,8 @@ namespace Evviria.WebReader.Intergration.Sharepoint
 
         /// <summary>
         /// Non-batch add: serialized by _addToCacheSync, so concurrent adds in this process cannot
-        /// create the same date or version folders twice. Every failure is logged and yields null,
-        /// and the result is null even on success.
+        /// create the same date or version folders twice. Every failure is logged and yields null;
+        /// success yields the added cache item.
         /// </summary>
         public AddCacheItemResult AddItemToCache(BaseDocument baseDoc, string description, byte[] inputData)
         {
@@ -423,7 +425,7 @@ namespace Evviria.WebReader.Intergration.Sharepoint
                                     }
                                     catch (Exception exp)
                                     {
-                                        string warnMessage = string.Format("Create cache folder(date) failed (list url:{0}, folder name:{1}).", dateFolder.Url, spDoc.DocumentID);
+                                        string warnMessage = string.Format("Create cache folder(date) failed (list url:{0}, folder name:{1}).", dateFolder.Url, versionString);
                                         Logger.Error(warnMessage, exp);
                                         return null;
                                     }
@@ -454,6 +456,7 @@ namespace Evviria.WebReader.Intergration.Sharepoint
                         if (cacheFile != null)
                         {
                             SharepointCacheItem cacheItem = new SharepointCacheItem(spDoc.SiteID.ToString(), spDoc.WebID.ToString(), spDoc.DocumentID, description);
+                            result = new AddCacheItemResult(cacheItem);
                         }
                     }
                 }
@@ -578,10 +581,9 @@ namespace Evviria.WebReader.Intergration.Sharepoint
                                         if (lastAccessTime is DateTime)
                                         {
                                             DateTime lastAccessDateTime = (DateTime)lastAccessTime;
-                                            // Compares local time with a value written as UTC on
-                                            // add, so the 300-second window shifts by the server's
-                                            // UTC offset.
-                                            DateTime now = DateTime.Now;
+                                            // UTC, as the value is written on add and read by
+                                            // the expiration job.
+                                            DateTime now = DateTime.UtcNow;
                                             TimeSpan span = now - lastAccessDateTime;
                                             if (span.TotalSeconds >= 300)
                                             {
@@ -683,6 +685,50 @@ namespace Evviria.WebReader.Intergration.Sharepoint
             return true;
         }
 
+
+        public AddCacheItemResult AddItemToCache(BaseDocument baseDoc, string description, Stream inputStream)
+        {
+            return AddItemToCache(baseDoc, description, StreamUtils.StreamToBytes(inputStream));
+        }
+
+        public AddCacheItemResult AddItemToCache(BaseDocument baseDoc, string description, string inputString)
+        {
+            return AddItemToCache(baseDoc, description, Encoding.UTF8.GetBytes(inputString));
+        }
+
+        /// <summary>
+        /// Writes up to bytesToRead bytes of the cached file, from startOfRange on, to
+        /// outputStream. A missing item reads nothing.
+        /// </summary>
+        public AsyncReadResult ReadRange(BaseCacheItem cacheItem, Stream outputStream, long startOfRange, int bytesToRead)
+        {
+            AsyncReadResult readResult = new AsyncReadResult();
+            SPFile cacheFile = GetCacheFile(cacheItem as SharepointCacheItem);
+            if (cacheFile != null)
+            {
+                byte[] data = cacheFile.OpenBinary();
+                int count = (int)Math.Max(0, Math.Min(bytesToRead, data.LongLength - startOfRange));
+                if (count > 0)
+                {
+                    outputStream.Write(data, (int)startOfRange, count);
+                }
+                readResult.BytesReaded = count;
+            }
+            return readResult;
+        }
+
+        /// <summary>
+        /// Runs ReadRange on a thread-pool thread. Finish it with EndReadCachedData.
+        /// </summary>
+        public IAsyncResult BeginReadCachedData(BaseCacheItem cacheItem, Stream outputStream, long offset, long numBytes, AsyncCallback callback, object state)
+        {
+            return _readRangeDelegate.BeginInvoke(cacheItem, outputStream, offset, (int)numBytes, callback, state);
+        }
+
+        public AsyncReadResult EndReadCachedData(IAsyncResult asyncResult)
+        {
+            return _readRangeDelegate.EndInvoke(asyncResult);
+        }
 
         /// <summary>
         /// Per-batch state. Release has no work to do, so EndBatchInsert has no cleanup effect.

@@ -6,7 +6,6 @@ using System.Linq;
 
 using Evviria.WebReader.Common;
 using Evviria.WebReader.Dao;
-using Spring.Context;
 using Evviria.WebReader.Model;
 
 namespace Evviria.WebReader.MSSql.Dao

@@ -45,15 +45,17 @@ namespace Evviria.WebReader.Sharepoint.Admin
         protected EncodedLiteral EncodedLiteral2;
 
         private string _webAppId;
+        private SPWebApplication _webApplication;
         /// <summary>
-        /// Resolved from the farm on every access, so each use looks the web application up again;
-        /// _webAppId must hold a GUID string or the Guid constructor throws.
+        /// Resolved from the farm on first access and kept, so the settings written and the
+        /// Update() that saves them use one object; _webAppId must hold a GUID string or the Guid
+        /// constructor throws.
         /// </summary>
         private SPWebApplication WebApplication
         {
             get
             {
-                return SPFarm.Local.GetObject(new Guid(_webAppId)) as SPWebApplication;
+                return _webApplication ?? (_webApplication = SPFarm.Local.GetObject(new Guid(_webAppId)) as SPWebApplication);
             }
         }
 
@@ -178,7 +180,7 @@ namespace Evviria.WebReader.Sharepoint.Admin
                     // Stored as ARGB and shown as RGBA, eight lowercase hex digits, so the text
                     // box and the saved value use different byte orders.
                     GetSettingValue("Evviria_WatermarkColor", out uintValue);
-                    uintValue = Evviria.WebReader.Common.Utils.ColorUtils.ARGB2RGBA(uintValue);
+                    uintValue = global::Evviria.WebReader.Common.Utils.ColorUtils.ARGB2RGBA(uintValue);
                     TB_WatermarkMoreContent_Color.Text = uintValue.ToString("x8");
 
                     GetSettingValue("Evviria_WatermarkScaling", out floatValue);
@@ -198,7 +200,7 @@ namespace Evviria.WebReader.Sharepoint.Admin
                 }
                 catch (Exception ex)
                 {
-                    Evviria.WebReader.Common.Logger.Error("Unexpected exception while loading custom settings of web application.", ex);
+                    global::Evviria.WebReader.Common.Logger.Error("Unexpected exception while loading custom settings of web application.", ex);
                     throw ex;
                 }
             }
@@ -254,7 +256,7 @@ namespace Evviria.WebReader.Sharepoint.Admin
                         // outer catch logs and rethrows, so nothing is updated. The value is
                         // converted back to ARGB to match what Page_Load reads.
                         UInt32 uintcolor = Convert.ToUInt32(strValue, 16);
-                        uintcolor = Evviria.WebReader.Common.Utils.ColorUtils.RGBA2ARGB(uintcolor);
+                        uintcolor = global::Evviria.WebReader.Common.Utils.ColorUtils.RGBA2ARGB(uintcolor);
                         SetSettingValue("Evviria_WatermarkColor", uintcolor);
                         strValue = TB_WatermarkMoreContent_Scaling.Text.Trim();
                         if (float.TryParse(strValue, out fsize))
@@ -319,12 +321,12 @@ namespace Evviria.WebReader.Sharepoint.Admin
                     }
                     catch (Exception ex)
                     {
-                        Evviria.WebReader.Common.Logger.Error("Unexpected exception while updating custom settings of web application.", ex);
+                        global::Evviria.WebReader.Common.Logger.Error("Unexpected exception while updating custom settings of web application.", ex);
                     }
                 }
                 catch (Exception ex)
                 {
-                    Evviria.WebReader.Common.Logger.Error("Unexpected exception while updating custom settings of web application.", ex);
+                    global::Evviria.WebReader.Common.Logger.Error("Unexpected exception while updating custom settings of web application.", ex);
                     throw ex;
                 }
             }

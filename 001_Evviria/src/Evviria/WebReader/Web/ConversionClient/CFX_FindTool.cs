@@ -3,7 +3,6 @@ using System.Web;
 using LitJson;
 using System.Text;
 using Evviria.WebReader.Common;
-using Evviria.WebReader.Common.Geometry;
 using Evviria.WebReader.Common.Utils;
 using Evviria.WebReader.Common.Intergration;
 using Evviria.WebReader.Conversion.Framework;
@@ -67,6 +66,7 @@ namespace Evviria.WebReader.Web.ConversionClient
             CFX_AllFindResults allResult = new CFX_AllFindResults();
             SCH_INFO info = new SCH_INFO();
             info._szFindWhat = szKey;
+            info._dwFlags = m_SearchInfo._dwFlags;
             SetSearchInfo(info);
             CFX_PageFindResult pageResult = new CFX_PageFindResult();
             if (bDown)
@@ -128,7 +128,7 @@ namespace Evviria.WebReader.Web.ConversionClient
             DataRetrievalResult result = ReaderApp.ViewHandler.EndGetData(res);
             try
             {
-                if (result.Status == ProxyStatus.CONNECTION_OK)
+                if (result.Status == DataRetrievalStatus.Success)
                 {
                     // Cached bytes and a fresh conversion response are both UTF-8 page text parsed
                     // by CFX_TextPage.Init. Missing data, a conversion error code, a failed Init,
@@ -147,7 +147,7 @@ namespace Evviria.WebReader.Web.ConversionClient
                     }
                     else
                     {
-                        if (result.ConversionResponse.ErrorCode == ConversionErrorCode.NOError)
+                        if (result.ConversionResponse.ErrorCode == FXPDFError.ERROR_SUCCESS)
                         {
                             if (result.ConversionResponse.Data == null)
                             {

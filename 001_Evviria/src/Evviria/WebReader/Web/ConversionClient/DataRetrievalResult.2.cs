@@ -4,7 +4,7 @@ using Evviria.WebReader.Conversion.Framework;
 
 namespace Evviria.WebReader.Web.ConversionClient
 {
-    public class DataRetrievalResult
+    public partial class DataRetrievalResult
     {
         /// <summary>
         /// Starts in the Initialize status with no response, document or cached data.
@@ -17,16 +17,8 @@ namespace Evviria.WebReader.Web.ConversionClient
             this.DataFromCache = null;
         }
 
-        //Get ConversionResult by Serivce
-        public ConversionResponse ConversionResponse;
-
         //Base Doc of the parameter Doc
         public BaseDocument SourceDoc;
-
-        //CacheHit or Miss
-        public DataRetrievalStatus Status;
-
-        public byte[] DataFromCache;
 
         /// <summary>
         /// Stays at DateTime.MinValue until a cache read sets it.

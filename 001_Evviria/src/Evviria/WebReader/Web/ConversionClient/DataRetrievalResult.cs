@@ -2,16 +2,12 @@ using Evviria.WebReader.Conversion.Framework;
 
 namespace Evviria.WebReader.Web.ConversionClient
 {
-    public class DataRetrievalResult
+    public partial class DataRetrievalResult
     {
-        public ViewHandler.DataState Status;
+        //CacheHit or Miss
+        public DataRetrievalStatus Status;
         public ConversionResponse ConversionResponse;
         // data from cache
         public byte[] DataFromCache;
-
-        public bool IsRetrievedFromCache()
-        {
-            return DataFromCache != null;
-        }
     }
 }

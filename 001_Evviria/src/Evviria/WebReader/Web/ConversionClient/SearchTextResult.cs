@@ -1,7 +1,6 @@
 using Evviria.WebReader.Common.Utils;
 using Evviria.WebReader.Common.Intergration;
 using Evviria.WebReader.Common;
-using Evviria.WebReader.Conversion.Service;
 using Evviria.WebReader.Web.Common;
 using Evviria.WebReader.Conversion.Framework;
 using System.Web.SessionState;

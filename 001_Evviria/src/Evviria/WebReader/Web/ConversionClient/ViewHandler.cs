@@ -6,8 +6,6 @@ using System.IO;
 
 using Evviria.WebReader.Conversion.Framework;
 using Evviria.WebReader.Conversion.Framework.Remoting;
-using Evviria.WebReader.Conversion.Framework.Storage;
-using Evviria.WebReader.Conversion.Framework.Storage.Cache;
 using Evviria.WebReader.Conversion.Storage;
 using Evviria.WebReader.Common;
 using Evviria.WebReader.Common.Utils;
@@ -287,10 +285,10 @@ namespace Evviria.WebReader.Web.ConversionClient
                                     if (bDispatchWhileGetFailed)
                                     {
                                         int maxRetryTimes = Evviria.WebReader.Common.Config.GetValue<int>("Evviria_ConversionServiceConnectRetrycount", 3);
-                                        // The dispatch completes result itself; the SetCompleted
-                                        // call below would then be a second completion on the same
-                                        // result.
+                                        // The dispatch completes result itself, so nothing more
+                                        // is set here.
                                         DispatchConversionRequest(conversionRequest, result, maxRetryTimes);
+                                        return;
                                     }
 									
 								}

@@ -8,7 +8,6 @@ using Evviria.WebReader.Common.Envrionment;
 using Evviria.WebReader.Common.Intergration;
 using Evviria.WebReader.Web.ConversionClient;
 using Common.Logging;
-using Evviria.WebReader.Common.Plugin;
 
 
 namespace Evviria.WebReader.Web.Handler

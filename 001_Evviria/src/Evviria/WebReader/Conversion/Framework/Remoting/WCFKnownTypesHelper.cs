@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Web;
 using Evviria.WebReader.Common;
-using Evviria.WebReader.Common.Intergration.ReaderAppContext;
+using static Evviria.WebReader.Common.Intergration.ReaderAppContext;
 using Evviria.WebReader.Intergration.Sharepoint.Remoting;
 
 namespace Evviria.WebReader.Conversion.Framework.Remoting

@@ -11,9 +11,6 @@ using System.Reflection;
 using Microsoft.SharePoint;
 
 using Microsoft.SharePoint.Administration;
-using Evviria.WebReader.Config;
-using Evviria.WebReader.Conversion.Manager.Configuration;
-using Evviria.WebReader.Intergration.Sharepoint.Framework;
 using Evviria.WebReader.Intergration.Sharepoint.Server;
 using Evviria.WebReader.Intergration.Sharepoint.Client;
 using Microsoft.SharePoint.Administration.Claims;

@@ -95,7 +95,7 @@ namespace Evviria.WebReader.Intergration.Sharepoint.Server{
 
             // The farm-level proxy has to be registered already; this method creates only the
             // application proxy beneath it.
-            ConversionServiceProxy proxy = (ConversionServiceProxy)base.Farm.GetObject(name, Farm.Id, typeof(ConversionServiceProxy));
+            ConversionServiceProxy proxy = base.Farm.ServiceProxies.GetValue<ConversionServiceProxy>();
             if (proxy == null)
                 throw new InvalidOperationException("ConversionServiceProxy does not exist in the farm.");
 

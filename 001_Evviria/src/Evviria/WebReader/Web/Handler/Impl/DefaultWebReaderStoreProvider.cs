@@ -2,7 +2,6 @@
 using System;
 using System.Web;
 using Evviria.WebReader.Common;
-using Evviria.WebReader.Web.Common.AuthorService;
 using System.Net;
 #endregion
 namespace Evviria.WebReader.Web.Handler.Impl

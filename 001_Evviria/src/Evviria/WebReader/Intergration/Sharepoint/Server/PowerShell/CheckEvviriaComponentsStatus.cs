@@ -44,7 +44,7 @@ namespace Evviria.WebReader.Intergration.Sharepoint.Server.PowerShell
             {
                 // Any exception from the installer ends the cmdlet, with the original exception
                 // kept as the inner exception.
-                ThrowTerminatingError(new InvalidOperationException("Uninstall conversion components of Evviria PDF web reader  failed.", e), ErrorCategory.InvalidResult, this);
+                ThrowTerminatingError(new InvalidOperationException("Check conversion components of Evviria PDF web reader  failed.", e), ErrorCategory.InvalidResult, this);
             }
         }
     }

@@ -91,12 +91,12 @@ namespace Evviria.WebReader.Intergration.Sharepoint.Server.PowerShell
                     }
 
                     // Reached only when no terminating error was raised inside the using block;
-                    // the empty catch below also swallows those errors, so the caller sees neither
-                    // the error nor this message.
+                    // the catch below passes those errors on to the caller.
                     this.WriteResult("Set CacheExpirationPeriodInDays to " + CacheExpirationPeriodInDays.ToString() + " successfully(" + WebApplication.DisplayName + ").");
                 }
                 catch (Exception)
                 {
+                    throw;
                 }
                 finally
                 {

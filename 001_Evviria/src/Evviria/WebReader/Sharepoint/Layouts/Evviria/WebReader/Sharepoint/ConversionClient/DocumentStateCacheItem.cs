@@ -6,7 +6,6 @@ using Evviria.WebReader.Intergration.Sharepoint.Helper;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Workflow;
-using Evviria.WebReader.Intergration.Sharepoint.Server.Proxy;
 using Evviria.WebReader.Intergration.Sharepoint.Server;
 using Amib.Threading;
 using System.ServiceModel;
@@ -14,7 +13,6 @@ using System.ServiceModel.Configuration;
 using Evviria.WebReader.Common;
 using Evviria.WebReader.Intergration.Sharepoint;
 using Evviria.WebReader.Intergration.Sharepoint.TimerJob;
-using Evviria.WebReader.Conversion.Service;
 using Evviria.WebReader.Conversion.Framework;
 
 namespace Evviria.WebReader.Sharepoint.Layouts.Evviria.WebReader.Sharepoint.ConversionClient

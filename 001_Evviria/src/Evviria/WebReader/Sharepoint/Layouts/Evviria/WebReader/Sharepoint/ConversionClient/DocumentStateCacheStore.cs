@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Evviria.WebReader.Common;
 using Evviria.WebReader.Intergration.Sharepoint.Server;
+using Utils = Evviria.WebReader.Common.Utils;
 
 namespace Evviria.WebReader.Sharepoint.Layouts.Evviria.WebReader.Sharepoint.ConversionClient
 {

@@ -1,0 +1,9 @@
+namespace Amib.Threading
+{
+    /// <summary>
+    /// A queue of work items; the SmartThreadPool is one.
+    /// </summary>
+    public interface IWorkItemsGroup
+    {
+    }
+}
