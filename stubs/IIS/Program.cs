@@ -51,6 +51,10 @@ namespace IISHost
             foreach (string[] svc in svcs)
                 try { services.Add(SvcHost.Open(svc[1], new Uri("http://localhost:" + port + svc[0]))); }
                 catch (Exception e) { Console.WriteLine("IISHost can't serve " + svc[1] + ": " + e); }
+            if (apps.Count == 0)
+            {
+                Thread.Sleep(Timeout.Infinite);
+            }
             var listener = new HttpListener();
             listener.Prefixes.Add("http://localhost:" + port + "/");
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");

@@ -1,0 +1,3 @@
+#!/usr/bin/env bash
+# The management shell against the farm that start-farm.sh started: ./sp.sh Verb-Noun [-Name value]...
+cd "$(dirname "$0")" && . farm/env.sh && exec env "ProgramFiles(x86)=$PWD/farm/ProgramFiles" mono 001_Evviria/hive/BIN/SPShell.exe "$@"
