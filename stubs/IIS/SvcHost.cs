@@ -41,7 +41,7 @@ namespace IISHost
                         // Exact host names keep WCF's listener on loopback, beside the ASP.NET one.
                         var custom = new CustomBinding(binding);
                         custom.Elements.Find<HttpTransportBindingElement>().HostNameComparisonMode = HostNameComparisonMode.Exact;
-                        host.AddServiceEndpoint(e.Contract, custom, e.Address);
+                        System.ServiceModel.Configuration.ServiceKnownTypes.AddTo(host.AddServiceEndpoint(e.Contract, custom, e.Address).Contract);
                     }
             host.Description.Behaviors.Add(new SvcHost());
             host.Open();

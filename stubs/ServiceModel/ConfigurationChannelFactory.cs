@@ -19,6 +19,7 @@ namespace System.ServiceModel.Configuration
             : base(CreateBinding(endpoint, configuration),
                    remoteAddress ?? (endpoint.Address != null && endpoint.Address.OriginalString.Length > 0 ? new EndpointAddress(endpoint.Address) : null))
         {
+            ServiceKnownTypes.AddTo(Endpoint.Contract);
         }
 
         private static ChannelEndpointElement FindEndpoint(string name, System.Configuration.Configuration configuration)

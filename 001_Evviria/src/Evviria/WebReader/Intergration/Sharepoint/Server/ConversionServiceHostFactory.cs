@@ -2,6 +2,8 @@ using System;
 using System.ServiceModel.Activation;
 using System.ServiceModel;
 using Microsoft.SharePoint;
+using Microsoft.SharePoint.Utilities;
+using Evviria.WebReader.Common.Intergration;
 
 namespace Evviria.WebReader.Intergration.Sharepoint.Server
 {
@@ -13,6 +15,9 @@ namespace Evviria.WebReader.Intergration.Sharepoint.Server
         /// </summary>
         public override ServiceHostBase CreateServiceHost(string constructorString, Uri[] baseAddresses)
         {
+            // The contract's known types, read as the host is built, include the adapters' document
+            // and user types.
+            ReaderAppContext.InitContext(new string[] { SPUtility.GetGenericSetupPath("WebServices\\EvviriaWebReaderService\\Config\\adapters.xml") });
             var result = new ServiceHost(typeof(ConversionServiceApplication), baseAddresses);
             SPServiceHostOperations.Configure(result, SPServiceAuthenticationMode.Claims);
             return result;
