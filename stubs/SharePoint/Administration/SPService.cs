@@ -319,7 +319,13 @@ namespace Microsoft.SharePoint.Administration
             }
         }
 
-        /// <summary>The service application the current WCF request is addressed to.</summary>
+        private static SPIisWebServiceApplication _hosted;
+
+        /// <summary>
+        /// The service application the current WCF request is addressed to; outside a request (a
+        /// worker thread of the service), the one this process last served, as a host process
+        /// serves one application.
+        /// </summary>
         public static SPIisWebServiceApplication Current
         {
             get
@@ -327,14 +333,14 @@ namespace Microsoft.SharePoint.Administration
                 OperationContext operation = OperationContext.Current;
                 if (operation == null)
                 {
-                    return null;
+                    return _hosted == null ? null : FarmStore.Get(_hosted.Id) as SPIisWebServiceApplication ?? _hosted;
                 }
                 Type serviceType = operation.Host == null ? null : operation.Host.Description.ServiceType;
                 List<SPIisWebServiceApplication> apps = FarmStore.All().OfType<SPIisWebServiceApplication>()
                     .Where(a => serviceType == null || a.GetType() == serviceType).ToList();
                 Uri to = operation.IncomingMessageHeaders == null ? null : operation.IncomingMessageHeaders.To;
                 string path = to == null ? null : to.AbsolutePath.TrimEnd('/');
-                return apps.FirstOrDefault(a => path != null && a.m_endpoints.Any(e => a.EndpointUri(e).AbsolutePath.TrimEnd('/').Equals(path, StringComparison.OrdinalIgnoreCase)))
+                return _hosted = apps.FirstOrDefault(a => path != null && a.m_endpoints.Any(e => a.EndpointUri(e).AbsolutePath.TrimEnd('/').Equals(path, StringComparison.OrdinalIgnoreCase)))
                     ?? apps.FirstOrDefault(a => a.Status == SPObjectStatus.Online)
                     ?? apps.FirstOrDefault();
             }

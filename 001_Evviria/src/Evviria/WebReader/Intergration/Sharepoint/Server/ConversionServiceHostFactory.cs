@@ -16,8 +16,16 @@ namespace Evviria.WebReader.Intergration.Sharepoint.Server
         public override ServiceHostBase CreateServiceHost(string constructorString, Uri[] baseAddresses)
         {
             // The contract's known types, read as the host is built, include the adapters' document
-            // and user types.
-            ReaderAppContext.InitContext(new string[] { SPUtility.GetGenericSetupPath("WebServices\\EvviriaWebReaderService\\Config\\adapters.xml") });
+            // and user types. Adapters that fail here (no task database yet) are built again by the
+            // first request.
+            try
+            {
+                ReaderAppContext.InitContext(new string[] { SPUtility.GetGenericSetupPath("WebServices\\EvviriaWebReaderService\\Config\\adapters.xml") });
+            }
+            catch (Exception e)
+            {
+                Evviria.WebReader.Common.Logger.Error("Unexpected exception while init the adapters of the conversion service.", e);
+            }
             var result = new ServiceHost(typeof(ConversionServiceApplication), baseAddresses);
             SPServiceHostOperations.Configure(result, SPServiceAuthenticationMode.Claims);
             return result;
