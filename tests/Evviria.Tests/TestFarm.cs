@@ -4,8 +4,7 @@ using System.IO;
 namespace Evviria.Tests
 {
     /// <summary>
-    /// Points the SharePoint stand-in at a farm folder of this test run (once per process, before
-    /// any farm object is read). The hive is found from the build output.
+    /// Points the SharePoint stand-in at a farm folder of this test run (before any farm object is read). The hive is found from the build output.
     /// </summary>
     public static class TestFarm
     {
@@ -13,12 +12,9 @@ namespace Evviria.Tests
 
         public static void Use()
         {
-            if (Environment.GetEnvironmentVariable("SHAREPOINT_FARM") != Folder)
-            {
-                Environment.SetEnvironmentVariable("SHAREPOINT_FARM", Folder);
-                Environment.SetEnvironmentVariable("COMADMIN_CATALOG", Path.Combine(Folder, "complus.xml"));
-                Environment.SetEnvironmentVariable("ProgramFiles(x86)", Path.Combine(Folder, "ProgramFiles"));
-            }
+            Environment.SetEnvironmentVariable("SHAREPOINT_FARM", Folder);
+            Environment.SetEnvironmentVariable("COMADMIN_CATALOG", Path.Combine(Folder, "complus.xml"));
+            Environment.SetEnvironmentVariable("ProgramFiles(x86)", Path.Combine(Folder, "ProgramFiles"));
         }
     }
 }

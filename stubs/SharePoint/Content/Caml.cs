@@ -121,7 +121,8 @@ namespace Microsoft.SharePoint
             {
                 DateTime d = (DateTime)actual;
                 d = d.Kind == DateTimeKind.Local ? d.ToUniversalTime() : d;
-                return IncludesTime(value) ? d : d.Date;
+                // Date and time fields keep whole seconds.
+                return IncludesTime(value) ? d.AddTicks(-(d.Ticks % TimeSpan.TicksPerSecond)) : d.Date;
             }
             if (actual is bool || actual is string)
             {

@@ -190,6 +190,12 @@ namespace Microsoft.SharePoint
         public void Dispose()
         {
         }
+
+        /// <summary>How the shell shows a site written to the pipeline.</summary>
+        public override string ToString()
+        {
+            return GetType().Name + " Url=" + Url;
+        }
     }
 
     public class SPWeb : IDisposable
