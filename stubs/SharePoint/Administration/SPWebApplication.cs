@@ -102,7 +102,10 @@ namespace Microsoft.SharePoint.Administration
         /// <summary>The web application (content or Central Administration) that serves the URL.</summary>
         public static SPWebApplication Lookup(Uri requestUri)
         {
-            return FarmStore.All().OfType<SPWebApplication>().FirstOrDefault(a => a.Serves(requestUri));
+            // Central Administration is also reached at this process's SHAREPOINT_CA_URL, wherever the farm was first built.
+            Uri ca = new Uri(FarmBuilder.Setting("SHAREPOINT_CA_URL", "http://localhost:8081/"));
+            return FarmStore.All().OfType<SPWebApplication>().FirstOrDefault(a => a.Serves(requestUri))
+                ?? (ca.Port == requestUri.Port && ca.Scheme == requestUri.Scheme ? SPAdministrationWebApplication.GetInstanceLocalToFarm(null) : null);
         }
 
         internal bool Serves(Uri uri)

@@ -64,7 +64,11 @@ namespace Microsoft.SharePoint.WebControls
     {
         protected override void OnInit(EventArgs e)
         {
-            base.OnInit(e);
+            // Also called from a constructor, before the picker is on a page: the page part runs once it is.
+            if (Page != null)
+            {
+                base.OnInit(e);
+            }
             if (Items.Count == 0)
             {
                 foreach (string login in new[] { SPUserToken.SystemLogin }.Concat(SPFarm.Local.Services.SelectMany(s => s.Applications)
@@ -84,7 +88,7 @@ namespace Microsoft.SharePoint.WebControls
             AccountPicker = new ManagedAccountPicker();
         }
 
-        protected ManagedAccountPicker AccountPicker { get; set; }
+        protected internal ManagedAccountPicker AccountPicker { get; set; }
 
         protected override void CreateChildControls()
         {
@@ -100,6 +104,26 @@ namespace Microsoft.SharePoint.WebControls
         protected InputFormRadioButton RadUseExistingAppPool { get; set; }
         protected InputFormRadioButton RadPredefinedAppPoolAccount { get; set; }
         protected TextBox TxtAppPoolId { get; set; }
+
+        /// <summary>The pool named in the box if the farm has it, else a new pool of that name run by the chosen account.</summary>
+        public SPIisWebServiceApplicationPool GetOrCreateApplicationPool()
+        {
+            SPIisWebServiceApplicationPool pool = SPIisWebServiceApplicationPool.GetInstance(SPFarm.Local, TxtAppPoolId.Text);
+            if ((object)pool == null)
+            {
+                string account = RadPredefinedAppPoolAccount.Checked ? DdlAppPoolAccounts.SelectedValue : AccountPickerPlusLink.AccountPicker.SelectedValue;
+                pool = SPIisWebServiceApplicationPool.Create(SPFarm.Local, TxtAppPoolId.Text, new SPProcessAccount(account));
+                pool.Update();
+            }
+            return pool;
+        }
+
+        // Built on Init, as the controls of a user control are, so that posted values reach them.
+        protected override void OnInit(EventArgs e)
+        {
+            base.OnInit(e);
+            EnsureChildControls();
+        }
 
         protected override void CreateChildControls()
         {

@@ -33,7 +33,7 @@
             </tr>
             <tr>
                 <td>Password</td>
-                <td><SharePoint:InputFormTextBox ID="txtPwd" runat="server" /></td>
+                <td><SharePoint:InputFormTextBox ID="txtPwd" runat="server" TextMode="Password" /></td>
             </tr>
         </table>
         <asp:Button ID="BtnOK" runat="server" Text="OK" OnClick="btnOK_Click" />
