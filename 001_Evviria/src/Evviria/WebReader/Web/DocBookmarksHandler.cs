@@ -13,6 +13,7 @@ namespace Evviria.WebReader.Web
     {
         public IAsyncResult BeginProcessRequest(HttpContext context, AsyncCallback callback, Object extraData)
         {
+            context.Application["ViewHandler"] = ConversionClient.ReaderApp.ViewHandler;
             int features = Config.GetValue<int>("Evviria_Features", 0);
             if ((features & EReaderPlugin.Bookmark) == 0)
             {

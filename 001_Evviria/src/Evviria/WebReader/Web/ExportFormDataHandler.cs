@@ -25,6 +25,7 @@ namespace Evviria.WebReader.Web
 
       public IAsyncResult BeginProcessRequest(HttpContext context, AsyncCallback callback, object extraData)
       {
+         context.Application["ViewHandler"] = ConversionClient.ReaderApp.ViewHandler;
          // The feature value is a bit mask; with the fallback of 0 no bit is set, so form export
          // is refused.
          int featureConfig = Config.GetValue<int>("Evviria_Features", 0);

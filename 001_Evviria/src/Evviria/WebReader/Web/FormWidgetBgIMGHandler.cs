@@ -28,6 +28,7 @@ namespace Evviria.WebReader.Web
         #region Async Methods
         public IAsyncResult BeginProcessRequest(HttpContext context, AsyncCallback callback, object extraData)
         {
+            context.Application["ViewHandler"] = ConversionClient.ReaderApp.ViewHandler;
             int nFeature = Config.GetValue("Evviria_Features", 0);
             // A missing "Evviria_Features" setting reads as 0, which disables every feature,
             // including Form.

@@ -33,6 +33,7 @@ namespace Evviria.WebReader.Web
         /// </summary>
         public IAsyncResult BeginProcessRequest(HttpContext context, AsyncCallback callback, object extraData)
         {
+            context.Application["ViewHandler"] = ConversionClient.ReaderApp.ViewHandler;
             // A missing or non-int feature setting reads as 0, which disables forms.
             int features = Config.GetValue<int>("Evviria_Features", 0);
             if ((features & EReaderPlugin.Form) == 0)

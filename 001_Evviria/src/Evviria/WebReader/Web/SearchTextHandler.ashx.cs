@@ -118,6 +118,7 @@ namespace Evviria.WebReader.Web
                }
            }
 
+           context.Application["ViewHandler"] = ConversionClient.ReaderApp.ViewHandler;
            // The Evviria_Features setting is a bit mask; without the FindTool bit every search
            // gets 503, and a missing setting defaults to 0, which disables the tool.
            int val = Config.GetValue<int>("Evviria_Features", 0);
