@@ -39,11 +39,12 @@ namespace IISHost
             foreach (var app in apps)
             {
                 // Mono's ASP.NET loads an application's assemblies (and this host) from <app>/bin.
+                // Read and written whole: Mono's File.Copy can stall here on a file this process maps.
                 string appBin = Directory.CreateDirectory(Path.Combine(app.Dir, "bin")).FullName;
                 foreach (string f in Directory.GetFiles(bin, "*.dll").Concat(new[] { exe }))
                 {
                     string to = Path.Combine(appBin, Path.GetFileName(f));
-                    if (!File.Exists(to) || File.GetLastWriteTimeUtc(to) < File.GetLastWriteTimeUtc(f)) File.Copy(f, to, true);
+                    if (!File.Exists(to) || File.GetLastWriteTimeUtc(to) < File.GetLastWriteTimeUtc(f)) File.WriteAllBytes(to, File.ReadAllBytes(f));
                 }
                 Start(app);
             }

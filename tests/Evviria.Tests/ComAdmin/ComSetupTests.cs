@@ -22,7 +22,8 @@ namespace Evviria.Tests.ComAdmin
             Directory.CreateDirectory(Path.Combine(bin, "EvviriaCom"));
             foreach (string dll in new[] { "IFX_PDFToImage.dll", "FormWidgetGen.dll" })
             {
-                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, dll), Path.Combine(bin, dll));
+                // Read and written whole: Mono's File.Copy can stall on an assembly this process maps.
+                File.WriteAllBytes(Path.Combine(bin, dll), File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, dll)));
             }
             Environment.SetEnvironmentVariable("COMADMIN_CATALOG", Path.Combine(_root, "catalog.xml"));
             Environment.SetEnvironmentVariable("ProgramFiles(x86)", Path.Combine(_root, "Program Files (x86)"));
