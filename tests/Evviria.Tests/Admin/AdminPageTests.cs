@@ -40,13 +40,18 @@ namespace Evviria.Tests.Admin
                 + Service.Applications.GetValue<ConversionServiceApplication>(ServiceAppHelper.DefaultEvviriaServiceAppName).Id;
             string width = _site.Get(page).Fields["TB_MAX_IMAGE_WIDTH"];
 
-            AdminPage done = _site.Post(page, "OkButton", "TB_MaxQueuedConversions", "77", "TB_MAX_IMAGE_WIDTH", "wide");
+            // A non-number keeps the page, with its error.
+            AdminPage refused = _site.Post(page, "OkButton", "TB_MAX_IMAGE_WIDTH", "wide");
+            Assert.Equal(200, refused.Status);
+            Assert.Matches("<span id=\"Validator_MAX_IMAGE_WIDTH\"[^>]*>Enter a whole number.</span>", refused.Html);
+
+            AdminPage done = _site.Post(page, "OkButton", "TB_MaxQueuedConversions", "77");
             Assert.Equal("/_admin/ServiceApplications.aspx", done.Location);
             int queued;
             Assert.True(Service.Applications.GetValue<ConversionServiceApplication>(ServiceAppHelper.DefaultEvviriaServiceAppName)
                 .GetSettingValue("Evviria_MaxQueuedConversions", out queued));
             Assert.Equal(77, queued);
-            // Shown again from the application; a non-number was not saved.
+            // Shown again from the application; the refused post was not saved.
             AdminPage shown = _site.Get(page);
             Assert.Equal("77", shown.Fields["TB_MaxQueuedConversions"]);
             Assert.Equal(width, shown.Fields["TB_MAX_IMAGE_WIDTH"]);
@@ -71,6 +76,12 @@ namespace Evviria.Tests.Admin
             // Bookmarks bring the navigation panel with them.
             Assert.Equal(EReaderPlugin.Bookmark | EReaderPlugin.NavigationPanel, features & (EReaderPlugin.Bookmark | EReaderPlugin.NavigationPanel));
             Assert.Equal("30", _site.Get(page).Fields["TB_WatermarkMoreContent_FontSize"]);
+
+            AdminPage refused = _site.Post(page, "OkButton", "TB_WatermarkMoreContent_FontSize", "big", "TB_WatermarkMoreContent_Rotation", "1.5");
+            Assert.Equal(200, refused.Status);
+            Assert.Matches("<span id=\"Validator_WatermarkMoreContent_FontSize\"[^>]*>Enter a whole number.</span>", refused.Html);
+            Assert.DoesNotMatch("<span id=\"Validator_WatermarkMoreContent_Rotation\"[^>]*>Enter", refused.Html);
+            Assert.Equal(30, (int)SPWebApplication.Lookup(new Uri("http://localhost:8080/")).Properties["Evviria_WatermarkFontSize"]);
         }
 
         [Fact]

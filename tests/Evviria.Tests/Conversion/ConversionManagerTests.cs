@@ -71,7 +71,7 @@ namespace Evviria.Tests.Conversion
             Assert.Equal(1, (int)manifest["dppinfo"]["doctype"]);
 
             BaseTask task = WaitForBatch(request.GetQueryString());
-            Assert.Equal((int)ConversionState.CacheFinished, task.TaskState);
+            Assert.Equal((int)ConversionState.ReadyToSyncToDataBase, task.TaskState);
             Assert.Equal(doc.GetDocHash(), task.TaskHash);
             Assert.StartsWith(ConversionFarm.CacheRoot, task.LocalCachePath);
             foreach (string name in new[] { "pagetext_0", "pagetext_2", "bgimg_2_1_1", "annots", "bookmark" })
@@ -80,7 +80,7 @@ namespace Evviria.Tests.Conversion
             }
             // The sync job's query finds the finished task.
             BaseTask[] toSync;
-            Assert.True(ConversionFarm.Store.GetTaskList(new Hashtable { { "ProcessServerUrl", ConversionFarm.ServiceApplication.Uri.ToString() }, { "TaskState", (int)ConversionState.CacheFinished } }, out toSync));
+            Assert.True(ConversionFarm.Store.GetTaskList(new Hashtable { { "ProcessServerUrl", ConversionFarm.ServiceApplication.Uri.ToString() }, { "TaskState", (int)ConversionState.ReadyToSyncToDataBase } }, out toSync));
             Assert.Contains(task.TaskID, toSync.Select(t => t.TaskID));
 
             // The sync job moves the files into the cache store under "<version>_<file>" and drops

@@ -74,7 +74,7 @@ namespace Evviria.Tests.Conversion
             Assert.True(ConversionFarm.Store.UpdateTask(found[0]));
             // The optimistic update applies only while the stored state is the old one.
             found[0].TaskState = (int)ConversionState.Pending;
-            Assert.False(ConversionFarm.Store.UpdateTask(found[0], (int)ConversionState.CacheFinished));
+            Assert.False(ConversionFarm.Store.UpdateTask(found[0], (int)ConversionState.ReadyToSyncToDataBase));
             Assert.True(ConversionFarm.Store.UpdateTask(found[0], (int)ConversionState.Failed));
             BaseTask[] listed;
             Assert.True(ConversionFarm.Store.GetTaskList(new Hashtable { { "ProcessServerUrl", Server }, { "TaskState", (int)ConversionState.Pending } }, out listed));

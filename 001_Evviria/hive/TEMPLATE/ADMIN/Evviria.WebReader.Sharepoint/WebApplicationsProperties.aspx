@@ -1,5 +1,28 @@
 <%@ Page Language="C#" AutoEventWireup="true" Inherits="Evviria.WebReader.Sharepoint.Admin.WebApplicationsProperties, Evviria.WebReader" %>
 <%@ Register TagPrefix="SharePoint" Namespace="Microsoft.SharePoint.WebControls" Assembly="Microsoft.SharePoint" %>
+<script runat="server">
+    // The font size is a whole number, rotation and scaling are numbers, read as OkButton_Click reads them.
+    protected void ValidateInteger(object source, ServerValidateEventArgs args)
+    {
+        int value;
+        args.IsValid = Int32.TryParse(args.Value.Trim(), out value);
+    }
+
+    protected void ValidateFloat(object source, ServerValidateEventArgs args)
+    {
+        float value;
+        args.IsValid = float.TryParse(args.Value.Trim(), out value);
+    }
+
+    // OkButton_Click leaves the page even when a validator failed; the page stays so its errors show.
+    protected void OkButton_ClickIfValid(object sender, EventArgs e)
+    {
+        if (IsValid)
+        {
+            OkButton_Click(sender, e);
+        }
+    }
+</script>
 <!DOCTYPE html>
 <html>
 <head>
@@ -17,10 +40,10 @@
         <asp:RadioButton ID="RB_DynamicWatermarkIp" runat="server" GroupName="WatermarkType" Text="IP address" />
         <table>
             <tr><td>Font</td><td><asp:DropDownList ID="DDL_WatermarkMoreContent_Font" runat="server" /></td></tr>
-            <tr><td>Font size</td><td><asp:TextBox ID="TB_WatermarkMoreContent_FontSize" runat="server" /> <asp:CustomValidator ID="Validator_WatermarkMoreContent_FontSize" runat="server" ControlToValidate="TB_WatermarkMoreContent_FontSize" /></td></tr>
-            <tr><td>Rotation</td><td><asp:TextBox ID="TB_WatermarkMoreContent_Rotation" runat="server" /> <asp:CustomValidator ID="Validator_WatermarkMoreContent_Rotation" runat="server" ControlToValidate="TB_WatermarkMoreContent_Rotation" /></td></tr>
+            <tr><td>Font size</td><td><asp:TextBox ID="TB_WatermarkMoreContent_FontSize" runat="server" /> <asp:CustomValidator ID="Validator_WatermarkMoreContent_FontSize" runat="server" ControlToValidate="TB_WatermarkMoreContent_FontSize" OnServerValidate="ValidateInteger" ErrorMessage="Enter a whole number." Display="Dynamic" /></td></tr>
+            <tr><td>Rotation</td><td><asp:TextBox ID="TB_WatermarkMoreContent_Rotation" runat="server" /> <asp:CustomValidator ID="Validator_WatermarkMoreContent_Rotation" runat="server" ControlToValidate="TB_WatermarkMoreContent_Rotation" OnServerValidate="ValidateFloat" ErrorMessage="Enter a number." Display="Dynamic" /></td></tr>
             <tr><td>Color (RGBA hex)</td><td><asp:TextBox ID="TB_WatermarkMoreContent_Color" runat="server" /></td></tr>
-            <tr><td>Scaling</td><td><asp:TextBox ID="TB_WatermarkMoreContent_Scaling" runat="server" /> <asp:CustomValidator ID="Validator_WatermarkMoreContent_Scaling" runat="server" ControlToValidate="TB_WatermarkMoreContent_Scaling" /></td></tr>
+            <tr><td>Scaling</td><td><asp:TextBox ID="TB_WatermarkMoreContent_Scaling" runat="server" /> <asp:CustomValidator ID="Validator_WatermarkMoreContent_Scaling" runat="server" ControlToValidate="TB_WatermarkMoreContent_Scaling" OnServerValidate="ValidateFloat" ErrorMessage="Enter a number." Display="Dynamic" /></td></tr>
         </table>
         <h3>Viewer features</h3>
         <asp:CheckBox ID="CB_AnnotationSupported" runat="server" Text="Annotations" /><br />
@@ -32,7 +55,7 @@
         <asp:CheckBox ID="CB_ToolbarSupported" runat="server" Text="Toolbar" /><br />
         <asp:CheckBox ID="CB_FormSupported" runat="server" Text="Forms" /><br />
         <asp:CheckBox ID="CB_TextSelectionSupported" runat="server" Text="Text selection" /><br />
-        <asp:Button ID="OkButton" runat="server" Text="OK" OnClick="OkButton_Click" />
+        <asp:Button ID="OkButton" runat="server" Text="OK" OnClick="OkButton_ClickIfValid" />
     </form>
 </body>
 </html>

@@ -11,6 +11,6 @@ namespace Evviria.WebReader.Common
     {
         public const int InProgress = (int)ConversionState.Pending;
 
-        public const int Completed = (int)ConversionState.CacheFinished;
+        public const int Completed = (int)ConversionState.ReadyToSyncToDataBase;
     }
 }

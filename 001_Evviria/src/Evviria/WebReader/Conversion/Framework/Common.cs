@@ -100,17 +100,6 @@ namespace Evviria.WebReader.Conversion.Framework
         /// A task added to the task store and waiting for its conversion.
         /// </summary>
         Pending,
-
-        /// <summary>
-        /// The batch job has written every page to the local cache, which waits for the cache
-        /// synchronization: the same state as ReadyToSyncToDataBase.
-        /// </summary>
-        CacheFinished = ReadyToSyncToDataBase,
-
-        /// <summary>
-        /// The batch job failed: a Failed task, which the retry job starts again.
-        /// </summary>
-        CreateBGImg_Exception = Failed,
     }
 
     
@@ -142,8 +131,6 @@ namespace Evviria.WebReader.Conversion.Framework
         ERROR_FORMDATA_XMLINFO = 17,            // Set xml info format error
         ERROR_UNLICENSE_COM = 23,                // Unlicensed PDF to image.
         ERROR_PAGE_COUNT_EXCEED = 24,           // the page number of pdf document is too big
-        ERROR_ACTIVEERROR = ERROR_UNLICENSE_COM,
-        ERROR_PAGECOUNT = ERROR_PAGE_COUNT_EXCEED,
     }
 
 

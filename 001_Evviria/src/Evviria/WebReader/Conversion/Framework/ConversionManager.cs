@@ -272,7 +272,7 @@ namespace Evviria.WebReader.Conversion.Framework
             {
                 Hashtable conditions = new Hashtable();
                 conditions.Add("ProcessServerUrl", _serverUri.ToString());
-                conditions.Add("TaskState", (int)ConversionState.CacheFinished);
+                conditions.Add("TaskState", (int)ConversionState.ReadyToSyncToDataBase);
                 BaseTask[] syncTasks = null;
                 if (!_taskStore.GetTaskList(conditions, out syncTasks))
                 {
@@ -282,7 +282,7 @@ namespace Evviria.WebReader.Conversion.Framework
                 {
                     BaseTask task = syncTasks[j];
 
-                    if (task.TaskType == 0 && !String.IsNullOrEmpty(task.TaskHash) && task.TaskState == (int)ConversionState.CacheFinished)
+                    if (task.TaskType == 0 && !String.IsNullOrEmpty(task.TaskHash) && task.TaskState == (int)ConversionState.ReadyToSyncToDataBase)
                     {
                         // A task whose local folder is gone has nothing left to upload, so only
                         // its record is dropped.
@@ -404,7 +404,7 @@ namespace Evviria.WebReader.Conversion.Framework
                     int currState = task.TaskState;
                     // Tasks already in CacheFinished are left for the cache sync job rather than
                     // converted again.
-                    if (currState != (int)ConversionState.CacheFinished)
+                    if (currState != (int)ConversionState.ReadyToSyncToDataBase)
                     {
                         task.AddedDate = DateTime.UtcNow;
                         task.LastActivedTime = DateTime.UtcNow;
@@ -701,7 +701,7 @@ namespace Evviria.WebReader.Conversion.Framework
                         _currentQueueItemCount--;
                     }
                 }
-                else if (task.TaskState == (int)ConversionState.CacheFinished)
+                else if (task.TaskState == (int)ConversionState.ReadyToSyncToDataBase)
                 {
                     lock (_queueSync)
                     {

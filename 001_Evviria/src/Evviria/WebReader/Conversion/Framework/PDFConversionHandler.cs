@@ -62,7 +62,7 @@ namespace Evviria.WebReader.Conversion.Framework
                 pdf2img.getPageCount(ref pageCount);
                 if(pageCount > maxPageCount)
                 {
-                    error = (int)FXPDFError.ERROR_PAGECOUNT;
+                    error = (int)FXPDFError.ERROR_PAGE_COUNT_EXCEED;
                 }
             }
             // The outcome is reported only through error. The return value is always null.
@@ -92,7 +92,7 @@ namespace Evviria.WebReader.Conversion.Framework
                 pdf2img.getPageCount(ref pageCount);
                 if (pageCount > maxPageCount)
                 {
-                    error = (int)FXPDFError.ERROR_PAGECOUNT;
+                    error = (int)FXPDFError.ERROR_PAGE_COUNT_EXCEED;
                 }
             }
             // Returns the bytes even when parsing fails or the page limit is exceeded. The only
@@ -240,7 +240,7 @@ namespace Evviria.WebReader.Conversion.Framework
                 if (status != (int)FXPDFError.ERROR_SUCCESS)
                 {
                     Logger.Warn("Batch convert PDF page to image failed, error code:" + status.ToString());
-                    request.CurrentTaskContext.Task.TaskState = (int)ConversionState.CreateBGImg_Exception; 
+                    request.CurrentTaskContext.Task.TaskState = (int)ConversionState.Failed; 
                     // The task is updated, not removed, so its failed state stays visible to the
                     // manager.
                     request.CurrentTaskContext.Manager.UpdateTask(request.CurrentTaskContext.Task);
@@ -254,21 +254,21 @@ namespace Evviria.WebReader.Conversion.Framework
                     if (status != (int)FXPDFError.ERROR_SUCCESS)
                     {
                         Logger.Warn("Batch convert Acroform failed, error code:" + status.ToString());
-                        request.CurrentTaskContext.Task.TaskState = (int)ConversionState.CreateBGImg_Exception;
+                        request.CurrentTaskContext.Task.TaskState = (int)ConversionState.Failed;
                         request.CurrentTaskContext.Manager.UpdateTask(request.CurrentTaskContext.Task);
                         return null;
                     }
                 }
-                // CacheFinished is recorded only after the page images and, for forms, the form
+                // The task is ready to sync only after the page images and, for forms, the form
                 // output have both been converted; the sync job then uploads them.
-                request.CurrentTaskContext.Task.TaskState = (int)ConversionState.CacheFinished;
+                request.CurrentTaskContext.Task.TaskState = (int)ConversionState.ReadyToSyncToDataBase;
                 request.CurrentTaskContext.Manager.UpdateTask(request.CurrentTaskContext.Task);
                 return null;
             }
             catch (Exception ex)
             {
                 Logger.Error("Unexpected exception while batch convert PDF.", ex);
-                request.CurrentTaskContext.Task.TaskState = (int)ConversionState.CreateBGImg_Exception;
+                request.CurrentTaskContext.Task.TaskState = (int)ConversionState.Failed;
                 request.CurrentTaskContext.Manager.UpdateTask(request.CurrentTaskContext.Task);
                 return null;
             }
@@ -926,7 +926,7 @@ namespace Evviria.WebReader.Conversion.Framework
                         {
                             // Export is refused when the product is not activated. The code is
                             // logged and also returned to the caller.
-                            if (error == (int)FXPDFError.ERROR_ACTIVEERROR)
+                            if (error == (int)FXPDFError.ERROR_UNLICENSE_COM)
                             {
                                 Logger.Warn("Form export feature can be used only when Evviria PDF Web Reader is activated, please use activation program to active it.");
                             }
