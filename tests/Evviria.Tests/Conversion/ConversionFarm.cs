@@ -41,11 +41,7 @@ namespace Evviria.Tests.Conversion
             SetServiceSetting("Evviria_PDF_DOC_SAVE_PATH", CacheRoot);
             // The cache site of each web application, made by the cache create job (which nothing
             // in the code registers) run as Start-SPTimerJob runs it.
-            string job = WebAppCacheMangaer.GetCreateJobName();
-            if (SPFarm.Local.TimerService.JobDefinitions[job] == null)
-            {
-                new WebAppCacheCreateTimerJob(job, SPFarm.Local.TimerService, null, SPJobLockType.None).Update();
-            }
+            string job = TestFarm.RegisterCacheCreateJob();
             Shell("Start-SPTimerJob", "-Identity", job);
             // Other tests may have built the adapters from the web's adapters.xml already; the
             // service builds them from its own.

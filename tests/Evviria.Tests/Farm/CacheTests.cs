@@ -38,11 +38,7 @@ namespace Evviria.Tests.Farm
         /// </summary>
         private static void RunCreateJob(bool withConversionProxy)
         {
-            string name = WebAppCacheMangaer.GetCreateJobName();
-            if (SPFarm.Local.TimerService.JobDefinitions[name] == null)
-            {
-                new WebAppCacheCreateTimerJob(name, SPFarm.Local.TimerService, null, SPJobLockType.None).Update();
-            }
+            string name = TestFarm.RegisterCacheCreateJob();
             if (withConversionProxy)
             {
                 Assert.Equal(0, Shell.Run("Enable-SPFeature", "EvviriaWebReaderServiceInstaller").Code);

@@ -138,11 +138,7 @@ namespace Evviria.Tests.Web
             SPShell.Program.Main(new[] { "Enable-SPFeature", "-Identity", "EvviriaWebReaderServiceInstaller", "-Force" });
             ServiceApplication.SetSettingValue("Evviria_PDF_DOC_SAVE_PATH", Path.Combine(TestFarm.Folder, "web-conversion-cache"), true);
             // The web application's cache site, made by the cache create job as Start-SPTimerJob runs it.
-            string job = WebAppCacheMangaer.GetCreateJobName();
-            if (SPFarm.Local.TimerService.JobDefinitions[job] == null)
-            {
-                new WebAppCacheCreateTimerJob(job, SPFarm.Local.TimerService, null, SPJobLockType.None).Update();
-            }
+            string job = TestFarm.RegisterCacheCreateJob();
             SPShell.Program.Main(new[] { "Start-SPTimerJob", "-Identity", job });
 
             Uri address = new Uri("http://localhost:" + port + "/EvviriaWebReaderService/EvviriaWebReaderService.svc");
