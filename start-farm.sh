@@ -21,7 +21,7 @@ ENV
 [ "${NO_BUILD:-}" ] || dotnet build Evviria.sln -v q -nologo >/dev/null
 bash .ci/mariadb.sh
 # Windows paths in settings (e.g. the conversion cache C:\EvviriaWebReaderCache\) land under farm/.
-host() { (cd farm; setsid env "ProgramFiles(x86)=$root/farm/ProgramFiles" MONO_TRACE_LISTENER=Console.Out mono "$hive/BIN/IISHost.exe" "$@" </dev/null >>iis-$1-$2.log 2>&1 &) }
+host() { (cd farm; setsid env "ProgramFiles(x86)=$root/farm/ProgramFiles" MONO_TRACE_LISTENER=Console.Out mono "$hive/BIN/IISHost.exe" "$@" </dev/null >>iis-$2.log 2>&1 &) }
 host --port 8080 --app /_layouts/Evviria.WebReader.Sharepoint="$hive/TEMPLATE/Layouts/Evviria.WebReader.Sharepoint"
 host --port 8081 --app /_admin="$hive/TEMPLATE/ADMIN" --app /_layouts/Evviria.WebReader.Sharepoint="$hive/TEMPLATE/Layouts/Evviria.WebReader.Sharepoint"
 host --port 32843 --svc /EvviriaWebReaderService/EvviriaWebReaderService.svc="$hive/WebServices/EvviriaWebReaderService/EvviriaWebReaderService.svc"

@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using Microsoft.SharePoint.Administration;
-using WebAppCacheTimerJob;
 
 namespace Evviria.Tests
 {
@@ -17,20 +15,6 @@ namespace Evviria.Tests
             Environment.SetEnvironmentVariable("SHAREPOINT_FARM", Folder);
             Environment.SetEnvironmentVariable("COMADMIN_CATALOG", Path.Combine(Folder, "complus.xml"));
             Environment.SetEnvironmentVariable("ProgramFiles(x86)", Path.Combine(Folder, "ProgramFiles"));
-        }
-
-        /// <summary>
-        /// Registers the cache site create job, which nothing in the code registers, once; returns
-        /// its name for Start-SPTimerJob.
-        /// </summary>
-        public static string RegisterCacheCreateJob()
-        {
-            string name = WebAppCacheMangaer.GetCreateJobName();
-            if (SPFarm.Local.TimerService.JobDefinitions[name] == null)
-            {
-                new WebAppCacheCreateTimerJob(name, SPFarm.Local.TimerService, null, SPJobLockType.None).Update();
-            }
-            return name;
         }
     }
 }

@@ -50,6 +50,17 @@ namespace Microsoft.SharePoint.Administration
         }
     }
 
+    [Serializable]
+    public sealed class SPMinuteSchedule : SPSchedule
+    {
+        public int Interval { get; set; }
+
+        public override string ToString()
+        {
+            return "every " + Interval + " minutes";
+        }
+    }
+
     public class SPJobDefinition : SPPersistedObject
     {
         [Persisted]

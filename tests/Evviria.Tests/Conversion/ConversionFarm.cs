@@ -39,10 +39,9 @@ namespace Evviria.Tests.Conversion
                 _activated = true;
             }
             SetServiceSetting("Evviria_PDF_DOC_SAVE_PATH", CacheRoot);
-            // The cache site of each web application, made by the cache create job (which nothing
-            // in the code registers) run as Start-SPTimerJob runs it.
-            string job = TestFarm.RegisterCacheCreateJob();
-            Shell("Start-SPTimerJob", "-Identity", job);
+            // The cache site of each web application, made by the feature's cache create job run as
+            // Start-SPTimerJob runs it.
+            Shell("Start-SPTimerJob", "-Identity", WebAppCacheMangaer.GetCreateJobName());
             // Other tests may have built the adapters from the web's adapters.xml already; the
             // service builds them from its own.
             typeof(ReaderAppContext).GetField("_initialized", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);

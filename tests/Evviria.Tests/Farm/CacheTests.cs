@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Evviria.WebReader.Intergration.Sharepoint;
+using Evviria.WebReader.Intergration.Sharepoint.Client;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using WebAppCacheTimerJob;
@@ -33,26 +34,23 @@ namespace Evviria.Tests.Farm
         }
 
         /// <summary>
-        /// Nothing in the code registers the create job: it is made here and run the way
-        /// Start-SPTimerJob runs it, with or without the conversion proxy in the default group.
+        /// Runs the create job that the installer feature registers, the way Start-SPTimerJob runs
+        /// it, with or without the conversion proxy in the default group.
         /// </summary>
         private static void RunCreateJob(bool withConversionProxy)
         {
-            string name = TestFarm.RegisterCacheCreateJob();
-            if (withConversionProxy)
-            {
-                Assert.Equal(0, Shell.Run("Enable-SPFeature", "EvviriaWebReaderServiceInstaller").Code);
-            }
+            Assert.Equal(0, Shell.Run("Enable-SPFeature", "EvviriaWebReaderServiceInstaller").Code);
             try
             {
-                Assert.Equal(0, Shell.Run("Start-SPTimerJob", name).Code);
+                if (!withConversionProxy)
+                {
+                    SPFarm.Local.ServiceProxies.GetValue<ConversionServiceProxy>().ApplicationProxies.GetValue<ConversionServiceApplicationProxy>().Delete();
+                }
+                Assert.Equal(0, Shell.Run("Start-SPTimerJob", WebAppCacheMangaer.GetCreateJobName()).Code);
             }
             finally
             {
-                if (withConversionProxy)
-                {
-                    Shell.Run("Disable-SPFeature", "EvviriaWebReaderServiceInstaller");
-                }
+                Shell.Run("Disable-SPFeature", "EvviriaWebReaderServiceInstaller");
             }
         }
 

@@ -3,8 +3,11 @@ using System.Diagnostics;
 using System.Linq;
 using Evviria.WebReader.Intergration.Sharepoint.Client;
 using Evviria.WebReader.Intergration.Sharepoint.Server;
+using Evviria.WebReader.Sharepoint.Evviria.TimerJob;
+using DalvaNia.TimerJob;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Utilities;
+using WebAppCacheTimerJob;
 using Xunit;
 
 namespace Evviria.Tests.Farm
@@ -77,11 +80,23 @@ namespace Evviria.Tests.Farm
                 string output = shell.StandardOutput.ReadToEnd();
                 shell.WaitForExit();
                 Assert.Equal("The Evviria PDF conversion service instance is already exist in local server.", output.Trim());
+
+                // The farm's jobs: the cache site create job, the default application check job, and
+                // this server's components install job, which installs them when run.
+                Assert.NotNull(SPFarm.Local.TimerService.JobDefinitions.GetValue<WebAppCacheCreateTimerJob>(WebAppCacheMangaer.GetCreateJobName()));
+                Assert.NotNull(SPFarm.Local.TimerService.JobDefinitions.GetValue<DefaultServiceAppCheckTimer>(DefaultServiceAppCheckTimer.JOB_NAME_CHECKAPP));
+                Assert.Equal(0, Shell.Run("Start-SPTimerJob", ComSetupJobDefination.GetTimerJobName(SPServer.Local, true)).Code);
+                Assert.Contains("installed already (version: 1.0.0.0)", Shell.Run("Test-SPEvviriaComs").Out);
             }
             finally
             {
                 Assert.Equal(0, Shell.Run("Disable-SPFeature", "EvviriaWebReaderServiceInstaller").Code);
             }
+            Assert.Null(SPFarm.Local.TimerService.JobDefinitions[WebAppCacheMangaer.GetCreateJobName()]);
+            Assert.Null(SPFarm.Local.TimerService.JobDefinitions[DefaultServiceAppCheckTimer.JOB_NAME_CHECKAPP]);
+            // Deactivation schedules the uninstall on each server.
+            Assert.Equal(0, Shell.Run("Start-SPTimerJob", ComSetupJobDefination.GetTimerJobName(SPServer.Local, false)).Code);
+            Assert.Contains("not installed", Shell.Run("Test-SPEvviriaComs").Out);
             Assert.Null(Service);
             Assert.Null(FarmProxy);
             Assert.Null(SPServer.Local.ServiceInstances.GetValue<ConversionServiceInstance>());

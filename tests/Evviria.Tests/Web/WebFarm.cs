@@ -137,9 +137,8 @@ namespace Evviria.Tests.Web
             _activated = ServiceApplication == null;
             SPShell.Program.Main(new[] { "Enable-SPFeature", "-Identity", "EvviriaWebReaderServiceInstaller", "-Force" });
             ServiceApplication.SetSettingValue("Evviria_PDF_DOC_SAVE_PATH", Path.Combine(TestFarm.Folder, "web-conversion-cache"), true);
-            // The web application's cache site, made by the cache create job as Start-SPTimerJob runs it.
-            string job = TestFarm.RegisterCacheCreateJob();
-            SPShell.Program.Main(new[] { "Start-SPTimerJob", "-Identity", job });
+            // The web application's cache site, made by the feature's cache create job as Start-SPTimerJob runs it.
+            SPShell.Program.Main(new[] { "Start-SPTimerJob", "-Identity", WebAppCacheMangaer.GetCreateJobName() });
 
             Uri address = new Uri("http://localhost:" + port + "/EvviriaWebReaderService/EvviriaWebReaderService.svc");
             _host = new ConversionServiceHostFactory().CreateServiceHost(typeof(ConversionServiceApplication).FullName, new[] { address });

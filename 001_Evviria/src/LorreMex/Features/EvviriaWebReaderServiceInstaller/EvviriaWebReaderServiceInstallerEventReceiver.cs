@@ -10,6 +10,9 @@ using Evviria.WebReader.Intergration.Sharepoint.Client;
 using System.Threading;
 using Evviria.WebReader.Intergration.Sharepoint.Helper;
 using System.Globalization;
+using WebAppCacheTimerJob;
+using DalvaNia.TimerJob;
+using Evviria.WebReader.Sharepoint.Evviria.TimerJob;
 
 
 namespace LorreMex.Features.EvviriaWebReaderServiceInstaller
@@ -204,6 +207,59 @@ namespace LorreMex.Features.EvviriaWebReaderServiceInstaller
             
         }
 
+        /// <summary>
+        /// Registers, each once and recurring, the job that makes the web applications' cache sites
+        /// and the job that makes the default service application where activation could not, and
+        /// schedules the components install on every server. Failures are only logged.
+        /// </summary>
+        private void _RegisterTimerJobs()
+        {
+            try
+            {
+                var jobs = SPFarm.Local.TimerService.JobDefinitions;
+                if (jobs.GetValue<WebAppCacheCreateTimerJob>(WebAppCacheMangaer.GetCreateJobName()) == null)
+                {
+                    SharepointHelper.LogToSharepoint("EvviriaWebReaderEventReceiver", TraceSeverity.High, EventSeverity.Verbose, "EvviriaWebReaderServiceInstaller - Registering cache site create job");
+                    var job = new WebAppCacheCreateTimerJob(WebAppCacheMangaer.GetCreateJobName(), SPFarm.Local.TimerService, null, SPJobLockType.Job);
+                    job.Schedule = new SPMinuteSchedule() { Interval = 5 };
+                    job.Update();
+                }
+
+                if (jobs.GetValue<DefaultServiceAppCheckTimer>(DefaultServiceAppCheckTimer.JOB_NAME_CHECKAPP) == null)
+                {
+                    SharepointHelper.LogToSharepoint("EvviriaWebReaderEventReceiver", TraceSeverity.High, EventSeverity.Verbose, "EvviriaWebReaderServiceInstaller - Registering default service application check job");
+                    var job = new DefaultServiceAppCheckTimer(SPFarm.Local.TimerService, null, SPJobLockType.Job);
+                    job.Schedule = new SPMinuteSchedule() { Interval = 5 };
+                    job.Update();
+                }
+
+                _ScheduleComSetup(true);
+            }
+            catch (Exception ex)
+            {
+                SharepointHelper.LogToSharepoint("EvviriaWebReaderEventReceiver", TraceSeverity.High, EventSeverity.Error, "Register timer jobs failed:" + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Schedules the components install (true) or uninstall (false) once on each server.
+        /// </summary>
+        private void _ScheduleComSetup(bool bInstall)
+        {
+            foreach (SPServer server in SPFarm.Local.Servers)
+            {
+                var job = SPFarm.Local.TimerService.JobDefinitions.GetValue<ComSetupJobDefination>(ComSetupJobDefination.GetTimerJobName(server, bInstall));
+                if (null == job)
+                {
+                    job = new ComSetupJobDefination(server, bInstall);
+                }
+
+                SharepointHelper.LogToSharepoint("EvviriaWebReaderEventReceiver", TraceSeverity.High, EventSeverity.Verbose, "EvviriaWebReaderServiceInstaller - Scheduling " + job.Name);
+                job.Schedule = new SPOneTimeSchedule(DateTime.Now);
+                job.Update();
+            }
+        }
+
         public override void FeatureActivated(SPFeatureReceiverProperties properties)
         {
             SharepointHelper.LogToSharepoint("EvviriaWebReaderEventReceiver", TraceSeverity.High, EventSeverity.Verbose, "EvviriaWebReaderServiceInstaller FeatureActivated!");
@@ -259,7 +315,9 @@ namespace LorreMex.Features.EvviriaWebReaderServiceInstaller
                 // Activation never fails. Errors are logged only, so a half-built setup can remain
                 // with the feature shown as active.
                 SharepointHelper.LogToSharepoint("EvviriaWebReaderEventReceiver", TraceSeverity.High, EventSeverity.Error, "Create default service application failed:" + ex.Message);
-            }            
+            }
+
+            _RegisterTimerJobs();
         }
 
         public override void FeatureDeactivating(SPFeatureReceiverProperties properties)
@@ -428,7 +486,26 @@ namespace LorreMex.Features.EvviriaWebReaderServiceInstaller
                 SharepointHelper.LogToSharepoint("EvviriaWebReaderEventReceiver", TraceSeverity.High, EventSeverity.Verbose, "Unexpected exception while deactivating feature." + ex.Message + "\n" + ex.StackTrace);
             }
 
-            
+
+            try
+            {
+                foreach (var name in new[] { WebAppCacheMangaer.GetCreateJobName(), DefaultServiceAppCheckTimer.JOB_NAME_CHECKAPP })
+                {
+                    var job = SPFarm.Local.TimerService.JobDefinitions.GetValue<SPJobDefinition>(name);
+                    if (null != job)
+                    {
+                        SharepointHelper.LogToSharepoint("EvviriaWebReaderEventReceiver", TraceSeverity.High, EventSeverity.Verbose, "Evviria timer job deleting:" + name);
+                        job.Delete();
+                    }
+                }
+
+                _ScheduleComSetup(false);
+            }
+            catch (Exception ex)
+            {
+                SharepointHelper.LogToSharepoint("EvviriaWebReaderEventReceiver", TraceSeverity.High, EventSeverity.Error, "Unregister timer jobs failed:" + ex.Message);
+            }
+
             SharepointHelper.LogToSharepoint("EvviriaWebReaderEventReceiver", TraceSeverity.High, EventSeverity.Verbose, "EvviriaWebReaderServiceInstaller - Feature deactivated");
         }
 

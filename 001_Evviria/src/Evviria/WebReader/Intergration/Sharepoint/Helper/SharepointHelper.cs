@@ -31,7 +31,8 @@ namespace Evviria.WebReader.Intergration.Sharepoint.Helper
         public const bool SqlAuthentication = true;
 
         /// <summary>
-        /// The task table, as in /work/notes/task-table.sql (the database stands in for SQL Server).
+        /// The task table that the task store's map (ConversionTask.xml) reads and writes, made when
+        /// missing (the database stands in for SQL Server).
         /// </summary>
         private const string ConversionTaskTableSql = @"CREATE TABLE IF NOT EXISTS ConversionTask (
     TaskID varchar(256) NOT NULL,
