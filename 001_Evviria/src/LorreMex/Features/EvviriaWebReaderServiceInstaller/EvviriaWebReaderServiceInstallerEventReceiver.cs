@@ -216,21 +216,17 @@ namespace LorreMex.Features.EvviriaWebReaderServiceInstaller
         {
             try
             {
-                var jobs = SPFarm.Local.TimerService.JobDefinitions;
-                if (jobs.GetValue<WebAppCacheCreateTimerJob>(WebAppCacheMangaer.GetCreateJobName()) == null)
+                var timerService = SPFarm.Local.TimerService;
+                foreach (var job in new SPJobDefinition[] {
+                    new WebAppCacheCreateTimerJob(WebAppCacheMangaer.GetCreateJobName(), timerService, null, SPJobLockType.Job),
+                    new DefaultServiceAppCheckTimer(timerService, null, SPJobLockType.Job) })
                 {
-                    SharepointHelper.LogToSharepoint("EvviriaWebReaderEventReceiver", TraceSeverity.High, EventSeverity.Verbose, "EvviriaWebReaderServiceInstaller - Registering cache site create job");
-                    var job = new WebAppCacheCreateTimerJob(WebAppCacheMangaer.GetCreateJobName(), SPFarm.Local.TimerService, null, SPJobLockType.Job);
-                    job.Schedule = new SPMinuteSchedule() { Interval = 5 };
-                    job.Update();
-                }
-
-                if (jobs.GetValue<DefaultServiceAppCheckTimer>(DefaultServiceAppCheckTimer.JOB_NAME_CHECKAPP) == null)
-                {
-                    SharepointHelper.LogToSharepoint("EvviriaWebReaderEventReceiver", TraceSeverity.High, EventSeverity.Verbose, "EvviriaWebReaderServiceInstaller - Registering default service application check job");
-                    var job = new DefaultServiceAppCheckTimer(SPFarm.Local.TimerService, null, SPJobLockType.Job);
-                    job.Schedule = new SPMinuteSchedule() { Interval = 5 };
-                    job.Update();
+                    if (null == timerService.JobDefinitions.GetValue<SPJobDefinition>(job.Name))
+                    {
+                        SharepointHelper.LogToSharepoint("EvviriaWebReaderEventReceiver", TraceSeverity.High, EventSeverity.Verbose, "EvviriaWebReaderServiceInstaller - Registering timer job " + job.Name);
+                        job.Schedule = new SPMinuteSchedule() { Interval = 5 };
+                        job.Update();
+                    }
                 }
 
                 _ScheduleComSetup(true);
