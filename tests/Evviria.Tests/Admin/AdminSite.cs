@@ -121,6 +121,9 @@ namespace Evviria.Tests.Admin
         public void Dispose()
         {
             if (!_host.HasExited) _host.Kill();
+            // Waits for the output reader too: disposed before it ends, Mono's reader goes on reading
+            // the pipe's descriptor number, which the next file opened in this process reuses.
+            _host.WaitForExit();
             _host.Dispose();
         }
     }
