@@ -3,11 +3,14 @@ using System.Collections;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using Evviria.WebReader.Common;
 using Evviria.WebReader.Common.Intergration;
+using Evviria.WebReader.Common.Utils;
 using Evviria.WebReader.Conversion.Framework;
+using Evviria.WebReader.Conversion.Framework.Remoting;
 using LitJson;
 using Xunit;
 
@@ -78,6 +81,13 @@ namespace Evviria.Tests.Conversion
             {
                 Assert.True(File.Exists(Path.Combine(task.LocalCachePath, name)), name);
             }
+            // The service hands the reader a file of the task, and none outside the cache folder.
+            string outside = Path.Combine(TestFarm.Folder, "outside.txt");
+            File.WriteAllText(outside, "not a cache item");
+            BaseConversionService service = new BaseConversionService(null, _farm.Manager);
+            Assert.Equal(ConversionState.Success, service.GetCacheItem(Path.Combine(task.LocalCachePath, "annots")).State);
+            Assert.Equal(ConversionState.ItemNotGenerated, service.GetCacheItem(outside).State);
+            Assert.Equal(ConversionState.ItemNotGenerated, ConversionFarm.ServiceApplication.GetCacheItem(outside).State);
             // The sync job's query finds the finished task.
             BaseTask[] toSync;
             Assert.True(ConversionFarm.Store.GetTaskList(new Hashtable { { "ProcessServerUrl", ConversionFarm.ServiceApplication.Uri.ToString() }, { "TaskState", (int)ConversionState.ReadyToSyncToDataBase } }, out toSync));

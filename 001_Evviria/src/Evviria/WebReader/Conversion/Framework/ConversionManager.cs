@@ -130,6 +130,14 @@ namespace Evviria.WebReader.Conversion.Framework
         {
             return _expireTimeInSecond;
         }
+
+        /// <summary>
+        /// Whether a path lies inside the local cache root, the one folder the service hands files from.
+        /// </summary>
+        public bool IsLocalCachePath(string path)
+        {
+            return Path.GetFullPath(path).StartsWith(Path.GetFullPath(_localCacheRootPath), StringComparison.Ordinal);
+        }
         /// <summary>
         /// BeginConversion
         /// </summary>

@@ -46,7 +46,7 @@ namespace Evviria.WebReader.Conversion.Framework.Remoting
             ConversionResponse resp = null;
             try
             {
-                if (System.IO.File.Exists(localPath))
+                if (System.IO.File.Exists(localPath) && _manager.IsLocalCachePath(localPath))
                 {
                     resp = new ConversionResponse(ConversionState.Success, FXPDFError.ERROR_SUCCESS);
                     resp.Data = System.IO.File.ReadAllBytes(localPath);

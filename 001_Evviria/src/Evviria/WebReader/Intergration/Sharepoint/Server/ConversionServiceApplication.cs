@@ -227,17 +227,19 @@ namespace Evviria.WebReader.Intergration.Sharepoint.Server
         }
 
         /// <summary>
-        /// Get cache item directly from local path.
+        /// Get cache item directly from a local path inside the conversion cache folder.
         /// </summary>
         /// <param name="localPath">A local path.</param>
         /// <returns>A conversion request.</returns>
         public ConversionResponse GetCacheItem(string localPath)
         {
+            _InitEvviriaContext();
+
             ConversionResponse response = null;
 
             try
             {
-                if (File.Exists(localPath))
+                if (File.Exists(localPath) && _manager != null && _manager.IsLocalCachePath(localPath))
                 {
                     response = new ConversionResponse(ConversionState.Success, FXPDFError.ERROR_SUCCESS);
                     response.Data = File.ReadAllBytes(localPath);
