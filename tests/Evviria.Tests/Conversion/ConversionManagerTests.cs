@@ -226,5 +226,30 @@ namespace Evviria.Tests.Conversion
             Assert.Equal((int)ConversionState.Failed, task.TaskState);
             Assert.Equal(1, task.RetryedTimes);
         }
+
+        [Fact]
+        public void ARetriedTaskWhoseDocumentIsGoneFreesItsQueueSlot()
+        {
+            ConversionFarm.Sql("DELETE FROM ConversionTask");
+            ConversionFarm.SetServiceSetting("Evviria_MaxQueuedConversions", 1);
+            ConversionManager manager;
+            try
+            {
+                manager = _farm.NewManager();
+            }
+            finally
+            {
+                ConversionFarm.SetServiceSetting("Evviria_MaxQueuedConversions", 100);
+            }
+            // A failed task of a document whose site has since been deleted.
+            string gone = EvviriaHttpUtils.EncryptQueryString("docid=" + Guid.NewGuid() + "&webid=" + Guid.NewGuid() + "&siteid=" + Guid.NewGuid() + "&v=");
+            BaseTask task;
+            Assert.True(ConversionFarm.Store.AddNewTask("gone", (int)ConversionState.Failed, gone, 0, true, ConversionFarm.ServiceApplication.Uri.ToString(), "", out task));
+
+            manager.TaskJobTimerElapsed(null, null);
+
+            BaseDocument doc = ConversionFarm.Upload("after-gone.pdf", TestPdfs.Text(1));
+            Assert.Equal(ConversionState.Success, manager.ProcessRequest(new PageTextRequest(doc, 0, "", false)).State);
+        }
     }
 }

@@ -445,8 +445,10 @@ namespace Evviria.WebReader.Conversion.Framework
                                 var document = ReaderAppContext.DocStore.GetDocument(task.TaskHash);
                                 if (document == null)
                                 {
-                                    // The counter has already been incremented here, and no
-                                    // conversion is started to decrement it.
+                                    // No conversion is started, so the retry fails here and
+                                    // UpdateTask gives back the slot counted above.
+                                    task.TaskState = (int)ConversionState.Failed;
+                                    UpdateTask(task);
                                     continue;
                                 }
                                 DocMainfestRequest request = new DocMainfestRequest(document, "", true, true);
