@@ -251,5 +251,23 @@ namespace Evviria.Tests.Conversion
             BaseDocument doc = ConversionFarm.Upload("after-gone.pdf", TestPdfs.Text(1));
             Assert.Equal(ConversionState.Success, manager.ProcessRequest(new PageTextRequest(doc, 0, "", false)).State);
         }
+
+        [Fact]
+        public void FileReadIsAtItsEndOnlyOnceEveryByteIsRead()
+        {
+            FWR_FileRead reader = new FWR_FileRead(new MemoryStream(new byte[] { 1, 2 }));
+            IntPtr buffer = Marshal.AllocHGlobal(2);
+            try
+            {
+                Assert.Equal(1, reader.ReadBlock(buffer, 1));
+                Assert.False(reader.IsEOF());
+                Assert.Equal(1, reader.ReadBlock(buffer, 1));
+                Assert.True(reader.IsEOF());
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(buffer);
+            }
+        }
     }
 }

@@ -30,7 +30,7 @@ namespace Evviria.WebReader.Conversion.Framework
 
         public bool IsEOF()
         {
-            return m_Stream.Position == m_Stream.Length - 1 ? true : false;
+            return m_Stream.Position == m_Stream.Length ? true : false;
         }
 
         public long GetPosition()
