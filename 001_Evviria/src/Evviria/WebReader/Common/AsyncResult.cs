@@ -225,7 +225,7 @@ namespace Evviria.WebReader.Common
             // The exception and result are read before Dispose, since disposal closes the handle
             // and later reads on this object would be invalid.
             Exception e = _exception;
-            T r = Result;
+            T r = _result;
             // After this call the object is disposed, so WaitForCompletion can be called only
             // once.
             Dispose();

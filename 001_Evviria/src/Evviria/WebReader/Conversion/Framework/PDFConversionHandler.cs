@@ -730,9 +730,10 @@ namespace Evviria.WebReader.Conversion.Framework
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                Logger.Error("Unexpected exception while creating page background image.", ex);
+                outResponse = new ConversionResponse(ConversionState.ComException, FXPDFError.ERROR_Exception);
             }
             finally
             {

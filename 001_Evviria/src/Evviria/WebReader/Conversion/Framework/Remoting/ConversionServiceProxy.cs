@@ -24,7 +24,7 @@ namespace Evviria.WebReader.Conversion.Framework.Remoting
             IContextChannel channel = (IContextChannel)_service;
             channel.OperationTimeout = requestTimeout;
 
-            _endpoint = channel.LocalAddress.Uri.ToString();
+            _endpoint = channel.RemoteAddress.Uri.ToString();
 
             //Trace.
             string message = String.Format("Conversion service proxy has been created.The uri is:{0}", _endpoint);
@@ -76,7 +76,7 @@ namespace Evviria.WebReader.Conversion.Framework.Remoting
             get
             {
                 ICommunicationObject obj = _service as ICommunicationObject;
-                if (obj != null && obj.State != CommunicationState.Faulted)
+                if (obj != null && obj.State != CommunicationState.Faulted && obj.State != CommunicationState.Closing && obj.State != CommunicationState.Closed)
                 {
                     return true;
                 }

@@ -73,8 +73,9 @@ namespace Evviria.WebReader.Intergration.Sharepoint.Server
                             serviceBaseUrl);
                     }
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    Logger.Error("Unexpected exception while initializing the conversion service.", e);
                 }
             }
         }
