@@ -9,6 +9,8 @@ using Evviria.Tests.Conversion;
 using Evviria.WebReader.Common;
 using Evviria.WebReader.Conversion.Framework;
 using Evviria.WebReader.Web;
+using Evviria.WebReader.Web.Handler;
+using Evviria.WebReader.Web.Handler.Impl;
 using LitJson;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
@@ -103,6 +105,19 @@ namespace Evviria.Tests.Web
             WebAnswer image = Get(new PageBgImgHandler(), fileid, "&page=0&zoom=1");
             Assert.True(200 == image.Status, image.Status + " " + image.Text);
             Assert.Equal(Png, image.Body.Take(4));
+
+            // Once the manifest is cached, a wrong password is still refused.
+            Until(() => Manifest(fileid, "alice", "open"), a => !a.Text.Contains("createdTime"));
+            Assert.Equal((int)FXPDFError.ERROR_PDFPARSE_PASSWORD, (int)JsonMapper.ToObject(Manifest(fileid, "alice", "nope").Text)["error"]);
+        }
+
+        [Fact]
+        public void ForwardPermissionNeedsPasswordOnlyWhenOneWasAdded()
+        {
+            DefaultForwardPemissionHandler permission = new DefaultForwardPemissionHandler();
+            Assert.False(permission.IsNeedPassword());
+            permission.SetPermission(FXForwadPemission.PER_PASSWORD_ADDED);
+            Assert.True(permission.IsNeedPassword());
         }
 
         [Fact]

@@ -143,17 +143,10 @@ namespace Evviria.WebReader.Web
                     if (result.IsRetrievedFromCache())
                     {
                         #region Get From Cache
-                        _context.Response.Write(
-                            ComposeResponseStream(result.DataFromCache, 
-                            result.CacheCreatedUtcTime));
-
-                        // The password is remembered for the document only after data was
-                        // returned, so later page requests can reuse it.
-                        ReaderAppWebContext.GetWebReaderStoreProvider().SetFilePassword(
-                            _currentDoc.DocumentID, _pdfPassword);
-                        //create one session state accessor, the server side can get 
-                        //the current document id from current session.
-                        this.SetCompletion(200, false);
+                        // The cached manifest is sent, and the password remembered, only once
+                        // the service has verified the password (PDFPasswordVerifyed).
+                        ReaderApp.ViewHandler.BeginGetData(_currentDoc, new PDFPasswordVerifyRequest(_currentDoc, _pdfPassword),
+                            false, false, 0, new AsyncCallback(this.PDFPasswordVerifyed), result);
                         return;
                         #endregion
                     }
@@ -208,7 +201,7 @@ namespace Evviria.WebReader.Web
                     && result.ConversionResponse.ErrorCode == FXPDFError.ERROR_SUCCESS)
                 {
                     _context.Response.Write(
-                            ComposeResponseStream(originResult.DataFromCache, null));
+                            ComposeResponseStream(originResult.DataFromCache, originResult.CacheCreatedUtcTime));
 
                     ReaderAppWebContext.GetWebReaderStoreProvider().SetFilePassword(
                         _currentDoc.DocumentID, _pdfPassword);
@@ -218,7 +211,8 @@ namespace Evviria.WebReader.Web
                 }
                 else
                 {
-                    this.SetErrorResponse((int)result.Status, (int)result.ConversionResponse.ErrorCode);
+                    // As in OnDataReceived: a failed retrieval reports error -1.
+                    this.SetErrorResponse((int)result.Status, result.Status == DataRetrievalStatus.Success ? (int)result.ConversionResponse.ErrorCode : -1);
                 }
             }
             catch (Exception ex)

@@ -77,7 +77,8 @@ namespace Evviria.WebReader.Web.Handler.Impl
 
         public bool IsNeedPassword()
         {
-            return ((m_lPermission & FXForwadPemission.PER_PASSWORD_ADDED) == 0);
+            // Unlike the restrictions above, this bit is set when a password was added.
+            return ((m_lPermission & FXForwadPemission.PER_PASSWORD_ADDED) != 0);
         }
          
     }
