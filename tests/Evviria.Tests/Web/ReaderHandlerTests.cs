@@ -192,6 +192,14 @@ namespace Evviria.Tests.Web
         }
 
         [Fact]
+        public void IpWatermarkIsTheClientsAddress()
+        {
+            Assert.Equal("192.0.2.1", DefaultWebReaderStoreProvider.GetIPV4FromIP("192.0.2.1"));
+            // An address that could not be read leaves the watermark empty, not the server's address.
+            Assert.Equal("", DefaultWebReaderStoreProvider.GetIPV4FromIP(""));
+        }
+
+        [Fact]
         public void SearchHonoursCaseAndWholeWord()
         {
             string fileid = WebFarm.AddPdf("search.pdf", TestPdfs.Text(1), "*", Open);

@@ -449,16 +449,23 @@ namespace Evviria.WebReader.Web.Handler.Impl
         }
 
         /// <summary>
-        /// Resolve the IPV4 address of the given host or IP.
+        /// Resolve the IPV4 address of the given host; an IP is returned as it is.
         /// </summary>
         /// <param name="clientIP">IP address.</param>
-        /// <returns>IP address in 4 byte.</returns>
+        /// <returns>IP address.</returns>
         public static string GetIPV4FromIP(string clientIP)
         {
             string IPV4 = string.Empty;  
+            IPAddress address;
+            // An address is returned as it is, with no DNS lookup, and an empty value (no
+            // address read) stays empty.
+            if (clientIP.Length == 0 || IPAddress.TryParse(clientIP, out address))
+            {
+                return clientIP;
+            }
   
-            // The value is passed through DNS resolution, and exceptions from the lookup are not
-            // caught here. The first IPv4 entry wins ("InterNetwork" is the name of
+            // A host name is passed through DNS resolution, and exceptions from the lookup are
+            // not caught here. The first IPv4 entry wins ("InterNetwork" is the name of
             // AddressFamily.InterNetwork). If the list holds no IPv4 address, for example only
             // IPv6, the result is an empty string.
             foreach (IPAddress ip in Dns.GetHostEntry(clientIP).AddressList)  
