@@ -164,14 +164,18 @@ namespace Evviria.WebReader.Web
 
 
                         //The servver state and format are both OK
-                        XmlElement page = _xmlDoc.CreateElement("Page");
-                        page.SetAttribute("PageNo", iPageN.ToString());
-                        // Only the children of the returned root are kept, wrapped in a Page
-                        // element that carries the index. Pages appear in arrival order, not
-                        // request order.
-                        page.InnerXml = xmlSDoc.DocumentElement.InnerXml;
+                        // Pages completing on different threads add to the one document in turn.
+                        lock (_xmlDoc)
+                        {
+                            XmlElement page = _xmlDoc.CreateElement("Page");
+                            page.SetAttribute("PageNo", iPageN.ToString());
+                            // Only the children of the returned root are kept, wrapped in a Page
+                            // element that carries the index. Pages appear in arrival order, not
+                            // request order.
+                            page.InnerXml = xmlSDoc.DocumentElement.InnerXml;
 
-                        _root.AppendChild(page);
+                            _root.AppendChild(page);
+                        }
                     }
                 }
                 else if (result.Status == DataRetrievalStatus.InProgress ||
@@ -190,10 +194,8 @@ namespace Evviria.WebReader.Web
             }
 
             ////The count of the pages which were already parsed. plus one for every request.
-            _completedPageCount++;
-
             //Output the result to client if everything was ok.
-            if (_completedPageCount == _pageIndexs.Count)
+            if (System.Threading.Interlocked.Increment(ref _completedPageCount) == _pageIndexs.Count)
             {
                 // The response is sent once every page has reported. If any page succeeded, the
                 // result is 200 with those pages, even when others failed.
