@@ -137,9 +137,10 @@ namespace Evviria.WebReader.Web
                         _context.Response.ContentEncoding = Encoding.UTF8;
                         _context.Response.ContentType = cotentType;
                         _context.Response.Expires = -1;
-                        // Internet Explorer gets the name hex-encoded, other browsers get it
-                        // quoted; a request with no User-Agent throws here and yields 404.
-                        if (_context.Request.UserAgent.Contains("MSIE") || _context.Request.UserAgent.Contains("msie"))
+                        // Internet Explorer gets the name hex-encoded, other browsers (and a
+                        // request with no User-Agent) get it quoted.
+                        string userAgent = _context.Request.UserAgent ?? "";
+                        if (userAgent.Contains("MSIE") || userAgent.Contains("msie"))
                         {
                             _context.Response.AddHeader("Content-Disposition", "attachment;filename=" + StringUtils.FileNameToHexString(fileExtension));
                         }

@@ -71,7 +71,8 @@ namespace Evviria.WebReader.Web
                     this._context.Response.ContentEncoding = Encoding.UTF8;
                     this._context.Response.ContentType = "application/octet-stream";
 
-                    if (this._context.Request.UserAgent.Contains("MSIE") || this._context.Request.UserAgent.Contains("msie"))
+                    string userAgent = this._context.Request.UserAgent ?? "";
+                    if (userAgent.Contains("MSIE") || userAgent.Contains("msie"))
                     {
                         // Internet Explorer user agents get the name through
                         // StringUtils.FileNameToHexString, and other browsers get it quoted as is.

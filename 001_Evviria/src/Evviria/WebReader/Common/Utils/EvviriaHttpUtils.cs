@@ -70,7 +70,8 @@ namespace Evviria.WebReader.Common.Utils
             NameValueCollection nvc = new NameValueCollection();
             foreach (string param in Regex.Split(queryString, "&"))
             {
-                string[] splitStr = Regex.Split(param, "=");
+                // Split at the first "=" only, so a value may hold "=" (e.g. Base64 padding).
+                string[] splitStr = param.Split(new char[] { '=' }, 2);
                 if (splitStr.Length == 2)
                 {
                     nvc.Add(splitStr[0], splitStr[1]);

@@ -28,9 +28,8 @@ namespace Evviria.WebReader.Web.ConversionClient
         //is GetResult retrieved from cache
         public bool IsRetrievedFromCache()
         {
-            //if conversionResponse contained Data, it's retrieved from cache 
-            //and its value is the same the property DataFormCache ,so no need to return DataFromCache
-            return ConversionResponse == null;
+            //only a cache read fills DataFromCache
+            return DataFromCache != null;
         }
     }
 }
