@@ -177,10 +177,7 @@ namespace Evviria.WebReader.Web.ConversionClient
 		 */
         private bool IsWordInfo(char ch)
         {
-            // The "|| true" makes this always true, so the !IsWordInfo tests in
-            // GetFindTextAbstract never fire.
-            return char.IsLetter(ch)
-                || true;
+            return char.IsLetter(ch);
         }
         /**
 		 * Get abstract text of a search result.
@@ -218,7 +215,7 @@ namespace Evviria.WebReader.Web.ConversionClient
                 }
                 int nPageTextCount = pageText.Length;
                 int n = 0;
-                int endcharIndex = nPageTextCount - 1;
+                int endcharIndex = nPageTextCount;
                 for (int i = nStartPos; i < nPageTextCount; ++i)
                 {
                     if (!IsWordInfo(pageText[i]))
@@ -232,15 +229,15 @@ namespace Evviria.WebReader.Web.ConversionClient
                     }
                 }
 
-                // With the word tests never firing, startCharIndex stays 0 and endcharIndex stays
-                // at the last index, so the abstract covers the page minus its last char.
+                // The abstract runs from the last non-letter at or before the match's start up to
+                // the twelfth non-letter from the match's start, or to the end of the page.
                 int nCount = endcharIndex - startCharIndex;
-                String test = pageText.Substring(startCharIndex, nCount);
+                String test = pabc.Substring(startCharIndex, nCount);
 
-                test.Trim();
+                test = test.Trim();
                 int nTestCount = test.Length;
 
-                test.Replace("  ", " ");
+                test = test.Replace("  ", " ");
                 return test;
 
             }
@@ -441,7 +438,7 @@ namespace Evviria.WebReader.Web.ConversionClient
                 PageText = PageText.ToLower();
             }
             String sFindWhat = SCHContext._csFindWhat;
-            sFindWhat.Trim();
+            sFindWhat = sFindWhat.Trim();
 
             //let 'SCHContext._csFindWhat' be small case if the search flag is not 'match case'
             if (!SCHContext._bMatchCase)
@@ -450,7 +447,7 @@ namespace Evviria.WebReader.Web.ConversionClient
             }
             int nFindWhatCount = sFindWhat.Length;
 
-            sFindWhat.Replace("  ", " ");
+            sFindWhat = sFindWhat.Replace("  ", " ");
 
             if (SCHContext._bMatchWholeWord)
             {
