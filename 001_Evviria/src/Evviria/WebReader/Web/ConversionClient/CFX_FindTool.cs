@@ -83,12 +83,12 @@ namespace Evviria.WebReader.Web.ConversionClient
             else
             {
                 // Backward search walks from the current page down to the first page, then wraps
-                // from the last page down to the page after the current one. With a range of 0..9
-                // and current page 4, the order is 4..0, then 9..5.
+                // from the last page down to the current page, starting at char 0. With a range of
+                // 0..9 and current page 4, the order is 4..0, then 9..4.
                 bFind = SearchInRange(m_nMinSearchPageIndex, iCurPageIndex, iStartCharIndex, iCurPageIndex, ref allResult, ref pageResult, false);
                 if (!bFind)
                 {
-                    bFind = SearchInRange(iCurPageIndex + 1, m_nMaxSearchPageIndex, 0, iCurPageIndex, ref allResult, ref pageResult, false);
+                    bFind = SearchInRange(iCurPageIndex, m_nMaxSearchPageIndex, 0, iCurPageIndex, ref allResult, ref pageResult, false);
                 }
             }
 
@@ -221,10 +221,11 @@ namespace Evviria.WebReader.Web.ConversionClient
             }
             SCH_INFO info = new SCH_INFO();
             info._szFindWhat = szKey;
+            info._dwFlags = m_SearchInfo._dwFlags;
             SetSearchInfo(info);
 
             CFX_AllFindResults allResult = new CFX_AllFindResults();
-            for (int i = nStartPage; i < nEndPage; ++i)
+            for (int i = nStartPage; i <= nEndPage; ++i)
             {
 
                 CFX_PageFindResult pageResult = new CFX_PageFindResult();
@@ -296,10 +297,10 @@ namespace Evviria.WebReader.Web.ConversionClient
                 all_result.m_bFind = true;
                 if (bDown == 1)
                 {
-                    // Forward search on the current page, or when the start char is past the
-                    // page's text, selects the page's first result. Otherwise it selects the first
-                    // result starting at or after iStartCharIndex.
-                    if (iPageindex == iCurPageIndex || iStartCharIndex >= page_result.m_nTotalCharCnt)
+                    // Forward search on a later page, or when the start char is past the page's
+                    // text, selects the page's first result. On the current page it selects the
+                    // first result starting at or after iStartCharIndex.
+                    if (iPageindex != iCurPageIndex || iStartCharIndex >= page_result.m_nTotalCharCnt)
                     {
                         page_result.m_nCurResultIndex = 0;
                     }
@@ -318,10 +319,10 @@ namespace Evviria.WebReader.Web.ConversionClient
                 }
                 else
                 {
-                    // Backward search on the current page, or from char 0 or below, selects the
-                    // page's last result. Otherwise it selects the last result starting at or
-                    // before iStartCharIndex.
-                    if (iPageindex == iCurPageIndex || iStartCharIndex <= 0)
+                    // Backward search on an earlier page, or from char 0 or below, selects the
+                    // page's last result. On the current page it selects the last result starting
+                    // at or before iStartCharIndex.
+                    if (iPageindex != iCurPageIndex || iStartCharIndex <= 0)
                     {
                         page_result.m_nCurResultIndex = page_result.m_nResultList.Count - 1;
                     }
@@ -337,6 +338,13 @@ namespace Evviria.WebReader.Web.ConversionClient
                             }
                         }
                     }
+                }
+                if (page_result.m_nCurResultIndex < 0)
+                {
+                    // No result of the current page lies on the searched side of the start char,
+                    // so the search goes on to the next page.
+                    page_result.m_nResultList.Clear();
+                    return false;
                 }
                 // Only pages with a match are added. SearchInRange returns right after the first
                 // one, so at most one page result reaches all_result per call.
