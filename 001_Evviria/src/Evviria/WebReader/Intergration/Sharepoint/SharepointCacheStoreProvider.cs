@@ -145,7 +145,10 @@ namespace Evviria.WebReader.Intergration.Sharepoint
 
             using (SPSite documentSite = new SPSite(spDoc.SiteID))
             {
-                using (SPSite cacheSite = GetCacheSite(documentSite))
+                // The batch context keeps the cache site open for its adds; EndBatchInsert disposes it.
+                SPSite cacheSite = GetCacheSite(documentSite);
+                BatchInsertContext btContext = null;
+                try
                 {  
                     if (cacheSite != null)
                     {
@@ -243,7 +246,8 @@ namespace Evviria.WebReader.Intergration.Sharepoint
                         #endregion
                         #endregion
 
-                        BatchInsertContext btContext = new BatchInsertContext();
+                        btContext = new BatchInsertContext();
+                        btContext.CacheSite = cacheSite;
                         btContext.CacheFolder = docIdFolder;
                         btContext.MaxFileSize = maxValidSize;
                         bCacheFolderExsit = true;
@@ -252,6 +256,13 @@ namespace Evviria.WebReader.Intergration.Sharepoint
                     else
                     {
                         Logger.Warn("Get cache site failed in method 'BeginBatchInsert'.");
+                    }
+                }
+                finally
+                {
+                    if (btContext == null && cacheSite != null)
+                    {
+                        cacheSite.Dispose();
                     }
                 }
             }
@@ -512,9 +523,11 @@ namespace Evviria.WebReader.Intergration.Sharepoint
         /// <summary>
         /// Finds the cached file by DocID and QueryString across the whole library. On a manifest
         /// hit it refreshes LastAccessTime at most once every 300 seconds to limit list writes.
+        /// On a hit cacheSite holds the file's site, which the caller disposes after reading it.
         /// </summary>
-        private SPFile GetCacheFile(SharepointCacheItem spCacheItem)
+        private SPFile GetCacheFile(SharepointCacheItem spCacheItem, out SPSite cacheSite)
         {
+            cacheSite = null;
             if (spCacheItem == null)
             {
                 return null;
@@ -524,7 +537,9 @@ namespace Evviria.WebReader.Intergration.Sharepoint
             // web applications resolve to different cache libraries.
             using (SPSite documentSite = new SPSite(new Guid(spCacheItem.SiteID)))
             {
-                using (SPSite cacheSite = GetCacheSite(documentSite))
+                cacheSite = GetCacheSite(documentSite);
+                SPFile cacheFile = null;
+                try
                 {
                     if (cacheSite != null)
                     {
@@ -606,7 +621,15 @@ namespace Evviria.WebReader.Intergration.Sharepoint
                             item.Web.AllowUnsafeUpdates = false;
                         }
 
-                        return item.File;
+                        return cacheFile = item.File;
+                    }
+                }
+                finally
+                {
+                    if (cacheFile == null && cacheSite != null)
+                    {
+                        cacheSite.Dispose();
+                        cacheSite = null;
                     }
                 }
             }
@@ -627,11 +650,12 @@ namespace Evviria.WebReader.Intergration.Sharepoint
                 return false;
             }
 
+            SPSite cacheSite = null;
             try
             {                
                 SharepointCacheItem spCacheItem = cacheItem as SharepointCacheItem;
 
-                SPFile cacheFile = GetCacheFile(spCacheItem);
+                SPFile cacheFile = GetCacheFile(spCacheItem, out cacheSite);
                 if (cacheFile == null)
                 {
                     return false;
@@ -644,6 +668,13 @@ namespace Evviria.WebReader.Intergration.Sharepoint
             {
                 Logger.Error("Unexpected exception while reading cache to stream.", exp);
                 return false;
+            }
+            finally
+            {
+                if (cacheSite != null)
+                {
+                    cacheSite.Dispose();
+                }
             }
             return true;
         }
@@ -659,11 +690,12 @@ namespace Evviria.WebReader.Intergration.Sharepoint
                 return false;
             }
 
+            SPSite cacheSite = null;
             try
             {
                 SharepointCacheItem spCacheItem = cacheItem as SharepointCacheItem;
 
-                SPFile cacheFile = GetCacheFile(spCacheItem);
+                SPFile cacheFile = GetCacheFile(spCacheItem, out cacheSite);
                 if (cacheFile == null)
                 {
                     return false;
@@ -680,6 +712,13 @@ namespace Evviria.WebReader.Intergration.Sharepoint
             catch (Exception)
             {
                 return false;
+            }
+            finally
+            {
+                if (cacheSite != null)
+                {
+                    cacheSite.Dispose();
+                }
             }
             
             return true;
@@ -703,10 +742,15 @@ namespace Evviria.WebReader.Intergration.Sharepoint
         public AsyncReadResult ReadRange(BaseCacheItem cacheItem, Stream outputStream, long startOfRange, int bytesToRead)
         {
             AsyncReadResult readResult = new AsyncReadResult();
-            SPFile cacheFile = GetCacheFile(cacheItem as SharepointCacheItem);
+            SPSite cacheSite;
+            SPFile cacheFile = GetCacheFile(cacheItem as SharepointCacheItem, out cacheSite);
             if (cacheFile != null)
             {
-                byte[] data = cacheFile.OpenBinary();
+                byte[] data;
+                using (cacheSite)
+                {
+                    data = cacheFile.OpenBinary();
+                }
                 int count = (int)Math.Max(0, Math.Min(bytesToRead, data.LongLength - startOfRange));
                 if (count > 0)
                 {
@@ -731,16 +775,18 @@ namespace Evviria.WebReader.Intergration.Sharepoint
         }
 
         /// <summary>
-        /// Per-batch state. Release has no work to do, so EndBatchInsert has no cleanup effect.
+        /// Per-batch state. Release, called by EndBatchInsert, disposes the cache site that holds
+        /// the folder.
         /// </summary>
         private class BatchInsertContext
         {
+            public SPSite CacheSite;
             public SPFolder CacheFolder;
             public long MaxFileSize;
 
             public void Release()
             {
-
+                CacheSite.Dispose();
             }
         }
     }
