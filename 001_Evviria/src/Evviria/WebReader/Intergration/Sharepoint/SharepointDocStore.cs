@@ -124,13 +124,17 @@ namespace Evviria.WebReader.Intergration.Sharepoint
                     return null;
                 }
 
-                SPFile spFile = spdoc.FetchSPFile();
+                SPSite site;
+                SPFile spFile = spdoc.FetchSPFile(out site);
                 if (spFile == null)
                     return null;
 
-                // Loads the whole file into memory at once.
-                byte[] bret = spFile.OpenBinary();
-                return bret;
+                using (site)
+                {
+                    // Loads the whole file into memory at once.
+                    byte[] bret = spFile.OpenBinary();
+                    return bret;
+                }
             }
             catch (Exception e)
             {
@@ -158,14 +162,18 @@ namespace Evviria.WebReader.Intergration.Sharepoint
                     return null;
                 }
 
-                SPFile spFile = spdoc.FetchSPFile();
+                SPSite site;
+                SPFile spFile = spdoc.FetchSPFile(out site);
                 if (spFile == null)
                     return null;
 
-                // The caller owns the returned stream and must dispose it.
-                Stream stream = spFile.OpenBinaryStream();
+                using (site)
+                {
+                    // The caller owns the returned stream and must dispose it.
+                    Stream stream = spFile.OpenBinaryStream();
 
-                return stream;
+                    return stream;
+                }
             }
             catch (Exception e)
             {

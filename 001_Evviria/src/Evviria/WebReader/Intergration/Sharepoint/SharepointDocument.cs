@@ -212,15 +212,16 @@ namespace Evviria.WebReader.Intergration.Sharepoint
 
         /// <summary>
         /// Opens the file as system account when elevation is needed, otherwise as the user or the
-        /// process identity; returns null on any failure.
+        /// process identity; returns null on any failure. On success site holds the file's site,
+        /// which the caller disposes (closing its web too) once it has read the file.
         /// </summary>
-        public SPFile FetchSPFile()
+        public SPFile FetchSPFile(out SPSite site)
         {
-            SPSite site = null;
+            site = null;
             SPWeb web = null;
+            SPFile file = null;
             try
             {
-                SPFile file = null;
                 if (_requriesElevationPermissionToRead)
                 {
                     site = new SPSite(_siteId, _urlZone, SPUserToken.SystemAccount);
@@ -259,11 +260,14 @@ namespace Evviria.WebReader.Intergration.Sharepoint
             }
             finally
             {
-                // The site and web are disposed before the caller uses the returned SPFile.
-                if (web != null)
-                    web.Dispose();
-                if (site != null)
-                    site.Dispose();
+                if (file == null)
+                {
+                    if (web != null)
+                        web.Dispose();
+                    if (site != null)
+                        site.Dispose();
+                    site = null;
+                }
             }
         }
 
