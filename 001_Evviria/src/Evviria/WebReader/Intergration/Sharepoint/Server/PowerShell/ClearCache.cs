@@ -107,18 +107,19 @@ namespace Evviria.WebReader.Intergration.Sharepoint.Server.PowerShell
                 ThrowTerminatingError(new InvalidOperationException("The specified web application can not be found."), ErrorCategory.InvalidOperation, this);
             }
 
-            // This SPSite is never disposed here.
-            SPSite siteCollection = WebAppCacheTimerJob.WebAppCacheMangaer.GetCacheSiteCollection(this.WebApplication);
-            if (siteCollection == null)
+            using (SPSite siteCollection = WebAppCacheTimerJob.WebAppCacheMangaer.GetCacheSiteCollection(this.WebApplication))
             {
-                ThrowTerminatingError(new InvalidOperationException("The cache site collection cannot be found."), ErrorCategory.InvalidOperation, this);
+                if (siteCollection == null)
+                {
+                    ThrowTerminatingError(new InvalidOperationException("The cache site collection cannot be found."), ErrorCategory.InvalidOperation, this);
+                }
+                SPQuota quota = siteCollection.Quota;
+                if (quota == null)
+                {
+                    ThrowTerminatingError(new InvalidOperationException("The quota of the cache site had not been set."), ErrorCategory.InvalidOperation, this);
+                }
+                WriteResult("The max size of the cache in bytes is:" + quota.StorageMaximumLevel.ToString());
             }
-            SPQuota quota = siteCollection.Quota;
-            if (quota == null)
-            {
-                ThrowTerminatingError(new InvalidOperationException("The quota of the cache site had not been set."), ErrorCategory.InvalidOperation, this);
-            }
-            WriteResult("The max size of the cache in bytes is:" + quota.StorageMaximumLevel.ToString());
         }
     }
 }

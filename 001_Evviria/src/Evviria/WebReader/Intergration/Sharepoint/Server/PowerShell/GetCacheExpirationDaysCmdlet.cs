@@ -73,7 +73,7 @@ namespace Evviria.WebReader.Intergration.Sharepoint.Server.PowerShell
             }
             catch (Exception)
             {
-                return;
+                throw;
             }
             finally
             {
