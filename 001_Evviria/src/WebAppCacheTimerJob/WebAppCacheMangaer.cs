@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -20,9 +21,9 @@ namespace WebAppCacheTimerJob
         public static readonly string JOB_NAME_CLEARCACHE = "EvviriaWebReaderCacheExpirationJob";
         /// <summary>
         /// Maps a cache site collection ID to its "cache" library ID. These static dictionaries are
-        /// shared across calls and are not locked.
+        /// shared across calls; the map is read and written by concurrent requests and jobs.
         /// </summary>
-        private static readonly Dictionary<Guid, Guid> _cacheDoclibIds = new Dictionary<Guid, Guid>();
+        private static readonly ConcurrentDictionary<Guid, Guid> _cacheDoclibIds = new ConcurrentDictionary<Guid, Guid>();
         private static readonly Dictionary<Guid, int> _maxItemsPerFolder = new Dictionary<Guid, int>();
         private static readonly DateTimeFormatInfo FolderDateFormatInfo = DateTimeFormatInfo.InvariantInfo;
         private static readonly NumberFormatInfo FolderNumberFormatInfo = NumberFormatInfo.InvariantInfo;
@@ -151,6 +152,7 @@ namespace WebAppCacheTimerJob
 
             if (cacheSite != null)
             {
+                SPSite addedSite = cacheSite;
                 if (bReturn)
                 {
                     if (elevatedFunc == null)
@@ -161,8 +163,7 @@ namespace WebAppCacheTimerJob
                             {
                                 // Reopens the new site by ID under elevated privileges and
                                 // immediately disposes it. This replaces the captured cacheSite
-                                // reference, so the caller-created instance is not the one
-                                // disposed on this path.
+                                // reference; the instance Sites.Add returned is disposed below.
                                 cacheSite = new SPSite(cacheSite.ID);
                                 if (cacheSite != null)
                                 {
@@ -175,6 +176,7 @@ namespace WebAppCacheTimerJob
                     }
                     SPSecurity.RunWithElevatedPrivileges(elevatedFunc);
                 }
+                addedSite.Dispose();
             }
         }
         /// <summary>
@@ -241,20 +243,21 @@ namespace WebAppCacheTimerJob
         /// <returns>The admin site if founded, else null.</returns>
         internal static SPSiteAdministration SearchCentralAdminSite(SPWebApplication webApp)
         {
-            // The caller must dispose the returned SPSiteAdministration. The intermediate caSite
-            // is not disposed here.
+            // The caller must dispose the returned SPSiteAdministration.
             SPAdministrationWebApplication caWebApp = SPAdministrationWebApplication.GetInstanceLocalToFarm(webApp.Farm);
             if (caWebApp == null)
             {
                 return null;
             }
 
-            SPSite caSite = caWebApp.Sites["/"];
-            if (caSite == null)
+            using (SPSite caSite = caWebApp.Sites["/"])
             {
-                return null;
+                if (caSite == null)
+                {
+                    return null;
+                }
+                return new SPSiteAdministration(caSite.ID);
             }
-            return new SPSiteAdministration(caSite.ID);
         }
         /// <summary>
         /// Gets the cache site url form the given web application.
@@ -525,15 +528,15 @@ namespace WebAppCacheTimerJob
             }
             using (SPWeb web = site.OpenWeb(""))
             {
-                if (web.Properties.ContainsKey(WebAppServiceCacheExpirationPeriod))
+                if (web.AllProperties.Contains(WebAppServiceCacheExpirationPeriod))
                 {
-                    web.Properties[WebAppServiceCacheExpirationPeriod] = days.ToString(CultureInfo.InvariantCulture);
+                    web.AllProperties[WebAppServiceCacheExpirationPeriod] = days.ToString(CultureInfo.InvariantCulture);
                 }
                 else
                 {
-                    web.Properties.Add(WebAppServiceCacheExpirationPeriod, days.ToString(CultureInfo.InvariantCulture));
+                    web.AllProperties.Add(WebAppServiceCacheExpirationPeriod, days.ToString(CultureInfo.InvariantCulture));
                 }
-                web.Properties.Update();
+                web.Update();
             }
         }
         /// <summary>
@@ -585,10 +588,12 @@ namespace WebAppCacheTimerJob
                 int days = 0;
                 try
                 {
-                    // NumberStyles.None accepts digits only, so a sign, whitespace or invalid text
-                    // makes TryParse give 0, which deletes every manifest. Only a missing
-                    // property, which throws on ToString, falls back to 30 days.
-                    int.TryParse(web.AllProperties[WebAppServiceCacheExpirationPeriod].ToString(), NumberStyles.None, CultureInfo.InvariantCulture, out days);
+                    // NumberStyles.None accepts digits only; a sign, whitespace or invalid text, like
+                    // a missing property, which throws on ToString, falls back to 30 days.
+                    if (!int.TryParse(web.AllProperties[WebAppServiceCacheExpirationPeriod].ToString(), NumberStyles.None, CultureInfo.InvariantCulture, out days))
+                    {
+                        days = nCacheCloseDay;
+                    }
                 }
                 catch (Exception e)
                 {

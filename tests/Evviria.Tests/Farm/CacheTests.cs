@@ -110,6 +110,9 @@ namespace Evviria.Tests.Farm
             RunCreateJob(true);
             Assert.Equal("Set CacheExpirationPeriodInDays to 7 successfully(" + _app.DisplayName + ").", Shell.Run("Set-SPEvviriaWebReaderCacheExpiration", _url, "7").Out.Trim());
             Assert.Equal("The expiration period in days is:7", Shell.Run("Get-SPEvviriaWebReaderCacheExpiration", _url).Out.Trim());
+            // The manager's own change of the period is the one the cmdlet and the expiration job read.
+            WebAppCacheMangaer.ChangeExpirationPeriod(CacheSite, 12);
+            Assert.Equal("The expiration period in days is:12", Shell.Run("Get-SPEvviriaWebReaderCacheExpiration", _url).Out.Trim());
             Shell run = Shell.Run("Set-SPEvviriaWebReaderCacheExpiration", _url, "0");
             Assert.Contains("The value of CacheExpirationPeriodInDays property must greater than 0(>0).", run.Error);
             Assert.Equal(string.Empty, run.Out);
