@@ -322,6 +322,7 @@ namespace Evviria.WebReader.Sharepoint.Admin
                     catch (Exception ex)
                     {
                         global::Evviria.WebReader.Common.Logger.Error("Unexpected exception while updating custom settings of web application.", ex);
+                        throw ex;
                     }
                 }
                 catch (Exception ex)
