@@ -14,6 +14,13 @@
         args.IsValid = float.TryParse(args.Value.Trim(), out value);
     }
 
+    // The colour is hex digits, as OkButton_Click converts it.
+    protected void ValidateHex(object source, ServerValidateEventArgs args)
+    {
+        uint value;
+        args.IsValid = UInt32.TryParse(args.Value.Trim(), System.Globalization.NumberStyles.HexNumber, null, out value);
+    }
+
     // OkButton_Click leaves the page even when a validator failed; the page stays so its errors show.
     protected void OkButton_ClickIfValid(object sender, EventArgs e)
     {
@@ -42,7 +49,7 @@
             <tr><td>Font</td><td><asp:DropDownList ID="DDL_WatermarkMoreContent_Font" runat="server" /></td></tr>
             <tr><td>Font size</td><td><asp:TextBox ID="TB_WatermarkMoreContent_FontSize" runat="server" /> <asp:CustomValidator ID="Validator_WatermarkMoreContent_FontSize" runat="server" ControlToValidate="TB_WatermarkMoreContent_FontSize" OnServerValidate="ValidateInteger" ErrorMessage="Enter a whole number." Display="Dynamic" /></td></tr>
             <tr><td>Rotation</td><td><asp:TextBox ID="TB_WatermarkMoreContent_Rotation" runat="server" /> <asp:CustomValidator ID="Validator_WatermarkMoreContent_Rotation" runat="server" ControlToValidate="TB_WatermarkMoreContent_Rotation" OnServerValidate="ValidateFloat" ErrorMessage="Enter a number." Display="Dynamic" /></td></tr>
-            <tr><td>Color (RGBA hex)</td><td><asp:TextBox ID="TB_WatermarkMoreContent_Color" runat="server" /></td></tr>
+            <tr><td>Color (RGBA hex)</td><td><asp:TextBox ID="TB_WatermarkMoreContent_Color" runat="server" /> <asp:CustomValidator ID="Validator_WatermarkMoreContent_Color" runat="server" ControlToValidate="TB_WatermarkMoreContent_Color" OnServerValidate="ValidateHex" ValidateEmptyText="true" ErrorMessage="Enter hex digits." Display="Dynamic" /></td></tr>
             <tr><td>Scaling</td><td><asp:TextBox ID="TB_WatermarkMoreContent_Scaling" runat="server" /> <asp:CustomValidator ID="Validator_WatermarkMoreContent_Scaling" runat="server" ControlToValidate="TB_WatermarkMoreContent_Scaling" OnServerValidate="ValidateFloat" ErrorMessage="Enter a number." Display="Dynamic" /></td></tr>
         </table>
         <h3>Viewer features</h3>

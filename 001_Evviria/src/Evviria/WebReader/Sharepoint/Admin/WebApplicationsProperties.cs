@@ -252,9 +252,9 @@ namespace Evviria.WebReader.Sharepoint.Admin
                         if (float.TryParse(strValue, out fsize))
                             SetSettingValue("Evviria_WatermarkRotation", fsize);
                         strValue = TB_WatermarkMoreContent_Color.Text.Trim();
-                        // Parsed as hex with no TryParse: empty or non-hex text throws and the
-                        // outer catch logs and rethrows, so nothing is updated. The value is
-                        // converted back to ARGB to match what Page_Load reads.
+                        // Parsed as hex; the page's validator keeps empty or non-hex text from
+                        // reaching here. The value is converted back to ARGB to match what
+                        // Page_Load reads.
                         UInt32 uintcolor = Convert.ToUInt32(strValue, 16);
                         uintcolor = global::Evviria.WebReader.Common.Utils.ColorUtils.RGBA2ARGB(uintcolor);
                         SetSettingValue("Evviria_WatermarkColor", uintcolor);
