@@ -167,8 +167,8 @@ namespace Evviria.WebReader.Sharepoint.Admin
                     }
 
                     GetSettingValue("Evviria_WatermarkFont", out strValue);
-                    // Setting SelectedValue to a name that is not in the list throws, which the
-                    // catch below logs and rethrows.
+                    // A name that is not in the list (a font not installed here) selects nothing:
+                    // ASP.NET throws for it only on a postback, and this runs on the first request.
                     DDL_WatermarkMoreContent_Font.SelectedValue = strValue;
 
                     GetSettingValue("Evviria_WatermarkFontSize", out intValue);
