@@ -167,8 +167,8 @@ namespace Evviria.WebReader.Sharepoint.Admin
                     }
 
                     GetSettingValue("Evviria_WatermarkFont", out strValue);
-                    // Setting SelectedValue to a name that is not in the list throws, which the
-                    // catch below logs and rethrows.
+                    // A name that is not in the list (a font not installed here) selects nothing:
+                    // ASP.NET throws for it only on a postback, and this runs on the first request.
                     DDL_WatermarkMoreContent_Font.SelectedValue = strValue;
 
                     GetSettingValue("Evviria_WatermarkFontSize", out intValue);
@@ -252,9 +252,9 @@ namespace Evviria.WebReader.Sharepoint.Admin
                         if (float.TryParse(strValue, out fsize))
                             SetSettingValue("Evviria_WatermarkRotation", fsize);
                         strValue = TB_WatermarkMoreContent_Color.Text.Trim();
-                        // Parsed as hex with no TryParse: empty or non-hex text throws and the
-                        // outer catch logs and rethrows, so nothing is updated. The value is
-                        // converted back to ARGB to match what Page_Load reads.
+                        // Parsed as hex; the page's validator keeps empty or non-hex text from
+                        // reaching here. The value is converted back to ARGB to match what
+                        // Page_Load reads.
                         UInt32 uintcolor = Convert.ToUInt32(strValue, 16);
                         uintcolor = global::Evviria.WebReader.Common.Utils.ColorUtils.RGBA2ARGB(uintcolor);
                         SetSettingValue("Evviria_WatermarkColor", uintcolor);
@@ -322,6 +322,7 @@ namespace Evviria.WebReader.Sharepoint.Admin
                     catch (Exception ex)
                     {
                         global::Evviria.WebReader.Common.Logger.Error("Unexpected exception while updating custom settings of web application.", ex);
+                        throw ex;
                     }
                 }
                 catch (Exception ex)
