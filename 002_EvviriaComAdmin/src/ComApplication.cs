@@ -162,8 +162,9 @@ namespace Evviria.ComAdmin
             _app.set_Value(c_KEY, _appId);
             _app.set_Value(c_NAME, _appName);
             _app.set_Value(c_DESCRIPTION, _appDescription);
-            // In-process activation marks the application as a library application.
-            _app.set_Value(c_ACTIVATION, COMAdminActivationOptions.COMAdminActivationInproc);
+            // Local activation makes it a server application, which alone can run as the service
+            // created below.
+            _app.set_Value(c_ACTIVATION, COMAdminActivationOptions.COMAdminActivationLocal);
 
             Deletable = true;
             ApplicationAccessChecksEnabled = false;

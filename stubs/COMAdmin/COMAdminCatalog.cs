@@ -107,6 +107,11 @@ namespace COMAdmin
         {
             XDocument doc = Load();
             XElement app = FindApplication(doc, bstrApplicationIDOrName);
+            // As COM+ does: a library application runs in its caller's process, never as a service.
+            if (Equals(COMAdminCatalogObject.ReadValue(app, "Activation"), COMAdminActivationOptions.COMAdminActivationInproc))
+            {
+                throw new COMException("The application " + bstrApplicationIDOrName + " is a library application: only a server application can run as a service.");
+            }
             app.SetAttributeValue("Service", bstrServiceName);
             app.SetAttributeValue("ServiceStartType", bstrStartType);
             Save(doc);
