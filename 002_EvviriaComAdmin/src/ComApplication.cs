@@ -118,12 +118,13 @@ namespace Evviria.ComAdmin
         }
         /// <summary>
         /// Matches on ID and name together when both are given, and skips whichever is null or
-        /// empty. With both empty, the first application matches. With no match, _app is unchanged
-        /// and _index equals the count.
+        /// empty. With both empty, the first application matches. A match fills in the ID; with no
+        /// match, _app is null and _index equals the count.
         /// </summary>
         public void RetrieveAppObj()
         {
             _index = 0;
+            _app = null;
 
             bool searchKey = !string.IsNullOrEmpty(_appId);
             bool searchName = !string.IsNullOrEmpty(_appName);
@@ -143,6 +144,7 @@ namespace Evviria.ComAdmin
                 if (findIt)
                 {
                     _app = app;
+                    _appId = app.Key.ToString();
                     break;
                 }
 
@@ -301,8 +303,8 @@ namespace Evviria.ComAdmin
 
         /// <summary>
         /// Always reads the local catalog. Every item shares one catalog and collection, so Save on
-        /// one commits pending edits of all. _appId is not filled in, so later lookups match by
-        /// name alone.
+        /// one commits pending edits of all. _appId is filled in, so later lookups match by ID and
+        /// name.
         /// </summary>
         public static IList<ComApplication> QueryApplications()
         {
@@ -321,6 +323,7 @@ namespace Evviria.ComAdmin
                 newapp = new ComApplication();
                 newapp._app = app;
                 newapp._appName = app.Name as string;
+                newapp._appId = app.Key as string;
                 newapp._apps = newapps;
                 newapp._cat = cat;
                 newapp._index =index;

@@ -106,7 +106,8 @@ namespace Evviria.ComAdmin.Test
             // rebuilt against the DLLs copied below. If the application is absent this call
             // returns without changes.
             UninstallEvviriaComponents(ServerIP);
-            string foxitwebreaderpath = Environment.GetEnvironmentVariable("ProgramFiles(x86)");
+            // 32-bit Windows has no ProgramFiles(x86): its 32-bit programs go in ProgramFiles.
+            string foxitwebreaderpath = Environment.GetEnvironmentVariable("ProgramFiles(x86)") ?? Environment.GetEnvironmentVariable("ProgramFiles");
 
             // Adds a separator so the folder name is not glued onto the last segment of the base
             // path. Windows accepts the mixed '/' and '\' separators built here.

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using Evviria.ComAdmin;
 using Xunit;
@@ -77,6 +78,38 @@ namespace Evviria.Tests.ComAdmin
 
             Assert.Equal(0, Run("1"));
             Assert.Contains("are not installed", RunCheck(out code));
+            Assert.Empty(ComApplication.QueryApplications());
+        }
+
+        [Fact]
+        public void UpgradeWithoutThe32BitProgramFilesVariableInstallsUnderProgramFiles()
+        {
+            Assert.Equal(0, Run("0"));
+            // 32-bit Windows defines only ProgramFiles.
+            Environment.SetEnvironmentVariable("ProgramFiles(x86)", null);
+            Environment.SetEnvironmentVariable("ProgramFiles", Path.Combine(_root, "Program Files"));
+            try
+            {
+                Assert.Equal(0, Run("0"));
+                Assert.True(File.Exists(Path.Combine(_root, "Program Files", "COMPlus Applications", "{013AA024-81A7-4A05-A6D4-02791CD6A292}", "IFX_PDFToImage.dll")));
+                int code;
+                Assert.Contains("installed already", RunCheck(out code));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("ProgramFiles", null);
+            }
+        }
+
+        [Fact]
+        public void ApplicationsAreDeletedFromAQueryOrByNameAlone()
+        {
+            Assert.Equal(0, Run("0"));
+            ComApplication.QueryApplications().Single().Delete();
+            Assert.Empty(ComApplication.QueryApplications());
+
+            Assert.Equal(0, Run("0"));
+            ComApplication.Delete("127.0.0.1", null, "EvviriaWebReaderApp");
             Assert.Empty(ComApplication.QueryApplications());
         }
 
