@@ -1,10 +1,12 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using Evviria.WebReader.Intergration.Sharepoint.Client;
 using Evviria.WebReader.Intergration.Sharepoint.Server;
 using Evviria.WebReader.Sharepoint.Evviria.TimerJob;
 using DalvaNia.TimerJob;
+using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Utilities;
 using WebAppCacheTimerJob;
@@ -49,6 +51,24 @@ namespace Evviria.Tests.Farm
             run = Shell.Run("Test-SPEvviriaComs");
             Assert.Contains("WARNING: ", run.Out);
             Assert.Contains("not installed", run.Out);
+        }
+
+        [Fact]
+        public void ComSetupJobFailsWhenTheSetupFails()
+        {
+            // A file stands where the components' folder goes, so the setup can't copy them.
+            string file = Path.Combine(TestFarm.Folder, "ProgramFilesFile");
+            Directory.CreateDirectory(TestFarm.Folder);
+            File.WriteAllText(file, "");
+            Environment.SetEnvironmentVariable("ProgramFiles(x86)", file);
+            try
+            {
+                Assert.Throws<SPException>(() => new ComSetupJobDefination(SPServer.Local, true).Execute(Guid.Empty));
+            }
+            finally
+            {
+                TestFarm.Use();
+            }
         }
 
         [Fact]

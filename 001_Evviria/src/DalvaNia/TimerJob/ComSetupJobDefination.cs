@@ -31,15 +31,20 @@ namespace DalvaNia.TimerJob
             try
             {
                 string strError = "";
+                bool bSuccess;
                 if (m_bInstall)
                 {
-                    ComInstaller.InstallCom("0", ref strError);
+                    bSuccess = ComInstaller.InstallCom("0", ref strError);
                 }
                 else
                 {
-                    ComInstaller.InstallCom("1", ref strError);
+                    bSuccess = ComInstaller.InstallCom("1", ref strError);
                 }
-                
+                // A failed setup fails the job, with the setup's output as the message.
+                if (!bSuccess)
+                {
+                    throw new SPException(strError);
+                }
             }
             catch (Exception e)
             {
