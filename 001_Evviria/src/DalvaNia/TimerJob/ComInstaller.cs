@@ -17,6 +17,11 @@ namespace DalvaNia.TimerJob
     public class ComInstaller
     {
         /// <summary>
+        /// Milliseconds the setup may run before it is killed.
+        /// </summary>
+        private const int SetupTimeout = 5 * 60 * 1000;
+
+        /// <summary>
         /// Run the component setup with the given arguments ("0" or "" installs, "1" uninstalls).
         /// </summary>
         /// <param name="commandLine">Arguments passed to the setup.</param>
@@ -29,10 +34,11 @@ namespace DalvaNia.TimerJob
             string path = SPUtility.GetGenericSetupPath(@"BIN\EvviriaCom\EvviriaComSetup.exe");
 
             errMsg = "";
+            Process p = null;
             try
             {
                 //create process
-                Process p = Process.Start(new ProcessStartInfo()
+                p = Process.Start(new ProcessStartInfo()
                 {
                     Arguments = commandLine,
                     FileName = path,
@@ -44,8 +50,10 @@ namespace DalvaNia.TimerJob
 
                 if (p != null)
                 {
-                    // Blocks with no time limit until the setup exits.
-                    p.WaitForExit();//wait for the setup to exit
+                    // The output is read while the setup runs, so that a full pipe can't stall it,
+                    // and the setup is given SetupTimeout to exit.
+                    var output = p.StandardOutput.ReadToEndAsync();
+                    p.WaitForExit(SetupTimeout);//wait for the setup to exit
                     if (p.HasExited)
                     {
                         int exitCode = p.ExitCode;
@@ -68,7 +76,7 @@ namespace DalvaNia.TimerJob
                             }
                             else
                             {
-                                errMsg = p.StandardOutput.ReadToEnd();
+                                errMsg = output.Result;
                                 SharepointHelper.LogToSharepoint("EvviriaComSetup", TraceSeverity.High,
                                                  EventSeverity.Verbose,
                                                  errMsg);
@@ -80,7 +88,7 @@ namespace DalvaNia.TimerJob
                         else
                         {
                             //read error output messge
-                            errMsg = p.StandardOutput.ReadToEnd();
+                            errMsg = output.Result;
 
                             if (commandLine.Equals("0") || commandLine.Equals(""))
                             {
@@ -109,7 +117,8 @@ namespace DalvaNia.TimerJob
                     }
                 }
 
-                // Reached when Process.Start returns null or the setup exits with a non-zero code.
+                // Reached when Process.Start returns null, the setup exits with a non-zero code or
+                // it is killed.
                 return false;
             }
             catch (Exception ex)
@@ -121,6 +130,13 @@ namespace DalvaNia.TimerJob
                                  EventSeverity.Verbose,
                                  "EvviriaComSetup - Unexpected exception while installing components."+errMsg);
                 return false;
+            }
+            finally
+            {
+                if (p != null)
+                {
+                    p.Dispose();
+                }
             }
         }
     }
