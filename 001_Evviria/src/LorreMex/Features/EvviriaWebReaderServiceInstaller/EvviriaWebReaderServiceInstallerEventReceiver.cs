@@ -28,8 +28,8 @@ namespace LorreMex.Features.EvviriaWebReaderServiceInstaller
     public class EvviriaWebReaderServiceInstallerEventReceiver : SPFeatureReceiver
     {
         /// <summary>
-        /// Returns null when setup fails. Every failure is logged and no exception reaches the
-        /// caller, so activation continues with a null service.
+        /// Every failure is logged, what was set up is rolled back and the exception reaches the
+        /// caller, so activation fails.
         /// </summary>
         private ConversionService _InitService()
         {
@@ -200,9 +200,8 @@ namespace LorreMex.Features.EvviriaWebReaderServiceInstaller
             catch (Exception ex)
             {
                 SharepointHelper.LogToSharepoint("EvviriaWebReaderEventReceiver", TraceSeverity.High, EventSeverity.Error, "EvviriaWebReaderServiceInstaller - initialize service exception:" + ex.Message + "\n" + ex.StackTrace);
-                // A null return makes FeatureActivated skip provisioning the instances. The
-                // default application is still attempted.
-                return null;
+                // Activation fails rather than go on over a half-built setup.
+                throw;
             }
             
         }
@@ -477,9 +476,9 @@ namespace LorreMex.Features.EvviriaWebReaderServiceInstaller
             }
             catch (Exception ex)
             {
-                // Any failure stops the teardown at that point and is logged at Verbose severity
-                // only. Objects not yet reached stay in the farm.
-                SharepointHelper.LogToSharepoint("EvviriaWebReaderEventReceiver", TraceSeverity.High, EventSeverity.Verbose, "Unexpected exception while deactivating feature." + ex.Message + "\n" + ex.StackTrace);
+                // Any failure stops the teardown at that point and is logged as an error. Objects
+                // not yet reached stay in the farm.
+                SharepointHelper.LogToSharepoint("EvviriaWebReaderEventReceiver", TraceSeverity.High, EventSeverity.Error, "Unexpected exception while deactivating feature." + ex.Message + "\n" + ex.StackTrace);
             }
 
 

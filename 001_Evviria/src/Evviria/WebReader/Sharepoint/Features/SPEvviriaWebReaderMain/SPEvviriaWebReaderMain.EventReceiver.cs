@@ -7,6 +7,7 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.Workflow;
 using Microsoft.SharePoint.Administration;
+using Evviria.WebReader.Intergration.Sharepoint.Helper;
 
 namespace Evviria.WebReader.Sharepoint.Features.SPEvviriaWebReaderMain
 {
@@ -102,8 +103,9 @@ namespace Evviria.WebReader.Sharepoint.Features.SPEvviriaWebReaderMain
                 // Save the changes into the mappings XML file.
                 xmlInfo.Save(xmlMappingsPath);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                SharepointHelper.LogToSharepoint("SPEvviriaWebReaderMainEventReceiver", TraceSeverity.High, EventSeverity.Error, "Install Evviria icon failed:" + ex.Message);
             }
         }
 
