@@ -225,6 +225,11 @@ namespace LorreMex.Admin
                     throw exception;
                 }
             }
+            // An invalid page stays, so its validators' errors show.
+            if (!Page.IsValid)
+            {
+                return;
+            }
             // The "type" query value picks the exit. "manage" returns to the service applications
             // list, and any other value answers as a popup.
             if (System.Web.HttpContext.Current.Request.QueryString["type"].Equals("manage"))

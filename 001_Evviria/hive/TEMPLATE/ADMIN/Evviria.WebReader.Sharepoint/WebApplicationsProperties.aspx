@@ -20,15 +20,6 @@
         uint value;
         args.IsValid = UInt32.TryParse(args.Value.Trim(), System.Globalization.NumberStyles.HexNumber, null, out value);
     }
-
-    // OkButton_Click leaves the page even when a validator failed; the page stays so its errors show.
-    protected void OkButton_ClickIfValid(object sender, EventArgs e)
-    {
-        if (IsValid)
-        {
-            OkButton_Click(sender, e);
-        }
-    }
 </script>
 <!DOCTYPE html>
 <html>
@@ -62,7 +53,7 @@
         <asp:CheckBox ID="CB_ToolbarSupported" runat="server" Text="Toolbar" /><br />
         <asp:CheckBox ID="CB_FormSupported" runat="server" Text="Forms" /><br />
         <asp:CheckBox ID="CB_TextSelectionSupported" runat="server" Text="Text selection" /><br />
-        <asp:Button ID="OkButton" runat="server" Text="OK" OnClick="OkButton_ClickIfValid" />
+        <asp:Button ID="OkButton" runat="server" Text="OK" OnClick="OkButton_Click" />
     </form>
 </body>
 </html>

@@ -7,15 +7,6 @@
         int value;
         args.IsValid = int.TryParse(args.Value.Trim(), out value);
     }
-
-    // OkButton_Click leaves the page even when a validator failed; the page stays so its errors show.
-    protected void OkButton_ClickIfValid(object sender, EventArgs e)
-    {
-        if (IsValid)
-        {
-            OkButton_Click(sender, e);
-        }
-    }
 </script>
 <!DOCTYPE html>
 <html>
@@ -39,7 +30,7 @@
             <tr><td>Maximum image width</td><td><SharePoint:InputFormTextBox ID="TB_MAX_IMAGE_WIDTH" runat="server" /> <SharePoint:InputFormCustomValidator ID="Validator_MAX_IMAGE_WIDTH" runat="server" ControlToValidate="TB_MAX_IMAGE_WIDTH" OnServerValidate="ValidateInteger" ErrorMessage="Enter a whole number." Display="Dynamic" /></td></tr>
             <tr><td>Maximum image height</td><td><SharePoint:InputFormTextBox ID="TB_MAX_IMAGE_HEIGHT" runat="server" /> <SharePoint:InputFormCustomValidator ID="Validator_MAX_IMAGE_HEIGHT" runat="server" ControlToValidate="TB_MAX_IMAGE_HEIGHT" OnServerValidate="ValidateInteger" ErrorMessage="Enter a whole number." Display="Dynamic" /></td></tr>
         </table>
-        <asp:Button ID="OkButton" runat="server" Text="OK" OnClick="OkButton_ClickIfValid" />
+        <asp:Button ID="OkButton" runat="server" Text="OK" OnClick="OkButton_Click" />
     </form>
 </body>
 </html>

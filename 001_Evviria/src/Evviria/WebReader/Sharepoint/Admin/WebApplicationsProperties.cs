@@ -208,7 +208,6 @@ namespace Evviria.WebReader.Sharepoint.Admin
 
         protected void OkButton_Click(object sender, EventArgs e)
         {
-            // When validation fails nothing is saved, yet the redirect below still runs.
             if (Page.IsValid)
             {
                 try
@@ -330,8 +329,8 @@ namespace Evviria.WebReader.Sharepoint.Admin
                     global::Evviria.WebReader.Common.Logger.Error("Unexpected exception while updating custom settings of web application.", ex);
                     throw ex;
                 }
+                Response.Redirect("/_admin/WebApplicationList.aspx");
             }
-            Response.Redirect("/_admin/WebApplicationList.aspx");
         }
 
         public override string PageToRedirectOnCancel
