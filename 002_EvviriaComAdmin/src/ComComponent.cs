@@ -128,7 +128,7 @@ namespace Evviria.ComAdmin
             if (_comps == null || _comp == null)
             {
                 InitialCOM();
-                bool res = RetrieveComponent();
+                RetrieveComponent();
             }
         }
 
