@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Diagnostics;
-using COMAdmin;
-using Evviria.ComAdmin.Test;
 
 namespace Evviria.ComAdmin.Test
 {
@@ -86,8 +84,8 @@ namespace Evviria.ComAdmin.Test
                 // The reported version comes only from the PDF-to-image DLL. The form DLL's
                 // version is not checked.
                 dllpath = evviriaConversionComponent.RetriveDLLPath();
-                FileVersionInfo _versioninfo = FileVersionInfo.GetVersionInfo(dllpath);
-                version = _versioninfo.FileVersion.Replace(",", ".");
+                FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(dllpath);
+                version = versionInfo.FileVersion.Replace(",", ".");
 
                 ErrMsg = "The Evviria PDF conversion components have been installed already" +
                     " (version: " + version + ").";
