@@ -24,9 +24,7 @@ namespace Amib.Threading.Internal
 		/// <returns>Returns a new ManualResetEvent object</returns>
 		public static ManualResetEvent CreateManualResetEvent(bool initialState)
 		{
-			ManualResetEvent ee = null;
-			ee = new ManualResetEvent(initialState);
-			return ee;
+			return new ManualResetEvent(initialState);
 		}
 	}
 }
