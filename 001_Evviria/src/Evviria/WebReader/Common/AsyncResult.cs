@@ -29,9 +29,8 @@ namespace Evviria.WebReader.Common
 
         public AsyncResult(AsyncCallback callback, object state, bool completed)
         {
-            // The ?? null has no effect; a null callback or state stays null.
-            _callback = callback ?? null;
-            _state = state ?? null;
+            _callback = callback;
+            _state = state;
             _waitHandle = null;
             _result = default(T);
             _exception = null;
