@@ -195,8 +195,7 @@ namespace Evviria.WebReader.Common.Dao.Impl
         {
             try
             {
-                int records = SqlMapper.QueryForObject<int>(GetStatement(SQLID_COUNT), null);
-                return records;
+                return SqlMapper.QueryForObject<int>(GetStatement(SQLID_COUNT), null);
             }
             catch (Exception ex)
             {
@@ -215,8 +214,7 @@ namespace Evviria.WebReader.Common.Dao.Impl
         {
             try
             {
-                int records = SqlMapper.QueryForObject<int>(GetStatement(SQLID_COUNT),param);
-                return records;
+                return SqlMapper.QueryForObject<int>(GetStatement(SQLID_COUNT),param);
             }
             catch (Exception ex)
             {
@@ -236,8 +234,7 @@ namespace Evviria.WebReader.Common.Dao.Impl
         {
             try
             {
-                T t = SqlMapper.QueryForObject<T>(GetStatement(SQLID_SELECT_PK), id);
-                return t;
+                return SqlMapper.QueryForObject<T>(GetStatement(SQLID_SELECT_PK), id);
             }
             catch (Exception ex)
             {
@@ -256,8 +253,7 @@ namespace Evviria.WebReader.Common.Dao.Impl
         {
             try
             {
-                IList<T> list = SqlMapper.QueryForList<T>(GetStatement(SQLID_SELECT_PARAM), param);
-                return list;
+                return SqlMapper.QueryForList<T>(GetStatement(SQLID_SELECT_PARAM), param);
             }
             catch (Exception ex)
             {
@@ -276,8 +272,7 @@ namespace Evviria.WebReader.Common.Dao.Impl
         {
             try
             {
-                IList<T> list = SqlMapper.QueryForList<T>(GetStatement(SQLID_SELECT),null);
-                return list;
+                return SqlMapper.QueryForList<T>(GetStatement(SQLID_SELECT),null);
             }
             catch (Exception ex)
             {
