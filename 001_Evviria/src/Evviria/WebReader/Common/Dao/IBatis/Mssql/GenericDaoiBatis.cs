@@ -8,8 +8,8 @@ namespace Evviria.WebReader.Common.Dao.IBatis.Mssql
         public GenericDaoiBatis()
             : base()
         {
-            string dbname = typeof(GenericDaoiBatis<T, PK>).FullName.Split('`')[0];
-            SqlmapNamespace = dbname + "." + typeof(T).Name;//设置默认
+            string daoTypeName = typeof(GenericDaoiBatis<T, PK>).FullName.Split('`')[0];
+            SqlmapNamespace = daoTypeName + "." + typeof(T).Name;//设置默认
         }
     }
 }
