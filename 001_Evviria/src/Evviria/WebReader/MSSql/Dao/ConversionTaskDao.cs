@@ -59,9 +59,7 @@ namespace Evviria.WebReader.MSSql.Dao
             Hashtable pars = new Hashtable();
             pars.Add("TaskDescription", TaskDescription);
 
-            IList<ConversionTask> listRes = Select(pars);
-
-            return listRes;
+            return Select(pars);
         }
 
         /// <summary>
@@ -72,9 +70,7 @@ namespace Evviria.WebReader.MSSql.Dao
         {
             // The table is passed to the mapped select unchanged, so its keys must match that
             // statement's parameter names.
-            IList<ConversionTask> listRes = Select(param);
-
-            return listRes;
+            return Select(param);
         }
 
         /// <summary>
@@ -96,9 +92,7 @@ namespace Evviria.WebReader.MSSql.Dao
             pars.Add("TopNum", topNum);
             pars.Add("FailedTaskState", faileTaskState);
 
-            IList<ConversionTask> listRes = Select(pars);
-
-            return listRes;           
+            return Select(pars);
         }
 
 

@@ -14,11 +14,10 @@ namespace Evviria.WebReader.MSSql.Dao
 
         public IList<UriCacheItem> GetCacheItem(string documentID, string queryString)
         {
-            Hashtable hashtable = new Hashtable();
-            hashtable.Add("DocumentID", documentID);
-            hashtable.Add("QueryString", queryString);
-            IList<UriCacheItem> result = this.Select(hashtable);
-            return result;
+            Hashtable pars = new Hashtable();
+            pars.Add("DocumentID", documentID);
+            pars.Add("QueryString", queryString);
+            return this.Select(pars);
         }
 
         public bool AddNewCacheItem(UriCacheItem cacheItem)
