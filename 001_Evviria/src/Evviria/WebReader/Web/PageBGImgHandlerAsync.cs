@@ -107,14 +107,14 @@ namespace Evviria.WebReader.Web
                 SetCompletion(404, false);
                 return this;
             }
-	        bool bFlag = true; // add water mark
+	        bool needAddToCache = true;
 	        int dynamicType = EDynamicWatermarkType.UnknownDynamicWatermark;
 	        _wmkInfo = ReaderAppWebContext.GetWebReaderStoreProvider().GetWatermarkDefaultConfig(_currentDoc.DocumentID, 
-                _currentUser.LoginName, out bFlag, out dynamicType);
+                _currentUser.LoginName, out needAddToCache, out dynamicType);
 
 
             // The watermark lookup's out flag decides whether the client may cache the image.
-            _cacheToClient = bFlag;
+            _cacheToClient = needAddToCache;
             var req = new CreateBGImgRequest(_currentDoc, _pageIndex, _zoom, _isDrawWidget, _pdfPassword, true);
             // The ETag is the request's query string, so the same page, zoom, widget flag and
             // document give the same tag.
