@@ -121,8 +121,8 @@ namespace Evviria.WebReader.Web
            context.Application["ViewHandler"] = ConversionClient.ReaderApp.ViewHandler;
            // The Evviria_Features setting is a bit mask; without the FindTool bit every search
            // gets 503, and a missing setting defaults to 0, which disables the tool.
-           int val = Config.GetValue<int>("Evviria_Features", 0);
-           if ((val & EReaderPlugin.FindTool) == 0)
+           int features = Config.GetValue<int>("Evviria_Features", 0);
+           if ((features & EReaderPlugin.FindTool) == 0)
            {
                Logger.Info("Find tool feature has been disabled via configuration.");
                context.Response.StatusCode = 503;
@@ -140,17 +140,17 @@ namespace Evviria.WebReader.Web
            }
 
            SearchTextResult renderResult = new SearchTextResult();
-           CFX_FindTool text = new CFX_FindTool(_currentDoc, _createdTickCount);
+           CFX_FindTool findTool = new CFX_FindTool(_currentDoc, _createdTickCount);
            // The search range always starts at page 0 and ends at the last page of the count the
            // client posted; the range is inclusive.
-           text.SetSearchPageRange(0, _searchInfo.m_nPageCount - 1);
+           findTool.SetSearchPageRange(0, _searchInfo.m_nPageCount - 1);
            SCH_INFO schInfo = new SCH_INFO();
            schInfo._dwFlags = (ulong)((_searchInfo.m_bCaseSensitive ? SCH_FLAG.FLAG_MATCH_CASE : 0) | (_searchInfo.m_bMarchWholeWord ? SCH_FLAG.FLAG_MATCH_WHOLEWORD : 0));
-           text.SetSearchInfo(schInfo);
+           findTool.SetSearchInfo(schInfo);
 
            // Both outcomes complete the result the same way; a search with no match leaves
            // SearchResult as it is, and EndProcessRequest writes an empty body when it is null.
-           if (text.SearchAPageWithKey(_searchInfo.m_szContentToSearch, _searchInfo.m_nCurrentPageIndex, 
+           if (findTool.SearchAPageWithKey(_searchInfo.m_szContentToSearch, _searchInfo.m_nCurrentPageIndex, 
                _searchInfo.m_nCurCharIndex, ref renderResult.SearchResult,
                _searchInfo.m_nFirstTimeSearchPageIndex, _searchInfo.m_bSearchDown))
            {
