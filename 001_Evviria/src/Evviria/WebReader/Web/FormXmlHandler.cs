@@ -44,17 +44,17 @@ namespace Evviria.WebReader.Web
                 return null;
             }
 
-            FormXmlHandlerAsync result = new FormXmlHandlerAsync(context, callback, extraData);
-            return result.BeginProcessRequest();
+            FormXmlHandlerAsync handler = new FormXmlHandlerAsync(context, callback, extraData);
+            return handler.BeginProcessRequest();
         }
 
         public void EndProcessRequest(IAsyncResult result)
         {
-            FormXmlHandlerAsync res = result as FormXmlHandlerAsync;
-            if (null == res)
+            FormXmlHandlerAsync handler = result as FormXmlHandlerAsync;
+            if (null == handler)
                 throw new InvalidOperationException();
 
-            res.EndProcessRequest();
+            handler.EndProcessRequest();
         }
     }
 }
