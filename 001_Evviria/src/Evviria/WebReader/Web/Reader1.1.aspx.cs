@@ -74,9 +74,7 @@ namespace Evviria.WebReader.Web
             {
                 // Trimmed, so a parameter made only of spaces becomes empty and fails the
                 // IsNullOrEmpty checks.
-                string szValue = System.Web.HttpContext.Current.Request.QueryString[szKey].ToString().Trim();
-                
-                return szValue;
+                return System.Web.HttpContext.Current.Request.QueryString[szKey].ToString().Trim();
             }
 
             // Null means the parameter is absent, and callers treat it like an empty value.
