@@ -176,8 +176,7 @@ namespace Evviria.WebReader.Conversion.Framework
         {
             // Work queued here goes to the slow pool, which is sized separately from the fast pool
             // used by BeginConversion.
-            IWorkItemResult result = _SlowThreadPool.QueueWorkItem(callback, context);
-            return result;
+            return _SlowThreadPool.QueueWorkItem(callback, context);
         }
 
         /// <summary>
@@ -211,7 +210,7 @@ namespace Evviria.WebReader.Conversion.Framework
                 for (int i = 0; i < failedTasks.Length; i++)
                 {
                     BaseTask task = failedTasks[i];
-                    if (task.TaskType == 0 && !String.IsNullOrEmpty(task.TaskHash) && task.TaskState == (int)ConversionState.Failed && task.RetryedTimes == _maxRetryTimes)
+                    if (task.TaskType == (int)ConversionType.GetDocMainfest && !String.IsNullOrEmpty(task.TaskHash) && task.TaskState == (int)ConversionState.Failed && task.RetryedTimes == _maxRetryTimes)
                     {
                         try
                         {
@@ -290,7 +289,7 @@ namespace Evviria.WebReader.Conversion.Framework
                 {
                     BaseTask task = syncTasks[j];
 
-                    if (task.TaskType == 0 && !String.IsNullOrEmpty(task.TaskHash) && task.TaskState == (int)ConversionState.ReadyToSyncToDataBase)
+                    if (task.TaskType == (int)ConversionType.GetDocMainfest && !String.IsNullOrEmpty(task.TaskHash) && task.TaskState == (int)ConversionState.ReadyToSyncToDataBase)
                     {
                         // A task whose local folder is gone has nothing left to upload, so only
                         // its record is dropped.
@@ -407,7 +406,7 @@ namespace Evviria.WebReader.Conversion.Framework
             for (int i = 0; i < restartTasks.Length; i++)
             {
                 BaseTask task = restartTasks[i];
-                if (task.EnableRetryWihleFailed && task.TaskType == 0 && !String.IsNullOrEmpty(task.TaskHash))
+                if (task.EnableRetryWihleFailed && task.TaskType == (int)ConversionType.GetDocMainfest && !String.IsNullOrEmpty(task.TaskHash))
                 {
                     int currState = task.TaskState;
                     // Tasks already in CacheFinished are left for the cache sync job rather than
@@ -579,7 +578,7 @@ namespace Evviria.WebReader.Conversion.Framework
         private String GenerateLocalCachePath(String uniqueID)
         {
             // Folders are grouped by UTC date, which is what the 10-day cleanup walks.
-            var datestr = DateTime.UtcNow.ToString("yyyyMMdd").ToString();
+            var datestr = DateTime.UtcNow.ToString("yyyyMMdd");
             StringBuilder temp = new StringBuilder();
             temp.Append(_localCacheRootPath);
             temp.Append(datestr);
