@@ -41,7 +41,7 @@ namespace Evviria.WebReader.Conversion.Framework
             if (pdfbuffer == null)
             {
                 Logger.Warn("Read bytes from document failed:" + doc.FileName);
-                error = 1;  /* file not found */
+                error = (int)FXPDFError.ERROR_PDFPARSE_FILE;  /* file not found */
                 return null;
             }
 
@@ -75,7 +75,7 @@ namespace Evviria.WebReader.Conversion.Framework
             if (pdfbuffer == null)
             {
                 Logger.Warn("Read bytes from document failed:" + doc.FileName);
-                error = 1;  /* file not found */
+                error = (int)FXPDFError.ERROR_PDFPARSE_FILE;  /* file not found */
                 return null;
             }
 
@@ -96,7 +96,7 @@ namespace Evviria.WebReader.Conversion.Framework
                 }
             }
             // Returns the bytes even when parsing fails or the page limit is exceeded. The only
-            // null return is when the store has no bytes (error 1).
+            // null return is when the store has no bytes (ERROR_PDFPARSE_FILE).
             return pdfbuffer;
         }
 
@@ -106,7 +106,7 @@ namespace Evviria.WebReader.Conversion.Framework
             if (pdfbuffer == null)
             {
                 Logger.Warn("Read bytes from document failed:" + doc.FileName);
-                error = 1;  /* file not found */
+                error = (int)FXPDFError.ERROR_PDFPARSE_FILE;  /* file not found */
                 return null;
             }
 
@@ -307,9 +307,9 @@ namespace Evviria.WebReader.Conversion.Framework
                 pdf2img = new FXPDF2ImgWrapper();
                 int error = (int)FXPDFError.ERROR_UnKnown;
                 byte[] pdfbuffer = ParseDocumentEx(request.BaseDoc, request.PDFPassword, pdf2img, ref error);
-                // Error 1 is the value the parse helpers set when the store returns no bytes. It
-                // gets the "cannot find" response instead of being cast to an FXPDFError.
-                if (error == 1)
+                // ERROR_PDFPARSE_FILE is the value the parse helpers set when the store returns no
+                // bytes. It gets the "cannot find" response.
+                if (error == (int)FXPDFError.ERROR_PDFPARSE_FILE)
                 {
                     SetDocCannotFindResult(out outResponse);
                     return;
@@ -429,7 +429,7 @@ namespace Evviria.WebReader.Conversion.Framework
                 {
                     int error = (int)FXPDFError.ERROR_UnKnown;
                     pdfStream = ParseDocument(request.BaseDoc, request.PDFPassword, pdf2img, ref error);
-                    if (error == 1)
+                    if (error == (int)FXPDFError.ERROR_PDFPARSE_FILE)
                     {
                         SetDocCannotFindResult(out outResponse);
                         return;
@@ -499,7 +499,7 @@ namespace Evviria.WebReader.Conversion.Framework
                     pdfFs = ParseDocument(request.BaseDoc, request.PDFPassword, pdf2img, ref error);
                     // Returning here still runs the finally block, which removes the task with the
                     // Success state set by SetDocCannotFindResult.
-                    if (error == 1)
+                    if (error == (int)FXPDFError.ERROR_PDFPARSE_FILE)
                     {
                         SetDocCannotFindResult(out outResponse);
                         return;
@@ -558,7 +558,7 @@ namespace Evviria.WebReader.Conversion.Framework
                 {
                     int error = (int)FXPDFError.ERROR_UnKnown;
                     pdfFs = ParseDocument(request.BaseDoc, request.PDFPassword, pdf2img, ref error);
-                    if (error == 1)
+                    if (error == (int)FXPDFError.ERROR_PDFPARSE_FILE)
                     {
                         SetDocCannotFindResult(out outResponse);
                         return;
@@ -624,7 +624,7 @@ namespace Evviria.WebReader.Conversion.Framework
                 {
                     int error = (int)FXPDFError.ERROR_UnKnown;
                     pdfFs = ParseDocument(request.BaseDoc, request.PDFPassword, pdf2img, ref error);
-                    if (error == 1)
+                    if (error == (int)FXPDFError.ERROR_PDFPARSE_FILE)
                     {
                         SetDocCannotFindResult(out outResponse);
                         return;
@@ -680,7 +680,7 @@ namespace Evviria.WebReader.Conversion.Framework
                 {
                     int error = (int)FXPDFError.ERROR_UnKnown;
                     pdfFs = ParseDocument(request.BaseDoc, request.PDFPassword, pdf2img, ref error);
-                    if (error == 1)
+                    if (error == (int)FXPDFError.ERROR_PDFPARSE_FILE)
                     {
                         SetDocCannotFindResult(out outResponse);
                         return;
@@ -763,7 +763,7 @@ namespace Evviria.WebReader.Conversion.Framework
                 {
                     int error = (int)FXPDFError.ERROR_UnKnown;
                     pdfStream = ParseFormDocument(request.BaseDoc, request.PDFPassword, formParse, ref error);
-                    if (error == 1)
+                    if (error == (int)FXPDFError.ERROR_PDFPARSE_FILE)
                     {
                         SetDocCannotFindResult(out outResponse);
                         return;
@@ -880,7 +880,7 @@ namespace Evviria.WebReader.Conversion.Framework
                 {
                     int error = (int)FXPDFError.ERROR_UnKnown;
                     pdfStream = ParseFormDocument(request.BaseDoc, request.PDFPassword, formParse, ref error);
-                    if (error == 1)
+                    if (error == (int)FXPDFError.ERROR_PDFPARSE_FILE)
                     {
                         SetDocCannotFindResult(out outResponse);
                         return;
