@@ -37,8 +37,7 @@ namespace Evviria.WebReader.Conversion.Framework.Remoting
         {
             if (request == null)
                 throw new ArgumentException("Null request in ProcessRequest");
-            ConversionResponse resp = _manager.ProcessRequest(request);
-            return resp;
+            return _manager.ProcessRequest(request);
         }
 
         public ConversionResponse GetCacheItem(string localPath)

@@ -75,8 +75,8 @@ namespace Evviria.WebReader.Conversion.Framework.Remoting
         {
             get
             {
-                ICommunicationObject obj = _service as ICommunicationObject;
-                if (obj != null && obj.State != CommunicationState.Faulted && obj.State != CommunicationState.Closing && obj.State != CommunicationState.Closed)
+                ICommunicationObject communicationObject = _service as ICommunicationObject;
+                if (communicationObject != null && communicationObject.State != CommunicationState.Faulted && communicationObject.State != CommunicationState.Closing && communicationObject.State != CommunicationState.Closed)
                 {
                     return true;
                 }
