@@ -27,20 +27,20 @@ namespace Service
         /// </summary>
         public ReaderEnvrionment()
         {
-            // Each TryGetValue result is overwritten and never checked, so a missing or unparsable
-            // setting leaves its field at the default: 0, or null for the directory.
-            bool bRet = Config.TryGetValue<Int32>("Evviria_MaxQueuedConversions", out _maxQueuedConversions);
-            bRet = Config.TryGetValue<String>("Evviria_LocalCacheStoreDirectory", out _localCacheStoreDirectory);
-            bRet = Config.TryGetValue<Int32>("Evviria_ConversionTaskTimeout", out _conversionTaskTimeout);
-            bRet = Config.TryGetValue<Int32>("Evviria_ConversionRequestTimeout", out _conversionRequestTimeout);
+            // No TryGetValue result is checked, so a missing or unparsable setting leaves its
+            // field at the default: 0, or null for the directory.
+            Config.TryGetValue<Int32>("Evviria_MaxQueuedConversions", out _maxQueuedConversions);
+            Config.TryGetValue<String>("Evviria_LocalCacheStoreDirectory", out _localCacheStoreDirectory);
+            Config.TryGetValue<Int32>("Evviria_ConversionTaskTimeout", out _conversionTaskTimeout);
+            Config.TryGetValue<Int32>("Evviria_ConversionRequestTimeout", out _conversionRequestTimeout);
 
             // These values are used as they are read; nothing checks that a minimum is no larger
             // than its maximum.
-            bRet = Config.TryGetValue<Int32>("Evviria_ThreaPoolIdleTimeout", out _threaPoolIdleTimeout);
-            bRet = Config.TryGetValue<Int32>("Evviria_ThreaPoolMaxWorkerThreads", out _threaPoolMaxWorkerThreads);
-            bRet = Config.TryGetValue<Int32>("Evviria_ThreaPoolMinWorkerThreads", out _threaPoolMinWorkerThreads);
-            bRet = Config.TryGetValue<Int32>("Evviria_SlowThreaPoolMaxWorkerThreads", out _slowThreaPoolMaxWorkerThreads);
-            bRet = Config.TryGetValue<Int32>("Evviria_SlowThreaPoolMinWorkerThreads", out _slowThreaPoolMinWorkerThreads);
+            Config.TryGetValue<Int32>("Evviria_ThreaPoolIdleTimeout", out _threaPoolIdleTimeout);
+            Config.TryGetValue<Int32>("Evviria_ThreaPoolMaxWorkerThreads", out _threaPoolMaxWorkerThreads);
+            Config.TryGetValue<Int32>("Evviria_ThreaPoolMinWorkerThreads", out _threaPoolMinWorkerThreads);
+            Config.TryGetValue<Int32>("Evviria_SlowThreaPoolMaxWorkerThreads", out _slowThreaPoolMaxWorkerThreads);
+            Config.TryGetValue<Int32>("Evviria_SlowThreaPoolMinWorkerThreads", out _slowThreaPoolMinWorkerThreads);
         }
                 
         /// <summary>
