@@ -184,12 +184,12 @@ namespace Evviria.WebReader.Conversion.Framework
         public static void GiveFullPermissions(string dirName, string sid)
         {
             DirectorySecurity securityDescriptor = new DirectorySecurity();
-            SecurityIdentifier everyone =
+            SecurityIdentifier identity =
                 new SecurityIdentifier(sid);
             
             // Add the FileSystemAccessRule to the security descriptor.
             FileSystemAccessRule fileSystemAccessRule =
-                new FileSystemAccessRule(everyone, FileSystemRights.FullControl,
+                new FileSystemAccessRule(identity, FileSystemRights.FullControl,
                 InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                 PropagationFlags.None, AccessControlType.Allow);
 
@@ -210,11 +210,11 @@ namespace Evviria.WebReader.Conversion.Framework
         /// </summary>
         private object BatchCreateImgsAndTexts(object context)
         {
-            BatchConvertContext request = null;
+            BatchConvertContext convertContext = null;
             try
             {
-                request = context as BatchConvertContext;
-                if (request == null)
+                convertContext = context as BatchConvertContext;
+                if (convertContext == null)
                 {
                     Logger.Warn("Batch convert context is null in method 'BatchCreateImgsAndTexts'.");
                     return null;
@@ -230,58 +230,58 @@ namespace Evviria.WebReader.Conversion.Framework
                 maxHeight = Config.GetValue<int>(ConfigEntry.MAX_IMAGE_HEIGHT, maxHeight);
                 // The save path, DPI and size limit must all be set before ConvertAllPage, which
                 // writes the pages under the task's local cache path.
-                request.Pdf2imgCom.SetRootSavePath(request.CurrentTaskContext.Task.LocalCachePath);
-                request.Pdf2imgCom.SetImageDPI(horzDPI, vertDPI);
-                request.Pdf2imgCom.SetMaxImageSize(maxWidth, maxHeight);
+                convertContext.Pdf2imgCom.SetRootSavePath(convertContext.CurrentTaskContext.Task.LocalCachePath);
+                convertContext.Pdf2imgCom.SetImageDPI(horzDPI, vertDPI);
+                convertContext.Pdf2imgCom.SetMaxImageSize(maxWidth, maxHeight);
 
-                int status = request.Pdf2imgCom.ConvertAllPage(1);
+                int status = convertContext.Pdf2imgCom.ConvertAllPage(1);
                 // A page-conversion failure stops here, so the form conversion below never runs
                 // for that task.
                 if (status != (int)FXPDFError.ERROR_SUCCESS)
                 {
                     Logger.Warn("Batch convert PDF page to image failed, error code:" + status.ToString());
-                    request.CurrentTaskContext.Task.TaskState = (int)ConversionState.Failed; 
+                    convertContext.CurrentTaskContext.Task.TaskState = (int)ConversionState.Failed; 
                     // The task is updated, not removed, so its failed state stays visible to the
                     // manager.
-                    request.CurrentTaskContext.Manager.UpdateTask(request.CurrentTaskContext.Task);
+                    convertContext.CurrentTaskContext.Manager.UpdateTask(convertContext.CurrentTaskContext.Task);
                     return null;
                 }
                 // A form parser is present only when the manifest request found a form document.
-                bool isConvertAcroForm = (request.FormParserCom != null);
+                bool isConvertAcroForm = (convertContext.FormParserCom != null);
                 if (isConvertAcroForm == true)
                 {
-                    status = request.FormParserCom.ConvertAllPage(request.CurrentTaskContext.Task.LocalCachePath, false);
+                    status = convertContext.FormParserCom.ConvertAllPage(convertContext.CurrentTaskContext.Task.LocalCachePath, false);
                     if (status != (int)FXPDFError.ERROR_SUCCESS)
                     {
                         Logger.Warn("Batch convert Acroform failed, error code:" + status.ToString());
-                        request.CurrentTaskContext.Task.TaskState = (int)ConversionState.Failed;
-                        request.CurrentTaskContext.Manager.UpdateTask(request.CurrentTaskContext.Task);
+                        convertContext.CurrentTaskContext.Task.TaskState = (int)ConversionState.Failed;
+                        convertContext.CurrentTaskContext.Manager.UpdateTask(convertContext.CurrentTaskContext.Task);
                         return null;
                     }
                 }
                 // The task is ready to sync only after the page images and, for forms, the form
                 // output have both been converted; the sync job then uploads them.
-                request.CurrentTaskContext.Task.TaskState = (int)ConversionState.ReadyToSyncToDataBase;
-                request.CurrentTaskContext.Manager.UpdateTask(request.CurrentTaskContext.Task);
+                convertContext.CurrentTaskContext.Task.TaskState = (int)ConversionState.ReadyToSyncToDataBase;
+                convertContext.CurrentTaskContext.Manager.UpdateTask(convertContext.CurrentTaskContext.Task);
                 return null;
             }
             catch (Exception ex)
             {
                 Logger.Error("Unexpected exception while batch convert PDF.", ex);
-                request.CurrentTaskContext.Task.TaskState = (int)ConversionState.Failed;
-                request.CurrentTaskContext.Manager.UpdateTask(request.CurrentTaskContext.Task);
+                convertContext.CurrentTaskContext.Task.TaskState = (int)ConversionState.Failed;
+                convertContext.CurrentTaskContext.Manager.UpdateTask(convertContext.CurrentTaskContext.Task);
                 return null;
             }
             finally
             {
                 // Disposed on every path, including the early returns and the exception path.
-                if (request.Pdf2imgCom != null)
+                if (convertContext.Pdf2imgCom != null)
                 {
-                    request.Pdf2imgCom.Dispose();
+                    convertContext.Pdf2imgCom.Dispose();
                 }
-                if (request.FormParserCom != null)
+                if (convertContext.FormParserCom != null)
                 {
-                    request.FormParserCom.Dispose();
+                    convertContext.FormParserCom.Dispose();
                 }
             }
         }
