@@ -579,12 +579,12 @@ namespace Evviria.WebReader.Conversion.Framework
         {
             // Folders are grouped by UTC date, which is what the 10-day cleanup walks.
             var datestr = DateTime.UtcNow.ToString("yyyyMMdd");
-            StringBuilder temp = new StringBuilder();
-            temp.Append(_localCacheRootPath);
-            temp.Append(datestr);
-            temp.Append("/");
-            temp.Append(uniqueID);
-            String localCacheRoot = temp.ToString();
+            StringBuilder pathBuilder = new StringBuilder();
+            pathBuilder.Append(_localCacheRootPath);
+            pathBuilder.Append(datestr);
+            pathBuilder.Append("/");
+            pathBuilder.Append(uniqueID);
+            String localCacheRoot = pathBuilder.ToString();
             try
             {
                 if (!Directory.Exists(localCacheRoot))
