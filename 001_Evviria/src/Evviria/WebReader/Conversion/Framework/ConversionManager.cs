@@ -409,7 +409,7 @@ namespace Evviria.WebReader.Conversion.Framework
                 if (task.EnableRetryWihleFailed && task.TaskType == (int)ConversionType.GetDocMainfest && !String.IsNullOrEmpty(task.TaskHash))
                 {
                     int currState = task.TaskState;
-                    // Tasks already in CacheFinished are left for the cache sync job rather than
+                    // Tasks already in ReadyToSyncToDataBase are left for the cache sync job rather than
                     // converted again.
                     if (currState != (int)ConversionState.ReadyToSyncToDataBase)
                     {
@@ -700,7 +700,7 @@ namespace Evviria.WebReader.Conversion.Framework
         {
             if (task != null)
             {
-                // Failed and CacheFinished are the terminal states that free a queue slot; other
+                // Failed and ReadyToSyncToDataBase are the terminal states that free a queue slot; other
                 // states leave the count unchanged.
                 if (task.TaskState == (int)ConversionState.Failed)
                 {

@@ -413,7 +413,7 @@ namespace Evviria.WebReader.Conversion.Framework
 
         /// <summary>
         /// Success means the password opened the document and its page count is within the
-        /// configured limit. A correct password on an oversized document reports ERROR_PAGECOUNT.
+        /// configured limit. A correct password on an oversized document reports ERROR_PAGE_COUNT_EXCEED.
         /// </summary>
         private void PDFPasswordVerify(TaskContext taskContext, PDFPasswordVerifyRequest request, out ConversionResponse outResponse)
         {
