@@ -41,7 +41,7 @@ namespace Evviria.WebReader.Conversion.Framework
             if (pdfbuffer == null)
             {
                 Logger.Warn("Read bytes from document failed:" + doc.FileName);
-                error = 1;  /* file not found */
+                error = (int)FXPDFError.ERROR_PDFPARSE_FILE;  /* file not found */
                 return null;
             }
 
@@ -75,7 +75,7 @@ namespace Evviria.WebReader.Conversion.Framework
             if (pdfbuffer == null)
             {
                 Logger.Warn("Read bytes from document failed:" + doc.FileName);
-                error = 1;  /* file not found */
+                error = (int)FXPDFError.ERROR_PDFPARSE_FILE;  /* file not found */
                 return null;
             }
 
@@ -96,7 +96,7 @@ namespace Evviria.WebReader.Conversion.Framework
                 }
             }
             // Returns the bytes even when parsing fails or the page limit is exceeded. The only
-            // null return is when the store has no bytes (error 1).
+            // null return is when the store has no bytes (ERROR_PDFPARSE_FILE).
             return pdfbuffer;
         }
 
@@ -106,7 +106,7 @@ namespace Evviria.WebReader.Conversion.Framework
             if (pdfbuffer == null)
             {
                 Logger.Warn("Read bytes from document failed:" + doc.FileName);
-                error = 1;  /* file not found */
+                error = (int)FXPDFError.ERROR_PDFPARSE_FILE;  /* file not found */
                 return null;
             }
 
@@ -184,12 +184,12 @@ namespace Evviria.WebReader.Conversion.Framework
         public static void GiveFullPermissions(string dirName, string sid)
         {
             DirectorySecurity securityDescriptor = new DirectorySecurity();
-            SecurityIdentifier everyone =
+            SecurityIdentifier identity =
                 new SecurityIdentifier(sid);
             
             // Add the FileSystemAccessRule to the security descriptor.
             FileSystemAccessRule fileSystemAccessRule =
-                new FileSystemAccessRule(everyone, FileSystemRights.FullControl,
+                new FileSystemAccessRule(identity, FileSystemRights.FullControl,
                 InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                 PropagationFlags.None, AccessControlType.Allow);
 
@@ -210,11 +210,11 @@ namespace Evviria.WebReader.Conversion.Framework
         /// </summary>
         private object BatchCreateImgsAndTexts(object context)
         {
-            BatchConvertContext request = null;
+            BatchConvertContext convertContext = null;
             try
             {
-                request = context as BatchConvertContext;
-                if (request == null)
+                convertContext = context as BatchConvertContext;
+                if (convertContext == null)
                 {
                     Logger.Warn("Batch convert context is null in method 'BatchCreateImgsAndTexts'.");
                     return null;
@@ -230,58 +230,58 @@ namespace Evviria.WebReader.Conversion.Framework
                 maxHeight = Config.GetValue<int>(ConfigEntry.MAX_IMAGE_HEIGHT, maxHeight);
                 // The save path, DPI and size limit must all be set before ConvertAllPage, which
                 // writes the pages under the task's local cache path.
-                request.Pdf2imgCom.SetRootSavePath(request.CurrentTaskContext.Task.LocalCachePath);
-                request.Pdf2imgCom.SetImageDPI(horzDPI, vertDPI);
-                request.Pdf2imgCom.SetMaxImageSize(maxWidth, maxHeight);
+                convertContext.Pdf2imgCom.SetRootSavePath(convertContext.CurrentTaskContext.Task.LocalCachePath);
+                convertContext.Pdf2imgCom.SetImageDPI(horzDPI, vertDPI);
+                convertContext.Pdf2imgCom.SetMaxImageSize(maxWidth, maxHeight);
 
-                int status = request.Pdf2imgCom.ConvertAllPage(1);
+                int status = convertContext.Pdf2imgCom.ConvertAllPage(1);
                 // A page-conversion failure stops here, so the form conversion below never runs
                 // for that task.
                 if (status != (int)FXPDFError.ERROR_SUCCESS)
                 {
                     Logger.Warn("Batch convert PDF page to image failed, error code:" + status.ToString());
-                    request.CurrentTaskContext.Task.TaskState = (int)ConversionState.Failed; 
+                    convertContext.CurrentTaskContext.Task.TaskState = (int)ConversionState.Failed; 
                     // The task is updated, not removed, so its failed state stays visible to the
                     // manager.
-                    request.CurrentTaskContext.Manager.UpdateTask(request.CurrentTaskContext.Task);
+                    convertContext.CurrentTaskContext.Manager.UpdateTask(convertContext.CurrentTaskContext.Task);
                     return null;
                 }
                 // A form parser is present only when the manifest request found a form document.
-                bool isConvertAcroForm = (request.FormParserCom != null);
+                bool isConvertAcroForm = (convertContext.FormParserCom != null);
                 if (isConvertAcroForm == true)
                 {
-                    status = request.FormParserCom.ConvertAllPage(request.CurrentTaskContext.Task.LocalCachePath, false);
+                    status = convertContext.FormParserCom.ConvertAllPage(convertContext.CurrentTaskContext.Task.LocalCachePath, false);
                     if (status != (int)FXPDFError.ERROR_SUCCESS)
                     {
                         Logger.Warn("Batch convert Acroform failed, error code:" + status.ToString());
-                        request.CurrentTaskContext.Task.TaskState = (int)ConversionState.Failed;
-                        request.CurrentTaskContext.Manager.UpdateTask(request.CurrentTaskContext.Task);
+                        convertContext.CurrentTaskContext.Task.TaskState = (int)ConversionState.Failed;
+                        convertContext.CurrentTaskContext.Manager.UpdateTask(convertContext.CurrentTaskContext.Task);
                         return null;
                     }
                 }
                 // The task is ready to sync only after the page images and, for forms, the form
                 // output have both been converted; the sync job then uploads them.
-                request.CurrentTaskContext.Task.TaskState = (int)ConversionState.ReadyToSyncToDataBase;
-                request.CurrentTaskContext.Manager.UpdateTask(request.CurrentTaskContext.Task);
+                convertContext.CurrentTaskContext.Task.TaskState = (int)ConversionState.ReadyToSyncToDataBase;
+                convertContext.CurrentTaskContext.Manager.UpdateTask(convertContext.CurrentTaskContext.Task);
                 return null;
             }
             catch (Exception ex)
             {
                 Logger.Error("Unexpected exception while batch convert PDF.", ex);
-                request.CurrentTaskContext.Task.TaskState = (int)ConversionState.Failed;
-                request.CurrentTaskContext.Manager.UpdateTask(request.CurrentTaskContext.Task);
+                convertContext.CurrentTaskContext.Task.TaskState = (int)ConversionState.Failed;
+                convertContext.CurrentTaskContext.Manager.UpdateTask(convertContext.CurrentTaskContext.Task);
                 return null;
             }
             finally
             {
                 // Disposed on every path, including the early returns and the exception path.
-                if (request.Pdf2imgCom != null)
+                if (convertContext.Pdf2imgCom != null)
                 {
-                    request.Pdf2imgCom.Dispose();
+                    convertContext.Pdf2imgCom.Dispose();
                 }
-                if (request.FormParserCom != null)
+                if (convertContext.FormParserCom != null)
                 {
-                    request.FormParserCom.Dispose();
+                    convertContext.FormParserCom.Dispose();
                 }
             }
         }
@@ -307,9 +307,9 @@ namespace Evviria.WebReader.Conversion.Framework
                 pdf2img = new FXPDF2ImgWrapper();
                 int error = (int)FXPDFError.ERROR_UnKnown;
                 byte[] pdfbuffer = ParseDocumentEx(request.BaseDoc, request.PDFPassword, pdf2img, ref error);
-                // Error 1 is the value the parse helpers set when the store returns no bytes. It
-                // gets the "cannot find" response instead of being cast to an FXPDFError.
-                if (error == 1)
+                // ERROR_PDFPARSE_FILE is the value the parse helpers set when the store returns no
+                // bytes. It gets the "cannot find" response.
+                if (error == (int)FXPDFError.ERROR_PDFPARSE_FILE)
                 {
                     SetDocCannotFindResult(out outResponse);
                     return;
@@ -413,7 +413,7 @@ namespace Evviria.WebReader.Conversion.Framework
 
         /// <summary>
         /// Success means the password opened the document and its page count is within the
-        /// configured limit. A correct password on an oversized document reports ERROR_PAGECOUNT.
+        /// configured limit. A correct password on an oversized document reports ERROR_PAGE_COUNT_EXCEED.
         /// </summary>
         private void PDFPasswordVerify(TaskContext taskContext, PDFPasswordVerifyRequest request, out ConversionResponse outResponse)
         {
@@ -429,7 +429,7 @@ namespace Evviria.WebReader.Conversion.Framework
                 {
                     int error = (int)FXPDFError.ERROR_UnKnown;
                     pdfStream = ParseDocument(request.BaseDoc, request.PDFPassword, pdf2img, ref error);
-                    if (error == 1)
+                    if (error == (int)FXPDFError.ERROR_PDFPARSE_FILE)
                     {
                         SetDocCannotFindResult(out outResponse);
                         return;
@@ -499,7 +499,7 @@ namespace Evviria.WebReader.Conversion.Framework
                     pdfFs = ParseDocument(request.BaseDoc, request.PDFPassword, pdf2img, ref error);
                     // Returning here still runs the finally block, which removes the task with the
                     // Success state set by SetDocCannotFindResult.
-                    if (error == 1)
+                    if (error == (int)FXPDFError.ERROR_PDFPARSE_FILE)
                     {
                         SetDocCannotFindResult(out outResponse);
                         return;
@@ -558,7 +558,7 @@ namespace Evviria.WebReader.Conversion.Framework
                 {
                     int error = (int)FXPDFError.ERROR_UnKnown;
                     pdfFs = ParseDocument(request.BaseDoc, request.PDFPassword, pdf2img, ref error);
-                    if (error == 1)
+                    if (error == (int)FXPDFError.ERROR_PDFPARSE_FILE)
                     {
                         SetDocCannotFindResult(out outResponse);
                         return;
@@ -624,7 +624,7 @@ namespace Evviria.WebReader.Conversion.Framework
                 {
                     int error = (int)FXPDFError.ERROR_UnKnown;
                     pdfFs = ParseDocument(request.BaseDoc, request.PDFPassword, pdf2img, ref error);
-                    if (error == 1)
+                    if (error == (int)FXPDFError.ERROR_PDFPARSE_FILE)
                     {
                         SetDocCannotFindResult(out outResponse);
                         return;
@@ -680,7 +680,7 @@ namespace Evviria.WebReader.Conversion.Framework
                 {
                     int error = (int)FXPDFError.ERROR_UnKnown;
                     pdfFs = ParseDocument(request.BaseDoc, request.PDFPassword, pdf2img, ref error);
-                    if (error == 1)
+                    if (error == (int)FXPDFError.ERROR_PDFPARSE_FILE)
                     {
                         SetDocCannotFindResult(out outResponse);
                         return;
@@ -763,7 +763,7 @@ namespace Evviria.WebReader.Conversion.Framework
                 {
                     int error = (int)FXPDFError.ERROR_UnKnown;
                     pdfStream = ParseFormDocument(request.BaseDoc, request.PDFPassword, formParse, ref error);
-                    if (error == 1)
+                    if (error == (int)FXPDFError.ERROR_PDFPARSE_FILE)
                     {
                         SetDocCannotFindResult(out outResponse);
                         return;
@@ -880,7 +880,7 @@ namespace Evviria.WebReader.Conversion.Framework
                 {
                     int error = (int)FXPDFError.ERROR_UnKnown;
                     pdfStream = ParseFormDocument(request.BaseDoc, request.PDFPassword, formParse, ref error);
-                    if (error == 1)
+                    if (error == (int)FXPDFError.ERROR_PDFPARSE_FILE)
                     {
                         SetDocCannotFindResult(out outResponse);
                         return;
