@@ -307,7 +307,6 @@ namespace WebAppCacheTimerJob
         {
             if (webApp == null)
                 return null;
-            SPSite cacheSite = null;
             string siteUrl = GetCacheUrlFromWebApp(webApp);
             Guid siteId;
             try
@@ -325,8 +324,7 @@ namespace WebAppCacheTimerJob
             }
             // Opened with the system account token so cache maintenance does not depend on the
             // caller's rights. The caller owns and must dispose the result.
-            cacheSite = new SPSite(siteId, SPUserToken.SystemAccount);
-            return cacheSite;
+            return new SPSite(siteId, SPUserToken.SystemAccount);
         }
         /// <summary>
         /// Excute the regular cache expiration.

@@ -46,10 +46,8 @@ namespace LorreMex.Helper
 
             dataUserPassword = EvviriaHttpUtils.DecryptQueryString(dataUserPassword);
 
-            string connectString = "server=" + dataSource + ";database=" + dataBase + ";user id=" + dataUserName + ";password=" + dataUserPassword + ";" +
-                                   "connection reset=false;connection lifetime=5; min pool size=100; max pool size=2000";
-
-            return connectString;
+            return "server=" + dataSource + ";database=" + dataBase + ";user id=" + dataUserName + ";password=" + dataUserPassword + ";" +
+                   "connection reset=false;connection lifetime=5; min pool size=100; max pool size=2000";
         }
     }
 }

@@ -10,9 +10,8 @@ namespace Evviria.WebReader.Sharepoint.Helper
         /// </summary>
         public static string GetLog4NetConfigFileUrl()
         {
-            string log4netConfigUrl = SPUtility.GetGenericSetupPath(
+            return SPUtility.GetGenericSetupPath(
                             @"TEMPLATE\Layouts\Evviria.WebReader.Sharepoint" + @"\Config\log4net.config");
-            return log4netConfigUrl;
         }
     }
 }
