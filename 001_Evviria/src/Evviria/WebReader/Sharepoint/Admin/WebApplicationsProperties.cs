@@ -135,13 +135,13 @@ namespace Evviria.WebReader.Sharepoint.Admin
                     // An absent or mistyped setting leaves intValue at 0, which is then compared
                     // against the watermark type constants.
                     GetSettingValue("Evviria_WatermarkType", out intValue);
-                    CB_Addwatermark.Checked = (intValue != (int)EDynamicWatermarkType.UnknownDynamicWatermark ? true : false);
+                    CB_Addwatermark.Checked = (intValue != EDynamicWatermarkType.UnknownDynamicWatermark ? true : false);
                     // The static option is also checked when no watermark is configured, so one
                     // radio button is always selected.
-                    RB_StaticWatermark.Checked = (intValue == (int)EDynamicWatermarkType.CustomContentWatermark || intValue == (int)EDynamicWatermarkType.UnknownDynamicWatermark);
-                    RB_DynamicWatermarkAccount.Checked = intValue == (int)EDynamicWatermarkType.AccountDynamicWatermark;
-                    RB_DynamicWatermarkDate.Checked = intValue == (int)EDynamicWatermarkType.DateDynamicWatermark;
-                    RB_DynamicWatermarkIp.Checked = intValue == (int)EDynamicWatermarkType.IPDynamicWatermark;
+                    RB_StaticWatermark.Checked = (intValue == EDynamicWatermarkType.CustomContentWatermark || intValue == EDynamicWatermarkType.UnknownDynamicWatermark);
+                    RB_DynamicWatermarkAccount.Checked = intValue == EDynamicWatermarkType.AccountDynamicWatermark;
+                    RB_DynamicWatermarkDate.Checked = intValue == EDynamicWatermarkType.DateDynamicWatermark;
+                    RB_DynamicWatermarkIp.Checked = intValue == EDynamicWatermarkType.IPDynamicWatermark;
 
                     // Disabled through the HTML attribute only; the control stays server-side
                     // enabled and its Text is still posted back.
@@ -268,45 +268,45 @@ namespace Evviria.WebReader.Sharepoint.Admin
                     index = 0;
                     if (CB_AnnotationSupported.Checked == true)
                     {
-                        index |= (int)EReaderPlugin.Annot;
+                        index |= EReaderPlugin.Annot;
                     }
                     if (CB_FindSupported.Checked == true)
                     {
-                        index |= (int)EReaderPlugin.FindTool;
+                        index |= EReaderPlugin.FindTool;
                     }
                     if (CB_ThumbnailSupported.Checked == true)
                     {
-                        index |= (int)EReaderPlugin.Thumbnail;
+                        index |= EReaderPlugin.Thumbnail;
                     }
                     if (CB_BookmarkSupported.Checked == true)
                     {
-                        index |= (int)EReaderPlugin.Bookmark;
+                        index |= EReaderPlugin.Bookmark;
                     }
                     if (CB_PropertiesSupported.Checked == true)
                     {
-                        index |= (int)EReaderPlugin.DocProperties;
+                        index |= EReaderPlugin.DocProperties;
                     }
                     if (CB_MenuSupported.Checked == true)
                     {
-                        index |= (int)EReaderPlugin.Menu;
+                        index |= EReaderPlugin.Menu;
                     }
                     if (CB_ToolbarSupported.Checked == true)
                     {
-                        index |= (int)EReaderPlugin.ToolBar;
+                        index |= EReaderPlugin.ToolBar;
                     }
                     if (CB_FormSupported.Checked == true)
                     {
-                        index |= (int)EReaderPlugin.Form;
+                        index |= EReaderPlugin.Form;
                     }
                     if (CB_TextSelectionSupported.Checked == true)
                     {
-                        index |= (int)EReaderPlugin.TextSelection;
+                        index |= EReaderPlugin.TextSelection;
                     }
                     // NavigationPanel has no check box of its own; it is set whenever thumbnails
                     // or bookmarks are on.
                     if (CB_ThumbnailSupported.Checked == true || CB_BookmarkSupported.Checked == true)
                     {
-                        index |= (int)EReaderPlugin.NavigationPanel;
+                        index |= EReaderPlugin.NavigationPanel;
                     }
                     SetSettingValue("Evviria_Features", index);
 
