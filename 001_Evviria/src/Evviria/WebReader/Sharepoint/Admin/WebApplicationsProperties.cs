@@ -212,8 +212,8 @@ namespace Evviria.WebReader.Sharepoint.Admin
             {
                 try
                 {
-                    int index = 0;
-                    float fsize = 0;
+                    int intValue = 0;
+                    float floatValue = 0;
                     string strValue = "";
 
                     int watermarktype = EDynamicWatermarkType.UnknownDynamicWatermark;
@@ -245,11 +245,11 @@ namespace Evviria.WebReader.Sharepoint.Admin
                         strValue = TB_WatermarkMoreContent_FontSize.Text.Trim();
                         // Text that does not parse is skipped silently and the previous value
                         // stays saved.
-                        if (Int32.TryParse(strValue, out index))
-                            SetSettingValue("Evviria_WatermarkFontSize", index);
+                        if (Int32.TryParse(strValue, out intValue))
+                            SetSettingValue("Evviria_WatermarkFontSize", intValue);
                         strValue = TB_WatermarkMoreContent_Rotation.Text.Trim();
-                        if (float.TryParse(strValue, out fsize))
-                            SetSettingValue("Evviria_WatermarkRotation", fsize);
+                        if (float.TryParse(strValue, out floatValue))
+                            SetSettingValue("Evviria_WatermarkRotation", floatValue);
                         strValue = TB_WatermarkMoreContent_Color.Text.Trim();
                         // Parsed as hex; the page's validator keeps empty or non-hex text from
                         // reaching here. The value is converted back to ARGB to match what
@@ -258,57 +258,57 @@ namespace Evviria.WebReader.Sharepoint.Admin
                         uintcolor = global::Evviria.WebReader.Common.Utils.ColorUtils.RGBA2ARGB(uintcolor);
                         SetSettingValue("Evviria_WatermarkColor", uintcolor);
                         strValue = TB_WatermarkMoreContent_Scaling.Text.Trim();
-                        if (float.TryParse(strValue, out fsize))
-                            SetSettingValue("Evviria_WatermarkScaling", fsize);
+                        if (float.TryParse(strValue, out floatValue))
+                            SetSettingValue("Evviria_WatermarkScaling", floatValue);
                     }
                     // Saved with no watermark as well, so turning the watermark off is persisted.
                     SetSettingValue("Evviria_WatermarkType", watermarktype);
 
                     // The mask is rebuilt from nothing, so a cleared box removes its bit.
-                    index = 0;
+                    intValue = 0;
                     if (CB_AnnotationSupported.Checked == true)
                     {
-                        index |= EReaderPlugin.Annot;
+                        intValue |= EReaderPlugin.Annot;
                     }
                     if (CB_FindSupported.Checked == true)
                     {
-                        index |= EReaderPlugin.FindTool;
+                        intValue |= EReaderPlugin.FindTool;
                     }
                     if (CB_ThumbnailSupported.Checked == true)
                     {
-                        index |= EReaderPlugin.Thumbnail;
+                        intValue |= EReaderPlugin.Thumbnail;
                     }
                     if (CB_BookmarkSupported.Checked == true)
                     {
-                        index |= EReaderPlugin.Bookmark;
+                        intValue |= EReaderPlugin.Bookmark;
                     }
                     if (CB_PropertiesSupported.Checked == true)
                     {
-                        index |= EReaderPlugin.DocProperties;
+                        intValue |= EReaderPlugin.DocProperties;
                     }
                     if (CB_MenuSupported.Checked == true)
                     {
-                        index |= EReaderPlugin.Menu;
+                        intValue |= EReaderPlugin.Menu;
                     }
                     if (CB_ToolbarSupported.Checked == true)
                     {
-                        index |= EReaderPlugin.ToolBar;
+                        intValue |= EReaderPlugin.ToolBar;
                     }
                     if (CB_FormSupported.Checked == true)
                     {
-                        index |= EReaderPlugin.Form;
+                        intValue |= EReaderPlugin.Form;
                     }
                     if (CB_TextSelectionSupported.Checked == true)
                     {
-                        index |= EReaderPlugin.TextSelection;
+                        intValue |= EReaderPlugin.TextSelection;
                     }
                     // NavigationPanel has no check box of its own; it is set whenever thumbnails
                     // or bookmarks are on.
                     if (CB_ThumbnailSupported.Checked == true || CB_BookmarkSupported.Checked == true)
                     {
-                        index |= EReaderPlugin.NavigationPanel;
+                        intValue |= EReaderPlugin.NavigationPanel;
                     }
-                    SetSettingValue("Evviria_Features", index);
+                    SetSettingValue("Evviria_Features", intValue);
 
                     try
                     {
