@@ -77,7 +77,6 @@ namespace Evviria.WebReader.Sharepoint.Layouts.Evviria.WebReader.Sharepoint.Conv
             // disagree.
             lock (this._innerLock)
             {
-                cacheItem = null;
                 if (this._cachedStateItems.TryGetValue(conversionTask.TaskDescription, out cacheItem))
                 {
                     this._lruList.Remove(cacheItem.LruListNode);
@@ -129,7 +128,6 @@ namespace Evviria.WebReader.Sharepoint.Layouts.Evviria.WebReader.Sharepoint.Conv
             DocumentStateCacheItem cacheItem;
             lock (this._innerLock)
             {
-                cacheItem = null;
                 // An entry expires by age since it was added, not since its last read, so reading
                 // it does not extend its life.
                 if (this._cachedStateItems.TryGetValue(taskDescription, out cacheItem))
