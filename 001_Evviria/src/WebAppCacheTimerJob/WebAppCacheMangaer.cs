@@ -39,9 +39,9 @@ namespace WebAppCacheTimerJob
         /// </summary>
         static WebAppCacheMangaer()
         {            
-            string relativePath = SPUtility.GetGenericSetupPath(@"WebServices\EvviriaWebReaderService\Config\timerjob.xml");
+            string configPath = SPUtility.GetGenericSetupPath(@"WebServices\EvviriaWebReaderService\Config\timerjob.xml");
             string[] files = new string[1];
-            files[0] = relativePath;
+            files[0] = configPath;
             try
             {
                 TimerJobContext.InitTimerJobContext(files);
@@ -104,7 +104,7 @@ namespace WebAppCacheTimerJob
         /// </summary>
         public static void CreateCacheSiteCollection(SPWebApplication webApp, bool bReturn, string ownerLogin, string ownerName, string ownerEmail)
         {
-            SPSecurity.CodeToRunElevated backReferenceToRunElevatedPrivileges = null;
+            SPSecurity.CodeToRunElevated reopenCacheSite = null;
             SPSecurity.CodeToRunElevated elevatedFunc = null;
             SPSite cacheSite = null;
             string siteUrl = GetCacheUrlFromWebApp(webApp);
@@ -157,9 +157,9 @@ namespace WebAppCacheTimerJob
                 {
                     if (elevatedFunc == null)
                     {
-                        if (backReferenceToRunElevatedPrivileges == null)
+                        if (reopenCacheSite == null)
                         {
-                            backReferenceToRunElevatedPrivileges = delegate()
+                            reopenCacheSite = delegate()
                             {
                                 // Reopens the new site by ID under elevated privileges and
                                 // immediately disposes it. This replaces the captured cacheSite
@@ -172,7 +172,7 @@ namespace WebAppCacheTimerJob
                                 }
                             };
                         }
-                        elevatedFunc = backReferenceToRunElevatedPrivileges;
+                        elevatedFunc = reopenCacheSite;
                     }
                     SPSecurity.RunWithElevatedPrivileges(elevatedFunc);
                 }
