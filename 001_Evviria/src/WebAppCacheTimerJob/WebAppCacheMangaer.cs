@@ -39,9 +39,9 @@ namespace WebAppCacheTimerJob
         /// </summary>
         static WebAppCacheMangaer()
         {            
-            string relativePath = SPUtility.GetGenericSetupPath(@"WebServices\EvviriaWebReaderService\Config\timerjob.xml");
+            string configPath = SPUtility.GetGenericSetupPath(@"WebServices\EvviriaWebReaderService\Config\timerjob.xml");
             string[] files = new string[1];
-            files[0] = relativePath;
+            files[0] = configPath;
             try
             {
                 TimerJobContext.InitTimerJobContext(files);
@@ -104,7 +104,7 @@ namespace WebAppCacheTimerJob
         /// </summary>
         public static void CreateCacheSiteCollection(SPWebApplication webApp, bool bReturn, string ownerLogin, string ownerName, string ownerEmail)
         {
-            SPSecurity.CodeToRunElevated backReferenceToRunElevatedPrivileges = null;
+            SPSecurity.CodeToRunElevated reopenCacheSite = null;
             SPSecurity.CodeToRunElevated elevatedFunc = null;
             SPSite cacheSite = null;
             string siteUrl = GetCacheUrlFromWebApp(webApp);
@@ -157,9 +157,9 @@ namespace WebAppCacheTimerJob
                 {
                     if (elevatedFunc == null)
                     {
-                        if (backReferenceToRunElevatedPrivileges == null)
+                        if (reopenCacheSite == null)
                         {
-                            backReferenceToRunElevatedPrivileges = delegate()
+                            reopenCacheSite = delegate()
                             {
                                 // Reopens the new site by ID under elevated privileges and
                                 // immediately disposes it. This replaces the captured cacheSite
@@ -172,7 +172,7 @@ namespace WebAppCacheTimerJob
                                 }
                             };
                         }
-                        elevatedFunc = backReferenceToRunElevatedPrivileges;
+                        elevatedFunc = reopenCacheSite;
                     }
                     SPSecurity.RunWithElevatedPrivileges(elevatedFunc);
                 }
@@ -307,7 +307,6 @@ namespace WebAppCacheTimerJob
         {
             if (webApp == null)
                 return null;
-            SPSite cacheSite = null;
             string siteUrl = GetCacheUrlFromWebApp(webApp);
             Guid siteId;
             try
@@ -325,8 +324,7 @@ namespace WebAppCacheTimerJob
             }
             // Opened with the system account token so cache maintenance does not depend on the
             // caller's rights. The caller owns and must dispose the result.
-            cacheSite = new SPSite(siteId, SPUserToken.SystemAccount);
-            return cacheSite;
+            return new SPSite(siteId, SPUserToken.SystemAccount);
         }
         /// <summary>
         /// Excute the regular cache expiration.
