@@ -88,9 +88,9 @@ namespace Evviria.WebReader.Intergration.Sharepoint
             SettingsDictionary.Add("Evviria_WatermarkFontSize", new SettingItem(SettingStorageLocationType.SLT_WEB, 12));
             // Defaults must be stored with the exact type readers ask for, because TryGetValue
             // only returns them when "is T" matches; a double here would not satisfy a float read.
-            SettingsDictionary.Add("Evviria_WatermarkRotation", new SettingItem(SettingStorageLocationType.SLT_WEB, (float)(45f)));
+            SettingsDictionary.Add("Evviria_WatermarkRotation", new SettingItem(SettingStorageLocationType.SLT_WEB, 45f));
             SettingsDictionary.Add("Evviria_WatermarkColor", new SettingItem(SettingStorageLocationType.SLT_WEB, (uint)0xFFFF0000));
-            SettingsDictionary.Add("Evviria_WatermarkScaling", new SettingItem(SettingStorageLocationType.SLT_WEB, (float)(0.5f)));
+            SettingsDictionary.Add("Evviria_WatermarkScaling", new SettingItem(SettingStorageLocationType.SLT_WEB, 0.5f));
             SettingsDictionary.Add("Evviria_Features", new SettingItem(SettingStorageLocationType.SLT_WEB, EReaderPlugin.All));
             SettingsDictionary.Add("Evviria_EnableCache", new SettingItem(SettingStorageLocationType.SLT_WEB, true));
         }
