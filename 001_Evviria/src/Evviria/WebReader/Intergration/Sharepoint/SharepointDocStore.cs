@@ -88,8 +88,7 @@ namespace Evviria.WebReader.Intergration.Sharepoint
                 }
 
                 // Unlike the id-based overload, no user is attached here.
-                SharepointDocument spdoc = new SharepointDocument(docid, new Guid(siteid), new Guid(webid), strVer);
-                return spdoc;
+                return new SharepointDocument(docid, new Guid(siteid), new Guid(webid), strVer);
             }
             catch (Exception e)
             {
@@ -132,8 +131,7 @@ namespace Evviria.WebReader.Intergration.Sharepoint
                 using (site)
                 {
                     // Loads the whole file into memory at once.
-                    byte[] bret = spFile.OpenBinary();
-                    return bret;
+                    return spFile.OpenBinary();
                 }
             }
             catch (Exception e)
@@ -170,9 +168,7 @@ namespace Evviria.WebReader.Intergration.Sharepoint
                 using (site)
                 {
                     // The caller owns the returned stream and must dispose it.
-                    Stream stream = spFile.OpenBinaryStream();
-
-                    return stream;
+                    return spFile.OpenBinaryStream();
                 }
             }
             catch (Exception e)
