@@ -346,7 +346,7 @@ namespace Evviria.WebReader.Intergration.Sharepoint
                 throw new ArgumentException("BaseDocument is not a type of SharepointDocument");
             }
             // Make add cache operation be thread safe.
-            string cacheWebName;
+            string oversizeMessage;
             try
             {
             lock (_addToCacheSync)
@@ -368,8 +368,8 @@ namespace Evviria.WebReader.Intergration.Sharepoint
                             long cachedItemSize = inputData.LongLength;
                             if (cachedItemSize > maxValidSize)
                             {
-                                cacheWebName = string.Format("Add cache failed becanse the size of the cache exceed(max valid size:{0},cache size:{1},docId:{2},query string:{3}).", maxValidSize, cachedItemSize, spDoc.DocumentID, description);                                
-                                Logger.Warn(cacheWebName);
+                                oversizeMessage = string.Format("Add cache failed becanse the size of the cache exceed(max valid size:{0},cache size:{1},docId:{2},query string:{3}).", maxValidSize, cachedItemSize, spDoc.DocumentID, description);                                
+                                Logger.Warn(oversizeMessage);
                                 return null;
                             }
                             // Get & validate cache doc list.
