@@ -508,16 +508,13 @@ namespace Evviria.WebReader.Intergration.Sharepoint
         /// </summary>
         public BaseCacheItem GetCachedItem(BaseDocument baseDoc, string description)
         {
-            SharepointCacheItem result;
             SharepointDocument spDoc = baseDoc as SharepointDocument;
             if (spDoc == null)
             {
                 throw new ArgumentException("BaseDocument is not a type of SharepointDocument");
             }
             Guid siteID = spDoc.SiteID;
-            result = new SharepointCacheItem(siteID.ToString(), spDoc.WebID.ToString(), spDoc.DocumentID, description);
-
-            return result;
+            return new SharepointCacheItem(siteID.ToString(), spDoc.WebID.ToString(), spDoc.DocumentID, description);
         }
 
         /// <summary>

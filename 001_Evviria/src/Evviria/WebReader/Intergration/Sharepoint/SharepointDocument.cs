@@ -69,8 +69,7 @@ namespace Evviria.WebReader.Intergration.Sharepoint
         {
             //(docid, webid, siteid, vesrion)
             string qString = "docid=" + _docId + "&webid=" + _webId.ToString() + "&siteid=" + _siteId.ToString() + "&v=" + _version;
-            string hash = EvviriaHttpUtils.EncryptQueryString(qString);
-            return hash;
+            return EvviriaHttpUtils.EncryptQueryString(qString);
         }
 
         private void _ResetMembers()
