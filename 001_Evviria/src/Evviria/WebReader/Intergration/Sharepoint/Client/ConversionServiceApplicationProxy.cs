@@ -141,9 +141,7 @@ namespace Evviria.WebReader.Intergration.Sharepoint.Client
             }
             // The channel passes the logged-on user's identity to the service. Only the factory is
             // cached; each call gets its own channel.
-            IConversionService channel = SPChannelFactoryOperations.CreateChannelActingAsLoggedOnUser<IConversionService>(channelFactory, new EndpointAddress(address));
-
-            return channel;
+            return SPChannelFactoryOperations.CreateChannelActingAsLoggedOnUser<IConversionService>(channelFactory, new EndpointAddress(address));
         }
 
         private void ExecuteOnChannel(string operationName, CodeToRunOnChannel codeBlock)
