@@ -54,9 +54,9 @@ namespace Evviria.WebReader.Intergration.Sharepoint.Server
         private void _InitEvviriaContext()
         {
             // Init Evviria App Context
-            string conversionClass = SPUtility.GetGenericSetupPath("WebServices\\EvviriaWebReaderService\\Config\\adapters.xml");
+            string adaptersConfigPath = SPUtility.GetGenericSetupPath("WebServices\\EvviriaWebReaderService\\Config\\adapters.xml");
 
-            string[] adapterConfigBootstrap = new string[] { conversionClass };
+            string[] adapterConfigBootstrap = new string[] { adaptersConfigPath };
             lock (_lock)
             {
                 try
