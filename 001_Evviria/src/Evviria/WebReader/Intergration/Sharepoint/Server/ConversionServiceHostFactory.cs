@@ -26,9 +26,9 @@ namespace Evviria.WebReader.Intergration.Sharepoint.Server
             {
                 Evviria.WebReader.Common.Logger.Error("Unexpected exception while init the adapters of the conversion service.", e);
             }
-            var result = new ServiceHost(typeof(ConversionServiceApplication), baseAddresses);
-            SPServiceHostOperations.Configure(result, SPServiceAuthenticationMode.Claims);
-            return result;
+            var host = new ServiceHost(typeof(ConversionServiceApplication), baseAddresses);
+            SPServiceHostOperations.Configure(host, SPServiceAuthenticationMode.Claims);
+            return host;
         }
     }
 }
