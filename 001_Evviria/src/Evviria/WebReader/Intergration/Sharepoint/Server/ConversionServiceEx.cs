@@ -26,7 +26,7 @@ namespace Evviria.WebReader.Intergration.Sharepoint.Server{
 		{
 			get
 			{
-                return SharepointHelper.GetLocalizedString("$Resources:EvviriaWebReader,ConversionServiceDescription;", false); ;
+                return SharepointHelper.GetLocalizedString("$Resources:EvviriaWebReader,ConversionServiceDescription;", false);
 			}
 		}
 
