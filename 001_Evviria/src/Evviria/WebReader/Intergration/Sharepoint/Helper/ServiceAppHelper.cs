@@ -126,8 +126,8 @@ namespace Evviria.WebReader.Intergration.Sharepoint.Helper
                 // through reflection. If a lookup returns null, Invoke throws and the catch below
                 // turns that into a null result.
                 MethodInfo GetApppool = typeof(SPIisWebServiceApplicationPool).GetMethod("GetInstance", BindingFlags.NonPublic | BindingFlags.Static, null, new Type[] { typeof(SPFarm), typeof(string) }, null);
-                SPIisWebServiceApplicationPool webService = GetApppool.Invoke(null, new object[] { SPFarm.Local, appPoolName }) as SPIisWebServiceApplicationPool;
-                if (webService == null)
+                SPIisWebServiceApplicationPool evviriaAppPool = GetApppool.Invoke(null, new object[] { SPFarm.Local, appPoolName }) as SPIisWebServiceApplicationPool;
+                if (evviriaAppPool == null)
                 {
                     SharepointHelper.LogToSharepoint("EvviriaPDFWebReader", TraceSeverity.High, EventSeverity.Verbose, "Creating Evviria application pool.");
                     MethodInfo EnsureSystemDefault = typeof(SPIisWebServiceApplicationPool).GetMethod("EnsureSystemDefault", BindingFlags.NonPublic | BindingFlags.Static, null, new Type[] { }, null);
@@ -140,10 +140,10 @@ namespace Evviria.WebReader.Intergration.Sharepoint.Helper
                     // The new pool reuses the process account of the system default pool, so that
                     // pool must be ensured first.
                     MethodInfo CreatApppool = typeof(SPIisWebServiceApplicationPool).GetMethod("Create", BindingFlags.NonPublic | BindingFlags.Static, null, new Type[] { typeof(SPFarm), typeof(string),typeof(SPProcessAccount) }, null);
-                    webService = CreatApppool.Invoke(null, new object[] { SPFarm.Local, appPoolName,webServiceAppPool.ProcessAccount }) as SPIisWebServiceApplicationPool;
-                    if (webService != null)
+                    evviriaAppPool = CreatApppool.Invoke(null, new object[] { SPFarm.Local, appPoolName,webServiceAppPool.ProcessAccount }) as SPIisWebServiceApplicationPool;
+                    if (evviriaAppPool != null)
                     {
-                        webService.Update();
+                        evviriaAppPool.Update();
                         SharepointHelper.LogToSharepoint("EvviriaPDFWebReader", TraceSeverity.High, EventSeverity.Verbose, "Create Evviria application pool successfully.");
                     }
                     else
@@ -153,10 +153,10 @@ namespace Evviria.WebReader.Intergration.Sharepoint.Helper
                         // setup can still go on.
                         return webServiceAppPool;
                     }
-                    return webService;
+                    return evviriaAppPool;
                 }
                 SharepointHelper.LogToSharepoint("EvviriaPDFWebReader", TraceSeverity.High, EventSeverity.Verbose, "Evviria application pool is already exist.");
-                return webService;
+                return evviriaAppPool;
             }
             catch (Exception Exc)
             {
@@ -218,10 +218,10 @@ namespace Evviria.WebReader.Intergration.Sharepoint.Helper
                     }
                 }
 
-                SPIisWebServiceApplicationPool webService = null;
+                SPIisWebServiceApplicationPool appPool = null;
                 try
                 {
-                    webService = CheckApppoolExsit();
+                    appPool = CheckApppoolExsit();
                 }
                 catch (Exception Exc)
                 {
@@ -229,9 +229,9 @@ namespace Evviria.WebReader.Intergration.Sharepoint.Helper
                     return false;
                 }
                 // A null pool means CheckApppoolExsit already logged the cause.
-                if (webService != null)
+                if (appPool != null)
                 {
-                    SetupConversionServiceApp(webService, DefaultEvviriaServiceAppName);
+                    SetupConversionServiceApp(appPool, DefaultEvviriaServiceAppName);
                 }
                 else
                 {
