@@ -24,8 +24,7 @@ namespace Evviria.WebReader.Intergration.Sharepoint.Server.PowerShell
         protected override void InternalProcessRecord()
         {
             SPFarm localFarm = SPFarm.Local;
-            // The cast makes the comparison use SPPersistedObject's null comparison.
-            if (null == (SPPersistedObject)localFarm)
+            if (null == localFarm)
             {
                 this.ThrowTerminatingError(new InvalidOperationException("The local farm is not accessible."), 
                     ErrorCategory.ResourceUnavailable,
@@ -35,7 +34,7 @@ namespace Evviria.WebReader.Intergration.Sharepoint.Server.PowerShell
             // The farm-level service must already be installed; an instance cannot be created
             // without it.
             ConversionService service = localFarm.Services.GetValue<ConversionService>();
-            if (null == (SPPersistedObject)service)
+            if (null == service)
             {
                 this.ThrowTerminatingError(new InvalidOperationException("The Evviria conversion service can not be found."),
                     ErrorCategory.ResourceUnavailable,
