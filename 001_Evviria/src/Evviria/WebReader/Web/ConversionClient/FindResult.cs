@@ -44,7 +44,6 @@ namespace Evviria.WebReader.Web.ConversionClient
             {
                 return "";
             }
-            string result = string.Empty; ;
             StringBuilder sb = new StringBuilder();
             JsonWriter writer = new JsonWriter(sb);
             writer.WriteObjectStart();
@@ -57,32 +56,30 @@ namespace Evviria.WebReader.Web.ConversionClient
                 writer.WriteObjectStart();
                 CFX_PageFindResult pResult = (CFX_PageFindResult)m_PageFindResults[i];
                 writer.WritePropertyName("pagenum");
-                // The casts pick LitJson's Int32 Write overload, so the numbers are written as
-                // JSON integers.
-                writer.Write((Int32)pResult.m_nPageIndex);
+                writer.Write(pResult.m_nPageIndex);
                 writer.WritePropertyName("charcnt");
-                writer.Write((Int32)pResult.m_nTotalCharCnt);
+                writer.Write(pResult.m_nTotalCharCnt);
                 writer.WritePropertyName("curindex");
-                writer.Write((Int32)pResult.m_nCurResultIndex);
+                writer.Write(pResult.m_nCurResultIndex);
                 writer.WritePropertyName("resultcnt");
-                writer.Write((Int32)pResult.m_nResultList.Count);
+                writer.Write(pResult.m_nResultList.Count);
                 writer.WritePropertyName("results");
                 writer.WriteArrayStart();
                 for (int j = 0; j < pResult.m_nResultList.Count; ++j)
                 {
-                    CFX_FindResult result2 = (CFX_FindResult)pResult.m_nResultList[j];
+                    CFX_FindResult findResult = (CFX_FindResult)pResult.m_nResultList[j];
                     writer.WriteObjectStart();
                     writer.WritePropertyName("text");
                     // The text field is always written empty; m_SearchText is never output.
                     writer.Write("");
                     writer.WritePropertyName("startchar_index");
-                    writer.Write((Int32)result2.m_nStartCharIndex);
+                    writer.Write(findResult.m_nStartCharIndex);
                     writer.WritePropertyName("rects"); // A array to save rectangle.
                     writer.WriteArrayStart();
-                    for (int r = 0; r < result2.m_Rects.Count; ++r)
+                    for (int r = 0; r < findResult.m_Rects.Count; ++r)
                     {
                         // Each entry in m_Rects must be a boxed RectangleF, or this cast throws.
-                        RectangleF rectf = (RectangleF)result2.m_Rects[r];
+                        RectangleF rectf = (RectangleF)findResult.m_Rects[r];
                         // Each rectangle is written as an [x, y, width, height] array, the same
                         // order Init reads for characters.
                         writer.WriteArrayStart();
@@ -100,8 +97,7 @@ namespace Evviria.WebReader.Web.ConversionClient
             }
             writer.WriteArrayEnd();
             writer.WriteObjectEnd();
-            result = sb.ToString();
-            return result;
+            return sb.ToString();
         }
     }
 }
