@@ -195,12 +195,6 @@ namespace Evviria.WebReader.Web.ConversionClient
             FINDRESULT result = new FINDRESULT();
             bool bSucceed = false;
             bSucceed = m_pTextPageFind.FindNext(ref m_LastTextPos, ref result);
-            if (bSucceed)
-            {
-                bool bFind = false;
-                if (result._nStartIndex >= 0)
-                    bFind = true;
-            }
             return bSucceed;
         }
 
