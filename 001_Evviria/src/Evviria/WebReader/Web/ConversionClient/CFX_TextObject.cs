@@ -60,14 +60,13 @@ namespace Evviria.WebReader.Web.ConversionClient
             {
                 return 0;
             }
-            int nObjListCount = m_CharInfoArray.Count;
             int Count = 0;
             for (int i = 0; i < nTextObjectCount; i++)
             {
                 // Each character code adds exactly one char to the string, so Count grows by one
                 // per step. For example, char_index 3 returns i = 3.
-                string textObj = GetCharCodeText(i, 1);
-                Count += textObj.Length;
+                string charText = GetCharCodeText(i, 1);
+                Count += charText.Length;
                 if (char_index + 1 <= Count)
                 {
                     return i;
@@ -135,8 +134,7 @@ namespace Evviria.WebReader.Web.ConversionClient
             {
                 return new RectangleF(0, 0, 0, 0);
             }
-            RectangleF fRect = GetObjectTextRect(start_charCode_index, char_count);
-            return fRect;
+            return GetObjectTextRect(start_charCode_index, char_count);
         }
         /**
 		 * Get the entire character code text in the text object.
