@@ -53,15 +53,15 @@ namespace Evviria.WebReader.Web.ConversionClient
 		 */
         public int GetOBjectIndex(int char_index)
         {
-            int nTextObjectCount = m_CharInfoArray.Count;
+            int nCharCount = m_CharInfoArray.Count;
             // Out of range, or no characters, returns 0, so a caller cannot tell this apart from a
             // hit on the first character.
-            if (char_index < 0 || char_index >= m_nStrSize || nTextObjectCount == 0)
+            if (char_index < 0 || char_index >= m_nStrSize || nCharCount == 0)
             {
                 return 0;
             }
             int Count = 0;
-            for (int i = 0; i < nTextObjectCount; i++)
+            for (int i = 0; i < nCharCount; i++)
             {
                 // Each character code adds exactly one char to the string, so Count grows by one
                 // per step. For example, char_index 3 returns i = 3.
