@@ -145,8 +145,7 @@ namespace Evviria.WebReader.Web.ConversionClient
 		 */
         public int GetIndexByPoint(PointF pt)
         {
-            int nCount = m_pTextObjectList.Count;
-            int index = -1, n = 0;
+            int index = -1;
             index = GetObjTextIndexByPoint(pt);
             if (index == -1)
             {
@@ -235,7 +234,6 @@ namespace Evviria.WebReader.Web.ConversionClient
                 String test = pabc.Substring(startCharIndex, nCount);
 
                 test = test.Trim();
-                int nTestCount = test.Length;
 
                 test = test.Replace("  ", " ");
                 return test;
@@ -445,8 +443,6 @@ namespace Evviria.WebReader.Web.ConversionClient
             {
                 sFindWhat = sFindWhat.ToLower();
             }
-            int nFindWhatCount = sFindWhat.Length;
-
             sFindWhat = sFindWhat.Replace("  ", " ");
 
             if (SCHContext._bMatchWholeWord)
