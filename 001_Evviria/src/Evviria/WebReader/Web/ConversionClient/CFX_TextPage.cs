@@ -198,7 +198,7 @@ namespace Evviria.WebReader.Web.ConversionClient
                 {
                     return "";
                 }
-                String pabc = pageText.Replace("\r\n", "  ");
+                String singleLineText = pageText.Replace("\r\n", "  ");
                 if (pageText.Length <= nStartPos)
                 {
                     return "";
@@ -231,12 +231,12 @@ namespace Evviria.WebReader.Web.ConversionClient
                 // The abstract runs from the last non-letter at or before the match's start up to
                 // the twelfth non-letter from the match's start, or to the end of the page.
                 int nCount = endcharIndex - startCharIndex;
-                String test = pabc.Substring(startCharIndex, nCount);
+                String abstractText = singleLineText.Substring(startCharIndex, nCount);
 
-                test = test.Trim();
+                abstractText = abstractText.Trim();
 
-                test = test.Replace("  ", " ");
-                return test;
+                abstractText = abstractText.Replace("  ", " ");
+                return abstractText;
 
             }
             else
@@ -481,15 +481,15 @@ namespace Evviria.WebReader.Web.ConversionClient
             {
                 return false;
             }
-            ArrayList array = new ArrayList();
-            GetPDFRect(result_start, result_end - result_start + 1, ref array);
-            if (array.Count == 0)
+            ArrayList rectArray = new ArrayList();
+            GetPDFRect(result_start, result_end - result_start + 1, ref rectArray);
+            if (rectArray.Count == 0)
             {
 
                 return false;
             }
             SCHContext._RectArray.Clear();
-            SCHContext._RectArray = (ArrayList)array.Clone();
+            SCHContext._RectArray = (ArrayList)rectArray.Clone();
             return true;
         }
         /**
@@ -536,7 +536,7 @@ namespace Evviria.WebReader.Web.ConversionClient
             }
             int item_index = rect_item_index;
             int item_begin = item_start_index;
-            int num = 0;
+            int rectCount = 0;
             while (count > 0)
             {
                 if (item_index >= nTextObjCount)
@@ -550,7 +550,7 @@ namespace Evviria.WebReader.Web.ConversionClient
                 RectangleF rect = pTextObj.GetObjectPDFRect(item_begin, count);
 
                 rect_array.Add(rect);
-                ++num;
+                ++rectCount;
                 // This subtracts the whole rest of the object, even when fewer chars were
                 // requested, so count goes to zero or below at the last object.
                 count -= item_num;
@@ -575,7 +575,7 @@ namespace Evviria.WebReader.Web.ConversionClient
 
             }
 
-            return num;
+            return rectCount;
         }
         public int GetIndexByCharIndex(int char_index)
         {
@@ -585,9 +585,9 @@ namespace Evviria.WebReader.Web.ConversionClient
                 return -1;
             }
 
-            int num = m_pTextObjectList.Count;
+            int nTextObjCount = m_pTextObjectList.Count;
             int i;
-            for (i = 0; i < num; ++i)
+            for (i = 0; i < nTextObjCount; ++i)
             {
                 CFX_TextObject pTextObj = (CFX_TextObject)(m_pTextObjectList[i]);
                 int nEndIndex = pTextObj.m_nCharIndex + pTextObj.GetStrSize() - 1;
