@@ -641,8 +641,7 @@ namespace Evviria.WebReader.Web.ConversionClient
             }
             // This is the item index one past the last character, so gaps between objects count
             // toward the size.
-            int endCharIndex = ((CFX_TextObject)m_pTextObjectList[size - 1]).m_nObjIndex + ((CFX_TextObject)m_pTextObjectList[size - 1]).GetSize();
-            return endCharIndex;
+            return ((CFX_TextObject)m_pTextObjectList[size - 1]).m_nObjIndex + ((CFX_TextObject)m_pTextObjectList[size - 1]).GetSize();
         }
         /**
 		 * Get whole page text.
